@@ -1,0 +1,13 @@
+namespace Zendenia.Client.Player
+{
+    public enum HumanoidRole
+    {
+        /// <summary>
+        /// Survivor is value zero, so an unset role defaults to it.
+        /// </summary>
+        Survivor,
+        Warden,
+        Scavenger,
+        Supplier
+    }
+}
