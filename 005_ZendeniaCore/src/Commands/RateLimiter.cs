@@ -30,7 +30,7 @@ namespace Zendenia.Core.Commands
             // A clock that goes backwards adds no tokens and leaves LastRefill unchanged.
             if (elapsed > 0)
             {
-                bucket.Tokens = Math.Min(capacity, bucket.Tokens + elapsed * refillPerSecond);
+                bucket.Tokens = System.Math.Min(capacity, bucket.Tokens + elapsed * refillPerSecond);
                 bucket.LastRefill = nowSeconds;
             }
             if (bucket.Tokens < 1.0)

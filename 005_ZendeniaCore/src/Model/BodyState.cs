@@ -8,6 +8,7 @@ namespace Zendenia.Core.Model {
     public sealed class BodyState {
         public float Hp = 100.0f;
         public float Food = 100.0f;
+        public float Water = 100.0f;
         public float Warmth = 100.0f;
         public float Morale = 60.0f;
         public float Fatigue;
@@ -27,6 +28,7 @@ namespace Zendenia.Core.Model {
             return new BodyState {
                 Hp = Hp,
                 Food = Food,
+                Water = Water,
                 Warmth = Warmth,
                 Morale = Morale,
                 Fatigue = Fatigue,

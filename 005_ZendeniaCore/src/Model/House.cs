@@ -140,10 +140,7 @@ namespace Zendenia.Core.Model
         /// </summary>
         public int CountOf(string itemId)
         {
-            int total = 0;
-            for (int i = 0; i < Slots.Count; i++)
-                if (!Slots[i].IsEmpty && Slots[i].ItemId == itemId) total += Slots[i].Count;
-            return total;
+            return SlotStacks.CountOf(Slots, itemId);
         }
 
         /// <summary>
@@ -152,50 +149,15 @@ namespace Zendenia.Core.Model
         /// </summary>
         public int CapacityFor(string itemId)
         {
-            ItemDef item;
-            if (!ItemCatalog.TryGet(itemId, out item) || item.StackMax <= 0) return 0;
-            // Summed as a long so that many slots with large stacks cannot overflow, then capped
-            // at int.MaxValue.
-            long capacity = 0;
-            for (int i = 0; i < Slots.Count; i++)
-            {
-                InventorySlot slot = Slots[i];
-                if (slot.IsEmpty) capacity += item.StackMax;
-                else if (slot.ItemId == itemId) capacity += System.Math.Max(0, item.StackMax - slot.Count);
-            }
-            return capacity <= 0 ? 0 : (int)System.Math.Min(int.MaxValue, capacity);
+            return SlotStacks.CapacityFor(Slots, Slots.Count, itemId);
         }
 
         public int Add(string itemId, int count)
         {
-            ItemDef item;
-            if (count <= 0 || !ItemCatalog.TryGet(itemId, out item)) return 0;
+            if (count <= 0 || !ItemCatalog.Exists(itemId)) return 0;
             EnsureShape();
-            // Adds only what fits and returns that amount. Asking for 15 when 13 fits returns 13
-            // rather than failing.
-            int allowed = System.Math.Min(count, CapacityFor(itemId));
-            int added = 0;
-            // Existing stacks are topped up before empty slots are used, so partial stacks merge
-            // first.
-            for (int i = 0; i < Slots.Count && added < allowed; i++)
-            {
-                InventorySlot slot = Slots[i];
-                if (slot.IsEmpty || slot.ItemId != itemId) continue;
-                int fit = System.Math.Min(item.StackMax - slot.Count, allowed - added);
-                if (fit <= 0) continue;
-                slot.Count += fit;
-                added += fit;
-            }
-            for (int i = 0; i < Slots.Count && added < allowed; i++)
-            {
-                InventorySlot slot = Slots[i];
-                if (!slot.IsEmpty) continue;
-                int fit = System.Math.Min(item.StackMax, allowed - added);
-                slot.ItemId = itemId;
-                slot.Count = fit;
-                added += fit;
-            }
-            return added;
+            // Adds only what fits and returns that amount, topping up existing stacks first.
+            return SlotStacks.Add(Slots, Slots.Count, itemId, count);
         }
 
         /// <summary>
@@ -204,15 +166,7 @@ namespace Zendenia.Core.Model
         /// </summary>
         public bool TryRemoveAt(int slotIndex, int count, out int removed)
         {
-            removed = 0;
-            if (count <= 0 || slotIndex < 0 || slotIndex >= Slots.Count) return false;
-            InventorySlot slot = Slots[slotIndex];
-            if (slot.IsEmpty || slot.Count < count) return false;
-            slot.Count -= count;
-            removed = count;
-            // A slot emptied to zero is cleared, so it no longer keeps its item id.
-            if (slot.Count <= 0) slot.Clear();
-            return true;
+            return SlotStacks.TryRemoveAt(Slots, slotIndex, count, out removed);
         }
     }
 

@@ -8,6 +8,8 @@ namespace Zendenia.Core.Services
     public enum FactionId : byte
     {
         None = 0,
+        /// <summary>Same value as None: no faction.</summary>
+        Neutral = None,
         Order = 1,
         Bandits = 2,
         Oversight = 3

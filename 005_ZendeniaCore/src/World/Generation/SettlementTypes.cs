@@ -85,6 +85,7 @@ namespace Zendenia.Core.World.Generation
 
     public sealed class SectorData
     {
+        public const int Size = CityGenerator.SectorSize;
         public int SectorX, SectorZ;
         public BiomeKind Biome;
         public SettlementData Settlement;
