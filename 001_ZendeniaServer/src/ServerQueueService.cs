@@ -47,7 +47,7 @@ namespace Zendenia.Server
             if (connection == null || result?.Record == null) return false;
             // Creators always bypass the queue. Their connections are tracked so they don't count
             // against MaxPlayers.
-            if (result.Record.Role == Zendenia.Core.Model.PlayerRole.Creator)
+            if (result.Record.Role == Zendenia.Core.Model.PlayerRole.Owner)
             {
                 ownerConnections.Add(connection.connectionId);
                 return false;

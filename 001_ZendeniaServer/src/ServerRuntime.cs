@@ -60,7 +60,7 @@ namespace Zendenia.Server
 
         public byte WeatherIndex => Clock != null ? (byte)Clock.Weather : (byte)1;
 
-        public string Weather => TimeWeatherService.NameOf(Clock != null ? Clock.Weather : WeatherKind.Overcast);
+        public string Weather => TimeWeatherService.NameOf(Clock != null ? Clock.Weather : WeatherKind.Drizzle);
         public ServerWorld World { get; private set; }
         private float bodyTimer;
         private float worldStateTimer;
@@ -94,7 +94,7 @@ namespace Zendenia.Server
             World = new ServerWorld(Config.WorldSeed, Mathf.Max(1, Config.ChunkLoadRadius));
             NetServices.WorldSeed = Config.WorldSeed;
             // The configured start hour is clamped to the range 0 to 23.99.
-            Clock = new TimeWeatherService(Mathf.Clamp(Config.WorldStartHour, 0f, 23.99f), WeatherKind.Overcast, Config.WorldSeed);
+            Clock = new TimeWeatherService(Mathf.Clamp(Config.WorldStartHour, 0f, 23.99f), WeatherKind.Drizzle, Config.WorldSeed);
             Backend = new JsonFileBackend(DataDirectory);
             Meta = new ServerMetaStore(DataDirectory, Config.WorldSeed, Config.WorldName);
             // The registry needs Backend and Meta, so both must be created first.
@@ -259,6 +259,7 @@ namespace Zendenia.Server
             Gates?.Tick(deltaTime);
             Radio?.Tick(deltaTime);
             Caches?.Tick(deltaTime);
+            Status?.Tick();
             bodyTimer += deltaTime;
             if (bodyTimer >= 1f)
             {
@@ -645,7 +646,7 @@ namespace Zendenia.Server
             // is the local player.
             if (NetworkServer.active && NetworkClient.active && sender.isLocalPlayer)
             {
-                ctx.Role = PlayerRole.Host;
+                ctx.Role = PlayerRole.Owner;
                 ctx.IsConsole = true;
                 ctx.Source = "host";
             }

@@ -350,9 +350,9 @@ namespace Zendenia.Server.Ai
 
         /// <summary>Разрешённые категории целей квеста v1.1 (спец. 12.3): материалы/ингредиенты/тара.</summary>
         public static bool IsAllowedCategory(ItemCategory category)
-            => category == ItemCategory.Material || category == ItemCategory.Ingredient
+            => category == ItemCategory.Material || category == ItemCategory.Parts
             || category == ItemCategory.Food || category == ItemCategory.Medical
-            || category == ItemCategory.Fuel || category == ItemCategory.Tool || category == ItemCategory.Jar;
+            || category == ItemCategory.Material || category == ItemCategory.Tool || category == ItemCategory.Water;
 
         private static bool Fail(string value, out string reason)
         {

@@ -345,7 +345,7 @@ namespace Zendenia.Server.Commands
                     // If no stored record is found for an online player, the move is allowed
                     // without a role check.
                     if (target != null
-                        && !ServerRuntime.CanModerate(context.Role, target.Role, selfAction: false))
+                        && !ServerRuntime.CanModerate(context.Role, target.Role, actorIsConsole: false))
                     {
                         reply = $"Нельзя телепортировать #{playerId}: роль не ниже вашей.";
                         return false;
@@ -702,7 +702,7 @@ namespace Zendenia.Server.Commands
             public override bool Execute(CommandContext context, string[] args, out string reply)
             {
                 Runtime.SavePlayers();
-                Runtime.Backend.Flush(sync: true);
+                Runtime.Backend.Flush(compact: true);
                 Audit(context, "world", "manual save");
                 reply = "Мир сохранён.";
                 return true;

@@ -430,7 +430,7 @@ namespace Zendenia.Server.Commands
                     {
                         HouseStructureRecord structure = house.Structures[i];
                         builder.Append($" [{structure.Id}] {structure.Kind}");
-                        if (structure.Kind == HouseStructureKind.Barrel)
+                        if (structure.Kind == HouseStructureKind.RainBarrel)
                         {
                             // The water capacity and listing capacity shown are fixed literals in
                             // this text, independent of the structure's own data.

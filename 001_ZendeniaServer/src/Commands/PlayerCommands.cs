@@ -108,7 +108,7 @@ namespace Zendenia.Server.Commands
                     {
                         case PlayerRole.Owner: bucket = owner; break;
                         case PlayerRole.Admin: bucket = admin; break;
-                        case PlayerRole.Staff: bucket = staff; break;
+                        case PlayerRole.Mod: bucket = staff; break;
                         default: bucket = player; break;
                     }
                     // Each entry starts with a newline, so a section's lines begin below its
@@ -312,7 +312,7 @@ namespace Zendenia.Server.Commands
                 // rules. CanCapture is tested before IsDefender, so the capture message wins.
                 reply = string.Format("КПП #{0} · {1:0} м · владелец: {2}\n", cp.cpId, distance, ControlPointRules.OwnerName(cp.ownerFactionId))
                       + string.Format("Захват: {0}/{1:0} с", cp.captureProgress, 180f)
-                      + (cp.captureFactionId != FactionId.None ? " (" + ControlPointRules.OwnerName(cp.captureFactionId) + ")" : string.Empty) + "\n"
+                      + (cp.captureFactionId != (byte)FactionId.None ? " (" + ControlPointRules.OwnerName(cp.captureFactionId) + ")" : string.Empty) + "\n"
                       + string.Format("Ваша фракция: {0} · Орден {1:+0;-0;0} · Бандиты {2:+0;-0;0}\n",
                             FactionService.DisplayName(current), rec.RepOrder, rec.RepBandits)
                       + (canCapture ? "Можно захватывать: стойте в кольце 8 м."

@@ -574,7 +574,7 @@ namespace Zendenia.Server.Gameplay
             Log.Warn("[AI] Ответ модели недоступен (" + shown + "); использую локальный шаблон.");
             // Only admins and the host's own local player see the failure reason in chat; other
             // players just get the fallback.
-            bool staff = record != null && record.Role >= AccountRole.Admin;
+            bool staff = record != null && record.Role >= PlayerRole.Admin;
             if (net != null && net.isLocalPlayer)
             {
                 staff = true;
@@ -1441,7 +1441,7 @@ namespace Zendenia.Server.Gameplay
                 Role = RoleMerchant,
                 Faction = FactionId.Neutral,
                 Name = trader.Title,
-                Post = trader.Kind == TraderKind.MobileBarter ? "на дороге" : "у торгового прилавка",
+                Post = trader.Kind == TraderKind.Scavenger ? "на дороге" : "у торгового прилавка",
                 Position = trader.Position
             };
         }

@@ -416,7 +416,7 @@ namespace Zendenia.Server.Gameplay
             {
                 float angle = (baseAngle + i * 60f) * Mathf.Deg2Rad;
                 var sample = new Vec3(city.X + Mathf.Sin(angle) * 46f, 0f, city.Z + Mathf.Cos(angle) * 46f);
-                Vec3 snapped = RoadNetwork.NearestCenterline(GameWorld.Seed, sample.X, sample.Z, ref road);
+                Vec3 snapped = RoadNetwork.NearestCenterline(GameWorld.Seed, sample.X, sample.Z, out road);
                 if (snapped.LengthSquared < 0.01f)
                     snapped = sample;
                 if (!StartRegion.IsWater(snapped.X, snapped.Z) &&
@@ -585,7 +585,7 @@ namespace Zendenia.Server.Gameplay
                 float angle = (attempt * 29f + rng.Range(0f, 19f)) * Mathf.Deg2Rad;
                 float radius = rng.Range(RoamingSpawnMin, RoamingSpawnMax);
                 var sample = new Vec3(player.X + Mathf.Sin(angle) * radius, 0f, player.Z + Mathf.Cos(angle) * radius);
-                Vec3 snapped = RoadNetwork.NearestCenterline(GameWorld.Seed, sample.X, sample.Z, ref roadKind);
+                Vec3 snapped = RoadNetwork.NearestCenterline(GameWorld.Seed, sample.X, sample.Z, out roadKind);
                 // A near-zero result from NearestCenterline is treated as no road, and the raw
                 // sample is used instead.
                 if (snapped.LengthSquared < 0.01f)
@@ -601,7 +601,7 @@ namespace Zendenia.Server.Gameplay
                     continue;
                 if (CityGenerator.IsBlocked(GameWorld.Seed, snapped, 0.45f))
                     continue;
-                float roadDistance = RoadNetwork.DistanceToRoad(GameWorld.Seed, snapped.X, snapped.Z, ref roadKind);
+                float roadDistance = RoadNetwork.DistanceToRoad(GameWorld.Seed, snapped.X, snapped.Z, out roadKind);
                 if (roadDistance >= bestDistance)
                     continue;
                 bestDistance = roadDistance;
@@ -629,7 +629,7 @@ namespace Zendenia.Server.Gameplay
         {
             var route = new List<Vec3>(6);
             RoadKind kind = default;
-            Vec3 direction = RoadNetwork.DirectionNear(GameWorld.Seed, anchor.X, anchor.Z, ref kind);
+            Vec3 direction = RoadNetwork.DirectionNear(GameWorld.Seed, anchor.X, anchor.Z, out kind);
             if (direction.LengthSquared < 0.01f)
                 direction = new Vec3(1f, 0f, 0f);
             direction = direction.Normalized;
@@ -638,7 +638,7 @@ namespace Zendenia.Server.Gameplay
             for (int i = -2; i <= 2; i++)
             {
                 Vec3 sample = anchor + direction * (i * 10f);
-                Vec3 road = RoadNetwork.NearestCenterline(GameWorld.Seed, sample.X, sample.Z, ref kind);
+                Vec3 road = RoadNetwork.NearestCenterline(GameWorld.Seed, sample.X, sample.Z, out kind);
                 if (road.LengthSquared < 0.01f)
                     road = sample;
                 if (StartRegion.IsWater(road.X, road.Z) ||
@@ -901,13 +901,13 @@ namespace Zendenia.Server.Gameplay
             else
             {
                 success = NpcHitscan.TryFire(runtime.Combat.Damage, record, -patrol.Id,
-                    (byte)FactionId.Nevernight4, patrol.Role, patrol.Position, point,
+                    (byte)FactionId.Oversight, patrol.Role, patrol.Position, point,
                     GameWorld.Collision.Grid, seed, true, out damage,
                     true, fireRange);
                 // Линия выстрела клиенту неизвестна: объявляем её.
                 NetworkServer.SendToAll(new NpcEventMessage
                 {
-                    Kind = (byte)NpcEventKind.NevernightPatrolFire,
+                    Kind = (byte)NpcEventKind.SkirmishShot,
                     NpcId = 0,
                     Position = new UnityEngine.Vector3(patrol.Position.X, 1.35f, patrol.Position.Z),
                     TargetPosition = new UnityEngine.Vector3(point.X, point.Y + 1.2f, point.Z),
@@ -1160,7 +1160,7 @@ namespace Zendenia.Server.Gameplay
             float cornerX = (cellX + 0.5f) * RoadTowerSpacing;
             float cornerZ = (cellZ + 0.5f) * RoadTowerSpacing;
             RoadKind road = default;
-            if (RoadNetwork.DistanceToRoad(GameWorld.Seed, cornerX, cornerZ, ref road) > 62.999996f)
+            if (RoadNetwork.DistanceToRoad(GameWorld.Seed, cornerX, cornerZ, out road) > 62.999996f)
             {
                 // A cell rejected for a reason fixed by seed and terrain (no road, water, inside
                 // the fence, a city block, too close to a static tower) is cached in
@@ -1168,13 +1168,13 @@ namespace Zendenia.Server.Gameplay
                 roadTowerMisses.Add(key);
                 return;
             }
-            Vec3 center = RoadNetwork.NearestCenterline(GameWorld.Seed, cornerX, cornerZ, ref road);
+            Vec3 center = RoadNetwork.NearestCenterline(GameWorld.Seed, cornerX, cornerZ, out road);
             if (center.LengthSquared < 0.01f)
             {
                 roadTowerMisses.Add(key);
                 return;
             }
-            Vec3 direction = RoadNetwork.DirectionNear(GameWorld.Seed, center.X, center.Z, ref road);
+            Vec3 direction = RoadNetwork.DirectionNear(GameWorld.Seed, center.X, center.Z, out road);
             if (direction.LengthSquared < 0.01f)
                 direction = new Vec3(1f, 0f, 0f);
             direction = direction.Normalized;
@@ -1762,7 +1762,7 @@ namespace Zendenia.Server.Gameplay
                 output.Add(new CombatNpcTarget
                 {
                     NpcId = PatrolTargetIdBase + patrol.Id,
-                    FactionId = (byte)FactionId.Nevernight4,
+                    FactionId = (byte)FactionId.Oversight,
                     Feet = patrol.Position,
                     Hp = patrol.Hp,
                     Friendly = false,
@@ -1792,7 +1792,7 @@ namespace Zendenia.Server.Gameplay
             patrol.Mode = PatrolMode.Chase;
             NetworkServer.SendToAll(new NpcEventMessage
             {
-                Kind = (byte)NpcEventKind.NpcAttack,
+                Kind = (byte)NpcEventKind.Hit,
                 NpcId = PatrolTargetIdBase + patrol.Id,
                 Position = new UnityEngine.Vector3(patrol.Position.X, 1.2f, patrol.Position.Z),
                 TargetPosition = new UnityEngine.Vector3(patrol.Position.X, 1.25f, patrol.Position.Z),

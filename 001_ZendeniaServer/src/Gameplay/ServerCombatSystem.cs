@@ -208,7 +208,7 @@ namespace Zendenia.Server.Gameplay
 
             // The victim is saved and told about the trauma only when the result names a positive
             // target id.
-            if (result.TargetTrauma != TraumaFlags.None && result.TargetId > 0)
+            if (result.TargetTrauma != (byte)TraumaFlags.None && result.TargetId > 0)
             {
                 PlayerRecord victim = runtime.Players.Get(result.TargetId);
                 if (victim != null)
@@ -457,7 +457,7 @@ namespace Zendenia.Server.Gameplay
             bool armed = slot >= 0 &&
                          slot < record.Inventory.Slots.Count &&
                          !record.Inventory.Slots[slot].IsEmpty &&
-                         WeaponCatalog.TryGet(record.Inventory.Slots[slot].ItemId, ref weapon);
+                         WeaponCatalog.TryGet(record.Inventory.Slots[slot].ItemId, out weapon);
             if (!armed)
             {
                 // EquippedWeapon is updated on every send, so it always matches the last ammo

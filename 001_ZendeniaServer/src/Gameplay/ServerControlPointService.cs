@@ -190,7 +190,7 @@ namespace Zendenia.Server.Gameplay
                     if (ControlPointRules.CanCapture(player, point))
                     {
                         FactionId faction = FactionService.CurrentFaction(player);
-                        if (faction != FactionId.Null)
+                        if (faction != FactionId.None)
                         {
                             if (dominantFaction == 0)
                             {
@@ -207,7 +207,7 @@ namespace Zendenia.Server.Gameplay
                     }
 
                     // Neutral players get the hint only at points the Commandant owns.
-                    if (point.ownerFactionId == (byte)FactionId.Commandant && FactionService.CurrentFaction(player) == FactionId.Null)
+                    if (point.ownerFactionId == (byte)FactionId.Oversight && FactionService.CurrentFaction(player) == FactionId.None)
                     {
                         HintNeutral(playerId, point);
                     }
@@ -370,7 +370,7 @@ namespace Zendenia.Server.Gameplay
                 return false;
             }
 
-            point.ownerFactionId = (byte)FactionId.Commandant;
+            point.ownerFactionId = (byte)FactionId.Oversight;
             point.captureFactionId = 0;
             point.captureProgress = 0;
             point.patrolRaidCaptured = true;

@@ -61,7 +61,7 @@ namespace Zendenia.Server.Gameplay
             runtime.Backend.UpsertPlayer(record);
             runtime.Items.SendInventory(net);
             Reply(net, message);
-            if (recipe.Station == CraftStationKind.Fireplace) runtime.Houses.MarkChanged();
+            if (recipe.Station == CraftStationKind.Stove) runtime.Houses.MarkChanged();
             SendState(net, record, context);
         }
 
@@ -96,7 +96,7 @@ namespace Zendenia.Server.Gameplay
                         context.HouseId = house.Id;
                         context.WorkbenchStructureId = structure.Id;
                     }
-                    else if (structure.Kind == HouseStructureKind.Fireplace)
+                    else if (structure.Kind == HouseStructureKind.Stove)
                     {
                         context.NearStove = true;
                         context.NearHouse = true;

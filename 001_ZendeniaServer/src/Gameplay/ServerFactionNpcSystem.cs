@@ -4,6 +4,7 @@ using System.Text;
 using Mirror;
 using Zendenia.Core.Combat;
 using Zendenia.Core.Commands;
+using Zendenia.Core.Inventory;
 using Zendenia.Core.Math;
 using Zendenia.Core.Model;
 using Zendenia.Core.Services;
@@ -288,7 +289,7 @@ namespace Zendenia.Server.Gameplay
             int count = 0;
             for (int i = 0; i < record.props.Length; i++)
             {
-                if (record.props[i].Kind == PropKind.BarricadeStanding)
+                if (record.props[i].Kind == PropKind.Barricade)
                 {
                     count += 1;
                 }
@@ -318,8 +319,8 @@ namespace Zendenia.Server.Gameplay
                 CampRecord camp = camps[campIndex].Record;
                 if (camp.factionId == (byte)FactionId.Order)
                 {
-                    nextId = AddNpc(nextId, camp, FactionNpcRules.LeaderRole, 0, CampGen.LeaderPost(camp));
-                    nextId = AddNpc(nextId, camp, FactionNpcRules.MedicRole, 1, CampGen.MedicPost(camp));
+                    nextId = AddNpc(nextId, camp, FactionNpcRole.Leader, 0, CampGen.LeaderPost(camp));
+                    nextId = AddNpc(nextId, camp, FactionNpcRole.Medic, 1, CampGen.MedicPost(camp));
                     for (int guard = 0; guard < 3 && npcs.Count < MaxNpcs; guard++)
                     {
                         byte role = FactionNpcRules.RoleForSlot(true, guard + 2);
@@ -329,10 +330,10 @@ namespace Zendenia.Server.Gameplay
                 else
                 {
                     int guards = banditCamp == 0 ? 4 : 3;
-                    nextId = AddNpc(nextId, camp, FactionNpcRules.LeaderRole, 0, CampGen.LeaderPost(camp));
+                    nextId = AddNpc(nextId, camp, FactionNpcRole.Leader, 0, CampGen.LeaderPost(camp));
                     for (int guard = 0; guard < guards && npcs.Count < MaxNpcs; guard++)
                     {
-                        byte role = guard == 1 ? FactionNpcRules.MeleeRole : FactionNpcRules.BanditRole;
+                        byte role = guard == 1 ? FactionNpcRole.Melee : FactionNpcRole.Raider;
                         nextId = AddNpc(nextId, camp, role, guard + 1, CampGen.GuardPost(camp, guard));
                     }
 
@@ -351,7 +352,7 @@ namespace Zendenia.Server.Gameplay
             }
 
             // Leaders keep their generated post; only other roles are pushed out of buildings.
-            if (role != FactionNpcRules.LeaderRole)
+            if (role != FactionNpcRole.Leader)
             {
                 post = KeepPostOutsideStructures(camp, post);
             }
@@ -432,7 +433,7 @@ namespace Zendenia.Server.Gameplay
 
                 // Index 1 is always melee. The others are guards for Order and bandits for any
                 // other faction.
-                byte role = i == 1 ? FactionNpcRules.MeleeRole : camp.Record.factionId == (byte)FactionId.Order ? FactionNpcRules.GuardRole : FactionNpcRules.BanditRole;
+                byte role = i == 1 ? FactionNpcRole.Melee : camp.Record.factionId == (byte)FactionId.Order ? FactionNpcRole.Guard : FactionNpcRole.Raider;
                 // Starting points are spread evenly along the route: with 3 NPCs they sit at 1/6,
                 // 1/2 and 5/6 of the way from a to b. routePhase offsets of 0.37, 0.74 and 1.11
                 // keep the three walking out of step.
@@ -528,7 +529,7 @@ namespace Zendenia.Server.Gameplay
             for (int i = 0; i < npcs.Count; i++)
             {
                 FactionNpcRecord npc = npcs[i];
-                if (npc.state == (byte)FactionNpcState.Dead)
+                if (npc.state == (byte)FactionNpcState.Down)
                 {
                     // A respawnAt of 0 means no respawn is scheduled, so the dead NPC waits until
                     // KillNpc has set one.
@@ -657,7 +658,7 @@ namespace Zendenia.Server.Gameplay
         private PlayerNet FindHostilePlayer(FactionNpcRecord npc, bool night, WeatherKind weather)
         {
             // Medics never pick up a hostile player themselves.
-            if (npc.role == FactionNpcRules.MedicRole)
+            if (npc.role == FactionNpcRole.Medic)
             {
                 return null;
             }
@@ -745,7 +746,7 @@ namespace Zendenia.Server.Gameplay
 
         private void UpdateDuelTarget(FactionNpcRecord npc)
         {
-            if (npc == null || !npc.expedition || npc.state == (byte)FactionNpcState.Dead)
+            if (npc == null || !npc.expedition || npc.state == (byte)FactionNpcState.Down)
             {
                 return;
             }
@@ -754,7 +755,7 @@ namespace Zendenia.Server.Gameplay
             if (npc.duelTargetId > 0)
             {
                 FactionNpcRecord existing = FindNpc(npc.duelTargetId);
-                if (existing != null && existing.state != (byte)FactionNpcState.Dead)
+                if (existing != null && existing.state != (byte)FactionNpcState.Down)
                 {
                     return;
                 }
@@ -768,7 +769,7 @@ namespace Zendenia.Server.Gameplay
             for (int i = 0; i < npcs.Count; i++)
             {
                 FactionNpcRecord other = npcs[i];
-                if (other == npc || other.state == (byte)FactionNpcState.Dead || !FactionExpedition.ShouldFight(npc.factionId, other.factionId))
+                if (other == npc || other.state == (byte)FactionNpcState.Down || !FactionExpedition.ShouldFight(npc.factionId, other.factionId))
                 {
                     continue;
                 }
@@ -811,7 +812,7 @@ namespace Zendenia.Server.Gameplay
                 FactionNpcRecord npc = npcs[i];
                 // Only living ranged expedition NPCs with neither a player nor an NPC target fire
                 // at patrols.
-                if (!npc.expedition || npc.state == (byte)FactionNpcState.Dead || !FactionNpcRules.IsRanged(npc.role) || npc.targetId > 0 || npc.duelTargetId > 0)
+                if (!npc.expedition || npc.state == (byte)FactionNpcState.Down || !FactionNpcRules.IsRanged(npc.role) || npc.targetId > 0 || npc.duelTargetId > 0)
                 {
                     continue;
                 }
@@ -862,7 +863,7 @@ namespace Zendenia.Server.Gameplay
             for (int i = 0; i < npcs.Count; i++)
             {
                 FactionNpcRecord npc = npcs[i];
-                if (npc.state == (byte)FactionNpcState.Dead)
+                if (npc.state == (byte)FactionNpcState.Down)
                 {
                     continue;
                 }
@@ -983,7 +984,7 @@ namespace Zendenia.Server.Gameplay
         private void TickDuel(FactionNpcRecord npc)
         {
             FactionNpcRecord foe = FindNpc(npc.duelTargetId);
-            if (foe == null || foe.state == (byte)FactionNpcState.Dead)
+            if (foe == null || foe.state == (byte)FactionNpcState.Down)
             {
                 npc.duelTargetId = 0;
                 npc.state = npc.targetId > 0 ? npc.state : (byte)FactionNpcState.Idle;
@@ -1054,7 +1055,7 @@ namespace Zendenia.Server.Gameplay
             for (int i = 0; i < npcs.Count; i++)
             {
                 FactionNpcRecord npc = npcs[i];
-                if (npc.state == (byte)FactionNpcState.Dead)
+                if (npc.state == (byte)FactionNpcState.Down)
                 {
                     continue;
                 }
@@ -1076,7 +1077,7 @@ namespace Zendenia.Server.Gameplay
             if (npc.duelTargetId > 0)
             {
                 FactionNpcRecord foe = FindNpc(npc.duelTargetId);
-                if (foe != null && foe.state != (byte)FactionNpcState.Dead)
+                if (foe != null && foe.state != (byte)FactionNpcState.Down)
                 {
                     if (FactionNpcRules.IsMelee(npc.role))
                     {
@@ -1250,7 +1251,7 @@ namespace Zendenia.Server.Gameplay
             for (int i = 0; i < npcs.Count; i++)
             {
                 FactionNpcRecord npc = npcs[i];
-                if (npc.hp <= 0 || npc.state == (byte)FactionNpcState.Dead)
+                if (npc.hp <= 0 || npc.state == (byte)FactionNpcState.Down)
                 {
                     continue;
                 }
@@ -1335,14 +1336,14 @@ namespace Zendenia.Server.Gameplay
                 return;
             }
 
-            npc.state = (byte)FactionNpcState.Dead;
+            npc.state = (byte)FactionNpcState.Down;
             npc.hp = 0;
             // Respawn comes RespawnRealSeconds (50) of ticked time later, and SlowPass checks for
             // it once a second.
             npc.respawnAt = (float)nowSeconds + RespawnRealSeconds;
             npc.targetId = 0;
             // A killer id of 0 in the event means no player killer.
-            BroadcastNpcEvent((byte)FactionNpcEvent.NpcDied, npc.npcId, killer != null ? killer.Id : 0, npc.pos, string.Empty);
+            BroadcastNpcEvent(NpcEventKind.Death, npc.npcId, killer != null ? killer.Id : 0, npc.pos, string.Empty);
             if (killer != null)
             {
                 FactionService.OnNpcKilled(killer, (FactionId)npc.factionId, 3);
@@ -1396,7 +1397,7 @@ namespace Zendenia.Server.Gameplay
             npc.duelTargetId = 0;
             npc.patrolFightUntil = 0.0f;
             npc.patrolLossAt = 0.0f;
-            BroadcastNpcEvent((byte)FactionNpcEvent.NpcRespawned, npc.npcId, 0, npc.pos, string.Empty);
+            BroadcastNpcEvent(NpcEventKind.Respawn, npc.npcId, 0, npc.pos, string.Empty);
         }
 
         public FactionNpcRecord FindNpc(int npcId)
@@ -1419,7 +1420,7 @@ namespace Zendenia.Server.Gameplay
             for (int i = 0; i < npcs.Count; i++)
             {
                 FactionNpcRecord npc = npcs[i];
-                if (npc.factionId != factionId || npc.role != role || npc.state == (byte)FactionNpcState.Dead)
+                if (npc.factionId != factionId || npc.role != role || npc.state == (byte)FactionNpcState.Down)
                 {
                     continue;
                 }
@@ -1476,9 +1477,9 @@ namespace Zendenia.Server.Gameplay
                 return;
             }
 
-            switch ((FactionNpcAction)message.Action)
+            switch (message.Action)
             {
-                case FactionNpcAction.Talk:
+                case NpcInteractAction.Talk:
                     SendRepState(net);
                     Reply(net, NpcName(npc) + " [" + FactionService.DisplayName((FactionId)npc.factionId) + "]: «" + FactionService.StandingName(FactionService.RepOf(record, (FactionId)npc.factionId)) + "».");
                     if (runtime.Ai != null)
@@ -1487,13 +1488,13 @@ namespace Zendenia.Server.Gameplay
                         runtime.Ai.SendQuestState(net);
                     }
                     break;
-                case FactionNpcAction.Donate:
+                case NpcInteractAction.Donate:
                     Donate(net, record, npc);
                     break;
-                case FactionNpcAction.Heal:
+                case NpcInteractAction.Heal:
                     Heal(net, record, npc);
                     break;
-                case FactionNpcAction.BuyCompass:
+                case NpcInteractAction.BuyCompass:
                     BuyCompass(net, record, npc);
                     break;
             }
@@ -1501,7 +1502,7 @@ namespace Zendenia.Server.Gameplay
 
         private void Donate(PlayerNet net, PlayerRecord record, FactionNpcRecord npc)
         {
-            if (npc.role != FactionNpcRules.LeaderRole)
+            if (npc.role != FactionNpcRole.Leader)
             {
                 Reply(net, "Припасы принимает только лидер.");
                 return;
@@ -1510,9 +1511,9 @@ namespace Zendenia.Server.Gameplay
             // The day index comes from game hours, so 50 game hours gives day 2. The cap is
             // checked only against the stored day, so a new day is not refused here.
             int today = (int)Math.Floor((runtime.Clock != null ? runtime.Clock.TotalGameHours : nowSeconds / 300.0) / 24.0);
-            if (record.DonateRepDay == today && record.DonateRepToday >= FactionService.DonationDailyRepCap)
+            if (record.DonateRepDay == today && record.DonateRepToday >= FactionService.DonateDailyCap)
             {
-                Reply(net, string.Format("Дневной лимит репутации за припасы исчерпан ({0}/{1}). Приходите на следующий день.", record.DonateRepToday, FactionService.DonationDailyRepCap));
+                Reply(net, string.Format("Дневной лимит репутации за припасы исчерпан ({0}/{1}). Приходите на следующий день.", record.DonateRepToday, FactionService.DonateDailyCap));
                 return;
             }
 
@@ -1547,19 +1548,19 @@ namespace Zendenia.Server.Gameplay
             runtime.Backend.UpsertPlayer(record);
             runtime.Items.SendInventory(net);
             SendRepState(net);
-            Reply(net, string.Format("Сдано {0} ед. ", donated) + string.Format("Репутация +{0} ", gained) + "(" + FactionService.DisplayName((FactionId)npc.factionId) + " " + string.Format("{0:+0;-0;0}, сегодня {1}/{2}).", FactionService.RepOf(record, (FactionId)npc.factionId), record.DonateRepToday, FactionService.DonationDailyRepCap));
+            Reply(net, string.Format("Сдано {0} ед. ", donated) + string.Format("Репутация +{0} ", gained) + "(" + FactionService.DisplayName((FactionId)npc.factionId) + " " + string.Format("{0:+0;-0;0}, сегодня {1}/{2}).", FactionService.RepOf(record, (FactionId)npc.factionId), record.DonateRepToday, FactionService.DonateDailyCap));
         }
 
         private void Heal(PlayerNet net, PlayerRecord record, FactionNpcRecord npc)
         {
-            if (npc.role != FactionNpcRules.MedicRole)
+            if (npc.role != FactionNpcRole.Medic)
             {
                 // Asking a non-medic redirects to the nearest living medic of the same faction
                 // within 25 units. Only an Order medic heals.
-                npc = FindNearestNpc(npc.factionId, FactionNpcRules.MedicRole, npc.pos, 25.0f);
+                npc = FindNearestNpc(npc.factionId, FactionNpcRole.Medic, npc.pos, 25.0f);
             }
 
-            if (npc == null || npc.role != FactionNpcRules.MedicRole || npc.factionId != (byte)FactionId.Order)
+            if (npc == null || npc.role != FactionNpcRole.Medic || npc.factionId != (byte)FactionId.Order)
             {
                 Reply(net, "Лечит только медик Ордена.");
                 return;
@@ -1603,7 +1604,7 @@ namespace Zendenia.Server.Gameplay
 
         private void BuyCompass(PlayerNet net, PlayerRecord record, FactionNpcRecord npc)
         {
-            if (npc.role != FactionNpcRules.LeaderRole)
+            if (npc.role != FactionNpcRole.Leader)
             {
                 Reply(net, "Компас продаёт только лидер лагеря.");
                 return;
@@ -1617,7 +1618,7 @@ namespace Zendenia.Server.Gameplay
                 return;
             }
 
-            int price = FactionService.CompassTalerPrice;
+            int price = FactionService.CompassPriceTickets;
             if (record.Currency < price)
             {
                 Reply(net, string.Format("Нужно {0} талонов (у вас {1}).", price, record.Currency));
@@ -1627,7 +1628,7 @@ namespace Zendenia.Server.Gameplay
             int added;
             // The compass is added before the price is taken, so a full inventory costs nothing.
             // The reason from TryAdd is shown when it has one.
-            if (runtime.Items == null || !runtime.Items.Inventories.TryAdd(record, ItemCatalog.CompassId, 1, out added, out reason) || added <= 0)
+            if (runtime.Items == null || !runtime.Items.Inventories.TryAdd(record, ItemCatalog.Compass, 1, out added, out reason) || added <= 0)
             {
                 Reply(net, string.IsNullOrEmpty(reason) ? "В инвентаре нет места." : reason);
                 return;
@@ -1767,7 +1768,7 @@ namespace Zendenia.Server.Gameplay
             SaveCamp(camp);
             BroadcastCampState(camp);
             string faction = FactionService.DisplayName((FactionId)camp.Record.factionId);
-            BroadcastNpcEvent((byte)FactionNpcEvent.CampAlert, 0, 0, camp.Record.center, "Лагерь " + faction, default(Vec3));
+            BroadcastNpcEvent(NpcEventKind.SkirmishStart, 0, 0, camp.Record.center, "Лагерь " + faction, default(Vec3));
             runtime.BroadcastSystem(string.Format("Стычка у лагеря {0} (#{1}): патруль Корпуса Надзора атакует.", faction, camp.Record.campId));
         }
 
@@ -1835,7 +1836,7 @@ namespace Zendenia.Server.Gameplay
 
                 skirmishHelpers.Clear();
                 string faction = FactionService.DisplayName((FactionId)camp.Record.factionId);
-                BroadcastNpcEvent((byte)FactionNpcEvent.CampAlert, 0, 0, camp.Record.center, string.Format("Патруль Надзора потерял {0}", losses), default(Vec3));
+                BroadcastNpcEvent(NpcEventKind.SkirmishEnd, 0, 0, camp.Record.center, string.Format("Патруль Надзора потерял {0}", losses), default(Vec3));
                 runtime.BroadcastSystem(string.Format("Стычка у лагеря {0} окончена. Патруль Надзора потерял {1} бойца(ов) до следующего дня.", faction, losses));
                 return;
             }
@@ -1890,7 +1891,7 @@ namespace Zendenia.Server.Gameplay
                     1.2f,
                     camp.Record.center.Z + ((seed & 16UL) == 0 ? 1.7f : -1.7f));
                 float sampleDistance;
-                Vec3 sampleHit;
+                float sampleHit;
                 // A blocked line of fire cancels the shot without any event. The next shot time
                 // was already set above, so the cadence is unchanged.
                 if (Ballistics.IsObstacleCloser(GameWorld.Collision.Grid, from, aimed, out sampleDistance, out sampleHit))
@@ -1898,7 +1899,7 @@ namespace Zendenia.Server.Gameplay
                     return;
                 }
 
-                BroadcastNpcEvent((byte)FactionNpcEvent.CombatShoot, 0, 0, from, string.Empty, aimed);
+                BroadcastNpcEvent(NpcEventKind.SkirmishShot, 0, 0, from, string.Empty, aimed);
                 // A hit marker follows one shot in sixteen. The defender is picked from seed >> 5,
                 // so the pick does not reuse the bits that chose the shot. Skirmish shots change
                 // no hp; they only produce events.
@@ -1907,7 +1908,7 @@ namespace Zendenia.Server.Gameplay
                     FactionNpcRecord defender = FindSkirmishDefender(camp, seed >> 5);
                     if (defender != null)
                     {
-                        BroadcastNpcEvent((byte)FactionNpcEvent.NpcHit, defender.npcId, 0, defender.pos, string.Empty, new Vec3(defender.pos.X, 1.2f, defender.pos.Z));
+                        BroadcastNpcEvent(NpcEventKind.Hit, defender.npcId, 0, defender.pos, string.Empty, new Vec3(defender.pos.X, 1.2f, defender.pos.Z));
                     }
                 }
             }
@@ -1923,16 +1924,16 @@ namespace Zendenia.Server.Gameplay
                 Vec3 to = new Vec3(target.X, 1.15f, target.Z);
                 shooter.yawDeg = ToYawByte(Mathf.Atan2(to.X - shooter.pos.X, to.Z - shooter.pos.Z) * Mathf.Rad2Deg);
                 float sampleDistance;
-                Vec3 sampleHit;
+                float sampleHit;
                 if (Ballistics.IsObstacleCloser(GameWorld.Collision.Grid, from, to, out sampleDistance, out sampleHit))
                 {
                     return;
                 }
 
-                BroadcastNpcEvent((byte)FactionNpcEvent.CombatShoot, shooter.npcId, 0, from, string.Empty, to);
+                BroadcastNpcEvent(NpcEventKind.SkirmishShot, shooter.npcId, 0, from, string.Empty, to);
                 if ((seed & 15UL) == 0)
                 {
-                    BroadcastNpcEvent((byte)FactionNpcEvent.NpcHit, shooter.npcId, 0, shooter.pos, string.Empty, new Vec3(shooter.pos.X, 1.2f, shooter.pos.Z));
+                    BroadcastNpcEvent(NpcEventKind.Hit, shooter.npcId, 0, shooter.pos, string.Empty, new Vec3(shooter.pos.X, 1.2f, shooter.pos.Z));
                 }
             }
         }
@@ -1951,7 +1952,7 @@ namespace Zendenia.Server.Gameplay
             for (int i = 0; i < npcs.Count; i++)
             {
                 FactionNpcRecord npc = npcs[(start + i) % npcs.Count];
-                if (npc.factionId == camp.Record.factionId && npc.state != (byte)FactionNpcState.Dead && FactionNpcRules.IsRanged(npc.role))
+                if (npc.factionId == camp.Record.factionId && npc.state != (byte)FactionNpcState.Down && FactionNpcRules.IsRanged(npc.role))
                 {
                     return npc;
                 }
@@ -1971,7 +1972,7 @@ namespace Zendenia.Server.Gameplay
             for (int i = 0; i < npcs.Count; i++)
             {
                 FactionNpcRecord npc = npcs[(start + i) % npcs.Count];
-                if (npc.factionId == camp.Record.factionId && npc.state != (byte)FactionNpcState.Dead)
+                if (npc.factionId == camp.Record.factionId && npc.state != (byte)FactionNpcState.Down)
                 {
                     return npc;
                 }
@@ -2176,7 +2177,7 @@ namespace Zendenia.Server.Gameplay
 
         private void BroadcastSay(FactionNpcRecord npc, string text)
         {
-            BroadcastNpcEvent((byte)FactionNpcEvent.NpcSay, npc.npcId, 0, npc.pos, text);
+            BroadcastNpcEvent(NpcEventKind.Say, npc.npcId, 0, npc.pos, text);
         }
 
         public void NotifyPlayerAggression(int playerId, byte factionId)
@@ -2186,7 +2187,7 @@ namespace Zendenia.Server.Gameplay
 
         private void MarkAggression(int playerId, byte factionId, double seconds)
         {
-            if (playerId <= 0 || factionId == (byte)FactionId.None || factionId == (byte)FactionId.Outsiders)
+            if (playerId <= 0 || factionId == (byte)FactionId.None || factionId == (byte)FactionId.Oversight)
             {
                 return;
             }
@@ -2236,10 +2237,10 @@ namespace Zendenia.Server.Gameplay
                     continue;
                 }
 
-                Vec3 post = npc.role == FactionNpcRules.LeaderRole ? CampGen.LeaderPost(camp)
-                    : npc.role == FactionNpcRules.MedicRole ? CampGen.MedicPost(camp)
+                Vec3 post = npc.role == FactionNpcRole.Leader ? CampGen.LeaderPost(camp)
+                    : npc.role == FactionNpcRole.Medic ? CampGen.MedicPost(camp)
                     : CampGen.GuardPost(camp, npc.slot);
-                if (npc.role != FactionNpcRules.LeaderRole)
+                if (npc.role != FactionNpcRole.Leader)
                 {
                     post = KeepPostOutsideStructures(camp, post);
                 }
@@ -2318,7 +2319,7 @@ namespace Zendenia.Server.Gameplay
             // Only Outsiders is refused here, and every other id goes on to
             // FactionService.CanSwitch. Being in the requested faction already counts as success
             // and is not saved again.
-            if (faction == FactionId.Outsiders)
+            if (faction == FactionId.Oversight)
             {
                 reply = "Корпус Надзора не принимает в свои ряды.";
                 return false;
@@ -2465,26 +2466,26 @@ namespace Zendenia.Server.Gameplay
                 return "NPC";
             }
 
-            if (npc.role == FactionNpcRules.LeaderRole)
+            if (npc.role == FactionNpcRole.Leader)
             {
                 return npc.factionId == (byte)FactionId.Order ? "Старшина Кремень" : "Ржавый";
             }
 
             if (npc.factionId == (byte)FactionId.Order)
             {
-                if (npc.role == FactionNpcRules.MeleeRole)
+                if (npc.role == FactionNpcRole.Melee)
                 {
                     return string.Format("Орденец-топорщик #{0}", npc.npcId);
                 }
-                return npc.role == FactionNpcRules.MedicRole ? "Медик Ордена" : string.Format("Орденец-стражник #{0}", npc.npcId);
+                return npc.role == FactionNpcRole.Medic ? "Медик Ордена" : string.Format("Орденец-стражник #{0}", npc.npcId);
             }
 
-            return npc.role == FactionNpcRules.MeleeRole ? string.Format("Ржавый головорез #{0}", npc.npcId) : string.Format("Ржавый налётчик #{0}", npc.npcId);
+            return npc.role == FactionNpcRole.Melee ? string.Format("Ржавый головорез #{0}", npc.npcId) : string.Format("Ржавый налётчик #{0}", npc.npcId);
         }
 
         private static string AlertLine(FactionNpcRecord npc)
         {
-            if (npc.role == FactionNpcRules.LeaderRole)
+            if (npc.role == FactionNpcRole.Leader)
             {
                 return npc.factionId == (byte)FactionId.Order ? "Старшина Кремень: «Стоять! Чужой на территории!»" : "Ржавый: «Гляньте, кто к нам забрёл!»";
             }

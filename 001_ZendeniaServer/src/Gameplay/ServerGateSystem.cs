@@ -145,7 +145,7 @@ namespace Zendenia.Server.Gameplay
                 return;
             }
             // Staff skip the range check here, and both CanOperate rules also let them through.
-            bool isStaff = record.Role >= PlayerRole.Moderator;
+            bool isStaff = record.Role >= PlayerRole.Mod;
             Vec3 playerPos = PlayerNet.ToVec3(net.transform.position);
             Vec3 gatePos = GateCatalog.Center(gate.Record);
             // Squared distances are compared to avoid a square root. For example, 4.5 m gives a
@@ -166,7 +166,7 @@ namespace Zendenia.Server.Gameplay
             {
                 // A Free checkpoint is refused to everyone except staff, so it gets its own
                 // message.
-                if (checkpoint && owner == FactionId.Free)
+                if (checkpoint && owner == FactionId.Oversight)
                 {
                     // КПП не захвачено: шлагбаум закреплён за ничьей.
                     runtime.Chat.SendSystem(net,
@@ -274,13 +274,13 @@ namespace Zendenia.Server.Gameplay
         /// Точку, не закреплённую за Newcomers или Directorate, не открывает никто.</summary>
         public static bool CanOperateCheckpoint(PlayerRecord record, FactionId owner)
         {
-            if (record != null && record.Role >= PlayerRole.Moderator)
+            if (record != null && record.Role >= PlayerRole.Mod)
             {
                 return true;
             }
             // Any other owner, including Free, means nobody outside staff can operate the
             // checkpoint.
-            if (owner != FactionId.Newcomers && owner != FactionId.Directorate)
+            if (owner != FactionId.Order && owner != FactionId.Bandits)
             {
                 return false;
             }
@@ -293,11 +293,11 @@ namespace Zendenia.Server.Gameplay
         /// </summary>
         public static bool CanOperate(PlayerRecord record, FactionId owner)
         {
-            if (record != null && record.Role >= PlayerRole.Moderator)
+            if (record != null && record.Role >= PlayerRole.Mod)
             {
                 return true;
             }
-            if (owner == FactionId.Newcomers || owner == FactionId.Directorate)
+            if (owner == FactionId.Order || owner == FactionId.Bandits)
             {
                 return FactionService.IsFriendly(record, owner);
             }

@@ -4,7 +4,6 @@ using Zendenia.Core;
 using Zendenia.Core.Inventory;
 using Zendenia.Core.Math;
 using Zendenia.Core.Model;
-using Zendenia.Core.Networking;
 using Zendenia.Core.Persistence;
 using Zendenia.Core.Services;
 using Zendenia.Core.World;
@@ -73,7 +72,7 @@ namespace Zendenia.Server.Gameplay
             // rather than adding more.
             rec.Structures.RemoveAll(
                 s => s.Kind == HouseStructureKind.Bed
-                  || s.Kind == HouseStructureKind.BedRoll);
+                  || s.Kind == HouseStructureKind.SleepingBag);
             // Footprint midpoint on the ground plane: X 10 and MaxX 20 give 15.
             Vec3 b = new Vec3(inn.Footprint.X + inn.Footprint.MaxX,
                               0f, inn.Footprint.Z + inn.Footprint.MaxZ) * 0.5f;
@@ -97,8 +96,8 @@ namespace Zendenia.Server.Gameplay
                 {
                     Vec3 at = rec.DoorPosition + o * (2.2f + b2 * 2.0f)
                             + right * (side * 2.2f) + new Vec3(0f, 0.03f, 0f);
-                    rec.AddStructure(HouseStructureKind.BedRoll, at, rot,
-                        HouseItems.StructureHp(HouseStructureKind.BedRoll));
+                    rec.AddStructure(HouseStructureKind.SleepingBag, at, rot,
+                        HouseItems.StructureHp(HouseStructureKind.SleepingBag));
                 }
             MarkChanged();
             Log.Info("[Houses] Холм Мельниц: гостиница с кроватью готова к аренде.");

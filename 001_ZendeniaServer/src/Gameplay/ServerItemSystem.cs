@@ -649,7 +649,7 @@ namespace Zendenia.Server.Gameplay
             if (item == null) return;
             NetworkServer.SendToAll(new WorldItemEventMessage
             {
-                Kind = WorldItemEventKind.Spawned,
+                Kind = WorldItemEventKind.Spawn,
                 NetId = item.NetId,
                 ItemId = item.ItemId,
                 Count = item.Count,
@@ -662,7 +662,7 @@ namespace Zendenia.Server.Gameplay
         {
             NetworkServer.SendToAll(new WorldItemEventMessage
             {
-                Kind = WorldItemEventKind.Removed,
+                Kind = WorldItemEventKind.Remove,
                 NetId = netId,
                 ItemId = string.Empty,
                 Count = 0,

@@ -612,7 +612,7 @@ namespace Zendenia.Server.Gameplay
                         {
                             net.connectionToClient.Send(new ChatMessage
                             {
-                                Channel = Zendenia.Net.ChatChannel.Party,
+                                Channel = Zendenia.Net.Messages.ChatChannel.Party,
                                 Sender = context.PlayerName,
                                 Text = text
                             });

@@ -122,7 +122,7 @@ namespace Zendenia.Server.Gameplay
             moveBroadcastTimer = 0f;
             foreach (TraderRecord trader in Scheduler.All)
                 if (trader.IsMobile)
-                    Broadcast(trader, (byte)TraderEventKind.Moved);
+                    Broadcast(trader, (byte)TraderEventKind.Update);
         }
 
         private bool ProvideSpawnPoint(TraderKind kind, IReadOnlyList<Vec3> players,

@@ -10,7 +10,8 @@ namespace Zendenia.Core.Persistence
     /// <summary>
     /// Player records in players.jsonl: every upsert appends one line at once, and the last line
     /// per id wins on load. Compacting rewrites the file with one line per player through a temp
-    /// file, so a crash leaves either the old or the new file.
+    /// file, so a crash leaves either the old or the new file. Main thread only: the web side's
+    /// account calls reach it through ServerStatusService.Tick.
     /// </summary>
     public sealed class JsonFileBackend : ISaveBackend
     {
@@ -23,11 +24,6 @@ namespace Zendenia.Core.Persistence
             ContractResolver = new FieldsOnlyContractResolver()
         };
 
-        /// <summary>
-        /// The account calls of PlayerRegistry reach the backend from the web thread, so the map
-        /// and the file are touched only under this lock.
-        /// </summary>
-        private readonly object gate = new object();
         private readonly Dictionary<int, PlayerRecord> players = new Dictionary<int, PlayerRecord>();
         private readonly string root;
         private readonly string path;
@@ -44,32 +40,26 @@ namespace Zendenia.Core.Persistence
 
         public string Root { get { return root; } }
 
-        /// <summary>A copy, so callers may enumerate it while another thread upserts.</summary>
+        /// <summary>A copy, so callers may upsert while they enumerate it (PlayerRegistry.SaveAll).</summary>
         public IReadOnlyCollection<PlayerRecord> Players
         {
-            get { lock (gate) { return new List<PlayerRecord>(players.Values); } }
+            get { return new List<PlayerRecord>(players.Values); }
         }
 
         public PlayerRecord GetPlayer(int id)
         {
-            lock (gate)
-            {
-                PlayerRecord record;
-                return players.TryGetValue(id, out record) ? record : null;
-            }
+            PlayerRecord record;
+            return players.TryGetValue(id, out record) ? record : null;
         }
 
         public void UpsertPlayer(PlayerRecord record)
         {
             if (record == null) return;
-            lock (gate)
-            {
-                players[record.Id] = record;
-                // A failed write is only logged; the record stays in memory and the next compact
-                // writes it.
-                try { File.AppendAllText(path, JsonConvert.SerializeObject(record, JsonSettings) + "\n", Encoding.UTF8); }
-                catch (Exception e) { Log.Warn("[Save] Не удалось записать игрока #" + record.Id + ": " + e.Message); }
-            }
+            players[record.Id] = record;
+            // A failed write is only logged; the record stays in memory and the next compact
+            // writes it.
+            try { File.AppendAllText(path, JsonConvert.SerializeObject(record, JsonSettings) + "\n", Encoding.UTF8); }
+            catch (Exception e) { Log.Warn("[Save] Не удалось записать игрока #" + record.Id + ": " + e.Message); }
         }
 
         /// <summary>
@@ -78,11 +68,7 @@ namespace Zendenia.Core.Persistence
         /// </summary>
         public void Flush(bool compact = false)
         {
-            if (!compact) return;
-            lock (gate)
-            {
-                Compact();
-            }
+            if (compact) Compact();
         }
 
         /// <summary>
@@ -91,31 +77,25 @@ namespace Zendenia.Core.Persistence
         /// </summary>
         public void Backup(string tag)
         {
-            lock (gate)
+            Compact();
+            string name = (string.IsNullOrWhiteSpace(tag) ? "manual" : tag.Trim()) + "_" + DateTime.UtcNow.ToString("yyyyMMdd_HHmmss");
+            string target = Path.Combine(root, BackupsFolder, name);
+            try
             {
-                Flush(true);
-                string name = (string.IsNullOrWhiteSpace(tag) ? "manual" : tag.Trim()) + "_" + DateTime.UtcNow.ToString("yyyyMMdd_HHmmss");
-                string target = Path.Combine(root, BackupsFolder, name);
-                try
-                {
-                    CopyFolder(root, target, true);
-                    Log.Info("[Save] Резервная копия: " + target);
-                }
-                catch (Exception e)
-                {
-                    Log.Warn("[Save] Не удалось сделать резервную копию " + target + ": " + e.Message);
-                }
+                CopyFolder(root, target, true);
+                Log.Info("[Save] Резервная копия: " + target);
+            }
+            catch (Exception e)
+            {
+                Log.Warn("[Save] Не удалось сделать резервную копию " + target + ": " + e.Message);
             }
         }
 
         public void Dispose()
         {
-            lock (gate)
-            {
-                if (disposed) return;
-                disposed = true;
-                Flush(true);
-            }
+            if (disposed) return;
+            disposed = true;
+            Compact();
         }
 
         /// <summary>Returns the number of non-blank lines read.</summary>

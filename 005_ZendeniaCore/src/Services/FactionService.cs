@@ -27,6 +27,10 @@ namespace Zendenia.Core.Services
         public const short CompassRepRequired = 300;
         public const int CompassPriceTickets = 150;
         public const int DonateDailyCap = 20;
+        /// <summary>
+        /// Units taken per donation; DonateRep gives nothing more past 2 items.
+        /// </summary>
+        public const int DonationStackSize = 2;
         public const long FactionCooldownSeconds = 24L * 3600;
 
         /// <summary>

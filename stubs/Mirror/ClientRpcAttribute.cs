@@ -1,0 +1,13 @@
+// Stand-in for the networking library's [ClientRpc] (Mirror.ClientRpcAttribute), written from this project's calls.
+using System;
+
+namespace Mirror
+{
+    /// <summary>Plain marker: the call runs in place on the shared object.</summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class ClientRpcAttribute : Attribute
+    {
+        public int channel = Channels.Reliable;
+        public bool includeOwner = true;
+    }
+}
