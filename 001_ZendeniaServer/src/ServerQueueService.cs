@@ -42,7 +42,7 @@ namespace Zendenia.Server
         /// A false return lets the connection in normally. True means it was queued and accepted
         /// has been filled with code 202 and its position.
         /// </summary>
-        private bool TryQueue(NetworkConnectionToClient connection, Zendenia.Core.Model.AuthResult result, AuthResponseMessage accepted)
+        private bool TryQueue(NetworkConnectionToClient connection, Zendenia.Core.Model.AuthResult result, ref AuthResponseMessage accepted)
         {
             if (connection == null || result?.Record == null) return false;
             // Creators always bypass the queue. Their connections are tracked so they don't count

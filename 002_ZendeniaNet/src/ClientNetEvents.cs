@@ -44,6 +44,9 @@ namespace Zendenia.Net
         public static event Action<CacheStateMessage> CacheStateReceived;
         public static event Action<CacheLootMessage> CacheLootReceived;
         public static event Action<NoteTextMessage> NoteTextReceived;
+        public static event Action<HouseStateMessage> HouseStateReceived;
+        public static event Action<ContainerStateMessage> ContainerStateReceived;
+        public static event Action<StallStateMessage> StallStateReceived;
         /// <summary>
         /// Raised last in RegisterHandlers, so a subscriber can rely on all message handlers
         /// already being registered.
@@ -88,6 +91,9 @@ namespace Zendenia.Net
             NetworkClient.RegisterHandler<CacheStateMessage>(m => CacheStateReceived?.Invoke(m), false);
             NetworkClient.RegisterHandler<CacheLootMessage>(m => CacheLootReceived?.Invoke(m), false);
             NetworkClient.RegisterHandler<NoteTextMessage>(m => NoteTextReceived?.Invoke(m), false);
+            NetworkClient.RegisterHandler<HouseStateMessage>(m => HouseStateReceived?.Invoke(m), false);
+            NetworkClient.RegisterHandler<ContainerStateMessage>(m => ContainerStateReceived?.Invoke(m), false);
+            NetworkClient.RegisterHandler<StallStateMessage>(m => StallStateReceived?.Invoke(m), false);
             // Must stay after the registrations so listeners never see a started client that lacks
             // handlers.
             ClientStarted?.Invoke();

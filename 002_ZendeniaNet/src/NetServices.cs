@@ -50,7 +50,7 @@ namespace Zendenia.Net
         /// ServerAccept is skipped until AdmitQueuedConnection is called for that connection. While
         /// this is null, nobody is queued.
         /// </summary>
-        public static Func<NetworkConnectionToClient, AuthResult, AuthResponseMessage, bool> QueueHandler;
+        public static QueueHandlerCallback QueueHandler;
         /// <summary>
         /// Assigned by ZendeniaAuthenticator.OnStartServer and cleared in OnStopServer, so it is null
         /// whenever no server authenticator is running.

@@ -91,19 +91,22 @@ namespace Zendenia.Tests
         }
 
         /// <summary>The process's own client, made the way ZendeniaNetworkManager and ZendeniaAuthenticator make it.</summary>
-        public PlayerNet Join(string name, string password = "", int playerId = 0, string token = "")
+        public PlayerNet Join(string name, string password = "", int playerId = 0, string token = "", Action<AuthResponseMessage> received = null)
         {
             AuthPayload.PlayerId = playerId;
             AuthPayload.Token = token;
             AuthPayload.PlayerName = name;
             AuthPayload.Password = password;
-            AuthPayload.ResponseReceived = _ => NetworkClient.AddPlayer();
+            AuthPayload.ResponseReceived = received;
             Manager.networkAddress = "127.0.0.1";
             Manager.StartClient();
             // What the client's WorldItemViewManager registers beside ClientNetEvents.
             NetworkClient.RegisterHandler<Zendenia.Net.Messages.WorldItemEventMessage>(_ => { }, false);
             NetworkClient.RegisterHandler<Zendenia.Net.Messages.WorldItemsSnapshotMessage>(_ => { }, false);
-            RunUntil(() => NetworkClient.localPlayer != null);
+            // As ClientEntry does: the player is asked for once the client is ready.
+            if (!RunUntil(() => NetworkClient.ready, 40)) return null;
+            NetworkClient.AddPlayer();
+            RunUntil(() => NetworkClient.localPlayer != null, 40);
             return NetworkClient.localPlayer != null ? NetworkClient.localPlayer.GetComponent<PlayerNet>() : null;
         }
 

@@ -156,7 +156,7 @@ namespace Zendenia.Server.Commands
 
                 // Отразим новое имя у живого игрока.
                 PlayerNet online = Runtime.FindOnline(rec.Id);
-                if (online != null) { online.DisplayName = rec.Name; }
+                if (online != null) { online.NetworkDisplayName = rec.Name; }
 
                 reply = string.Format("Новое имя: {0} (#{1})", rec.Name, rec.Id);
                 return true;

@@ -92,7 +92,7 @@ namespace Zendenia.Net.Auth
             };
             // For a queued connection the response is sent without ServerAccept, so the connection
             // stays unauthenticated until it is admitted.
-            if (NetServices.QueueHandler != null && NetServices.QueueHandler(conn, result, response))
+            if (NetServices.QueueHandler != null && NetServices.QueueHandler(conn, result, ref response))
             {
                 conn.Send(response);
                 return;
