@@ -112,7 +112,7 @@ namespace Zendenia.Tests.Server
             Assert.InRange(player.transform.position.x - start.x, 3.1f, 3.3f);
             Assert.Equal(start.z, player.transform.position.z, 2);
             Assert.True(player.HasCorrection);
-            Assert.InRange((player.ServerPosition - player.AuthoritativePosition).magnitude, 0f, 0.5f);
+            Assert.InRange(Vec3.Distance(PlayerNet.ToVec3(player.ServerPosition), PlayerNet.ToVec3(player.AuthoritativePosition)), 0f, 0.5f);
 
             // Running up behind a patrol stops at its edge (radius 0.3 + 0.55).
             var patrols = new List<Vec3>();
@@ -132,7 +132,7 @@ namespace Zendenia.Tests.Server
                 server.Frames(1);
                 server.Runtime.Atmosphere.CollectPatrolPositions(patrols);
                 me = player.ServerMoveState.Position;
-                closest = Mathf.Min(closest, new Vector2(patrols[0].X - me.X, patrols[0].Z - me.Z).magnitude);
+                closest = Mathf.Min(closest, Mathf.Sqrt((patrols[0].X - me.X) * (patrols[0].X - me.X) + (patrols[0].Z - me.Z) * (patrols[0].Z - me.Z)));
             }
             Assert.InRange(closest, 0.84f, 1.2f);
 
