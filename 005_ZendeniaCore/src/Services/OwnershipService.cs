@@ -60,7 +60,8 @@ namespace Zendenia.Core.Services
                 return;
             foreach (HouseRecord record in records)
             {
-                if (record == null || record.Id <= 0 || record.OwnerId <= 0)
+                // Camp houses have no owner (OwnerId 0) and are kept too.
+                if (record == null || record.Id <= 0 || (record.OwnerId <= 0 && !record.PublicCamp))
                     continue;
                 // Null lists from storage are replaced so later code can use them without null
                 // checks.
