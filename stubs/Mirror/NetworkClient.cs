@@ -21,6 +21,12 @@ namespace Mirror
             Loopback.EnsureHooked();
         }
 
+        /// <summary>
+        /// Raised when the process's own client disconnects or fails to connect, whichever side
+        /// closed, after the NetworkManager's OnClientDisconnect. Kept when the client stops.
+        /// </summary>
+        public static event Action OnDisconnectedEvent;
+
         /// <summary>True while connecting or connected.</summary>
         public static bool active => main.isActive;
 
@@ -120,6 +126,7 @@ namespace Mirror
             localPlayer = null;
             NetworkServer.HideFromLocalClient();
             Call(onDisconnected);
+            Call(OnDisconnectedEvent);
         }
 
         internal static void ResetStatics()

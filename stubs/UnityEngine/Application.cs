@@ -9,11 +9,31 @@ namespace UnityEngine
         /// <summary>True when the process was started with -batchmode.</summary>
         public static bool isBatchMode => Array.FindIndex(Environment.GetCommandLineArgs(), a => string.Equals(a, "-batchmode", StringComparison.OrdinalIgnoreCase)) >= 0;
 
+        /// <summary>A built player, never the editor.</summary>
+        public static bool isEditor => false;
+
+        /// <summary>Always true: code runs only inside the frame loop's process.</summary>
+        public static bool isPlaying => true;
+
+        /// <summary>
+        /// The stand-in is a headless build, reported as the engine's server build for the
+        /// operating system; it is never the engine's Windows player.
+        /// </summary>
+        public static RuntimePlatform platform =>
+            OperatingSystem.IsWindows() ? RuntimePlatform.WindowsServer :
+            OperatingSystem.IsMacOS() ? RuntimePlatform.OSXServer : RuntimePlatform.LinuxServer;
+
         /// <summary>The player's data folder, here "Data" under the current working folder.</summary>
         public static string dataPath => Path.Combine(Environment.CurrentDirectory, "Data");
 
         /// <summary>The per-user data folder, here "PersistentData" under the current working folder.</summary>
         public static string persistentDataPath => Path.Combine(Environment.CurrentDirectory, "PersistentData");
+
+        /// <summary>No browser is opened; the address is logged.</summary>
+        public static void OpenURL(string url)
+        {
+            Debug.Log("[Application] OpenURL " + url);
+        }
 
         /// <summary>EngineLoop.Run stops after the current frame.</summary>
         public static void Quit()

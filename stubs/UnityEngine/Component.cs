@@ -14,5 +14,15 @@ namespace UnityEngine
         {
             return gameObject is null ? default : gameObject.GetComponent<T>();
         }
+
+        public T GetComponentInChildren<T>()
+        {
+            return gameObject is null ? default : gameObject.GetComponentInChildren<T>();
+        }
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            return gameObject is null ? new T[0] : gameObject.GetComponentsInChildren<T>(includeInactive);
+        }
     }
 }

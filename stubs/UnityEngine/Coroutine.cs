@@ -6,7 +6,8 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     /// <summary>
-    /// A running coroutine: a stack of iterators, the top one running, plus what it waits for.
+    /// A running coroutine: a stack of iterators, the top one running, plus what it waits for
+    /// (a frame, scaled seconds, or an AsyncOperation until it is done).
     /// </summary>
     public sealed class Coroutine : YieldInstruction
     {
@@ -15,6 +16,7 @@ namespace UnityEngine
         private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         private int resumeFrame;
         private double resumeTime;
+        private AsyncOperation waitFor;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -22,7 +24,7 @@ namespace UnityEngine
             stack.Push(routine);
         }
 
-        internal bool IsReady => Time.frameCount >= resumeFrame && Time.timeValue >= resumeTime;
+        internal bool IsReady => Time.frameCount >= resumeFrame && Time.timeValue >= resumeTime && (waitFor == null || waitFor.isDone);
 
         /// <summary>
         /// Runs until the next yield that waits. An exception ends the coroutine and is logged.
@@ -56,6 +58,7 @@ namespace UnityEngine
                 }
                 resumeFrame = Time.frameCount + 1;
                 resumeTime = current is WaitForSeconds wait ? Time.timeValue + wait.seconds : 0d;
+                waitFor = current as AsyncOperation;
                 return;
             }
             done = true;

@@ -48,8 +48,9 @@ namespace UnityEngine
                 deltaTime = 0f;
             }
             Time.frameCount++;
-            Time.deltaTime = deltaTime;
-            Time.timeValue += deltaTime;
+            Time.unscaledDeltaTime = deltaTime;
+            Time.deltaTime = deltaTime * Time.timeScale;
+            Time.timeValue += Time.deltaTime;
             Time.unscaledValue += deltaTime;
 
             Raise(EarlyUpdate);
@@ -155,6 +156,8 @@ namespace UnityEngine
             Raise(Resetting);
             Time.frameCount = 0;
             Time.deltaTime = 0f;
+            Time.unscaledDeltaTime = 0f;
+            Time.timeScale = 1f;
             Time.timeValue = 0.0;
             Time.unscaledValue = 0.0;
             quitRequested = false;
@@ -191,7 +194,7 @@ namespace UnityEngine
                 behaviour.awoken = true;
                 Send(behaviour, Message.Awake);
             }
-            if (!behaviour.destroyed && !behaviour.enabledSent && behaviour.gameObject.active)
+            if (!behaviour.destroyed && !behaviour.enabledSent && behaviour.gameObject.activeInHierarchy)
             {
                 behaviour.enabledSent = true;
                 Send(behaviour, Message.OnEnable);
@@ -229,7 +232,7 @@ namespace UnityEngine
 
         private static bool IsRunning(MonoBehaviour behaviour)
         {
-            return !behaviour.destroyed && behaviour.awoken && behaviour.gameObject.active;
+            return !behaviour.destroyed && behaviour.awoken && behaviour.gameObject.activeInHierarchy;
         }
 
         /// <summary>
@@ -266,7 +269,7 @@ namespace UnityEngine
             coroutines.RemoveAll(c => c.done || c.owner.destroyed);
         }
 
-        private static void StopCoroutines(MonoBehaviour behaviour)
+        internal static void StopCoroutines(MonoBehaviour behaviour)
         {
             foreach (Coroutine coroutine in coroutines)
             {
@@ -290,7 +293,17 @@ namespace UnityEngine
             }
         }
 
-        private static void DestroyNow(Object obj)
+        /// <summary>Live behaviours in update order, for the object queries.</summary>
+        internal static IEnumerable<MonoBehaviour> Behaviours => behaviours;
+
+        /// <summary>Live GameObjects in creation order, for the object queries.</summary>
+        internal static IEnumerable<GameObject> Objects => objects;
+
+        /// <summary>
+        /// A GameObject goes with its children (deepest first) and leaves its parent; other
+        /// objects (meshes, materials) are only marked destroyed.
+        /// </summary>
+        internal static void DestroyNow(Object obj)
         {
             if (obj.destroyed)
             {
@@ -298,10 +311,15 @@ namespace UnityEngine
             }
             if (obj is GameObject gameObject)
             {
+                foreach (Transform child in gameObject.transform.children.ToArray())
+                {
+                    DestroyNow(child.gameObject);
+                }
                 foreach (Component component in gameObject.components.ToArray())
                 {
                     DestroyComponent(component);
                 }
+                gameObject.transform.parentTransform?.children.Remove(gameObject.transform);
                 gameObject.components.Clear();
                 gameObject.destroyed = true;
                 objects.Remove(gameObject);
@@ -314,6 +332,10 @@ namespace UnityEngine
             {
                 DestroyComponent(component);
                 component.gameObject.components.Remove(component);
+            }
+            else
+            {
+                obj.destroyed = true;
             }
         }
 

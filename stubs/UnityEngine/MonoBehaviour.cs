@@ -8,7 +8,7 @@ namespace UnityEngine
     /// OnDisable, OnDestroy and OnApplicationQuit by name (public or private, parameterless) and
     /// EngineLoop sends them.
     /// </summary>
-    public class MonoBehaviour : Component
+    public class MonoBehaviour : Behaviour
     {
         internal bool awoken;
         internal bool started;
@@ -27,12 +27,27 @@ namespace UnityEngine
             {
                 return null;
             }
-            if (destroyed || gameObject is null || !gameObject.active)
+            if (destroyed || gameObject is null || !gameObject.activeInHierarchy)
             {
                 Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
                 return null;
             }
             return EngineLoop.StartCoroutine(this, routine);
+        }
+
+        /// <summary>Ends the coroutine; it does not resume again.</summary>
+        public void StopCoroutine(Coroutine routine)
+        {
+            if (routine != null && ReferenceEquals(routine.owner, this))
+            {
+                routine.done = true;
+            }
+        }
+
+        /// <summary>Ends every coroutine this behaviour started.</summary>
+        public void StopAllCoroutines()
+        {
+            EngineLoop.StopCoroutines(this);
         }
     }
 }

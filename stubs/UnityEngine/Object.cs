@@ -82,6 +82,47 @@ namespace UnityEngine
             EngineLoop.QueueDestroy(obj);
         }
 
+        /// <summary>Destroys the object at once (OnDisable, OnDestroy), not at the end of the frame.</summary>
+        public static void DestroyImmediate(Object obj)
+        {
+            if (obj is null || obj.destroyed)
+            {
+                return;
+            }
+            EngineLoop.DestroyNow(obj);
+        }
+
+        /// <summary>The first live component of type T on an object active in the hierarchy, in creation order.</summary>
+        public static T FindFirstObjectByType<T>() where T : Object
+        {
+            foreach (GameObject gameObject in EngineLoop.Objects)
+            {
+                if (!gameObject.destroyed && gameObject.activeInHierarchy)
+                {
+                    T found = gameObject.GetComponent<T>();
+                    if (found != null)
+                    {
+                        return found;
+                    }
+                }
+            }
+            return null;
+        }
+
+        /// <summary>Every live component of type T on objects active in the hierarchy, in creation order.</summary>
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
+        {
+            List<T> found = new List<T>();
+            foreach (GameObject gameObject in EngineLoop.Objects)
+            {
+                if (!gameObject.destroyed && gameObject.activeInHierarchy)
+                {
+                    found.AddRange(gameObject.GetComponents<T>());
+                }
+            }
+            return found.ToArray();
+        }
+
         public static bool operator ==(Object a, Object b)
         {
             bool aNull = a is null || a.destroyed;

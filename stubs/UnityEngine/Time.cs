@@ -2,8 +2,8 @@
 namespace UnityEngine
 {
     /// <summary>
-    /// Frame clock, advanced by EngineLoop.RunFrame. There is no time scale here, so scaled and
-    /// unscaled time advance together.
+    /// Frame clock, advanced by EngineLoop.RunFrame. Scaled time (time, deltaTime) advances by the
+    /// frame's delta times timeScale; unscaled time by the frame's delta.
     /// </summary>
     public static class Time
     {
@@ -11,6 +11,10 @@ namespace UnityEngine
         internal static double unscaledValue;
 
         public static float deltaTime { get; internal set; }
+
+        public static float unscaledDeltaTime { get; internal set; }
+
+        public static float timeScale { get; set; } = 1f;
 
         public static float time => (float)timeValue;
 

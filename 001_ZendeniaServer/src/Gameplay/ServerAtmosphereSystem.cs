@@ -758,9 +758,9 @@ namespace Zendenia.Server.Gameplay
                         patrol.ChaseSeconds = 0f;
                     }
                     patrol.ChaseSeconds += delta;
-                    // Melee patrols close to 1.8 m. Ranged patrols hold at 6.5 m and fire from
-                    // there.
-                    float stopDistance = FactionNpcRules.IsMelee(patrol.Role) ? 1.8f : 6.5f;
+                    // Melee patrols close to 1.2 m, inside their 1.5 m reach and the 1.8 m contact
+                    // distance. Ranged patrols hold at 6.5 m and fire from there.
+                    float stopDistance = FactionNpcRules.IsMelee(patrol.Role) ? 1.2f : 6.5f;
                     MovePatrol(patrol, PlayerNet.ToVec3(target.transform.position), 5.7f, delta, stopDistance);
                     TryContactPenalty(patrol, target);
                     TryPatrolAttack(patrol, target);
@@ -1196,6 +1196,11 @@ namespace Zendenia.Server.Gameplay
                     return;
                 }
             }
+            // Dynamic collision and player distance can change, so these two rejections are not
+            // cached. The cell is retried on a later scan; the distance goes first, since the
+            // city check below generates nine chunks.
+            if (DistanceToNearestPlayer(position) > RoadTowerLoadRadius)
+                return;
             if (StartFenceGen.IsInside(position, GameWorld.Seed))
             {
                 roadTowerMisses.Add(key);
@@ -1206,11 +1211,7 @@ namespace Zendenia.Server.Gameplay
                 roadTowerMisses.Add(key);
                 return;
             }
-            // Dynamic collision and player distance can change, so these two rejections are not
-            // cached. The cell is retried on a later scan.
             if (GameWorld.Collision.IsBlocked(new Vec3(position.X, 0.1f, position.Z), 0.6f, 2f))
-                return;
-            if (DistanceToNearestPlayer(position) > RoadTowerLoadRadius)
                 return;
             // Road towers keep at least 24 m from every static tower.
             for (int i = 0; i < towers.Count; i++)

@@ -255,9 +255,9 @@ namespace Zendenia.Client.Bootstrap
             // Официальный сервер проекта — заданы НАПРЯМУЮ, чтобы подключение не зависело
             // от кэша GameSettings / старого PlayerPrefs на машине игрока.
             ClientProfile.EnsureOfficialServer();
-            ip = "203.0.113.10";
+            ip = ClientProfile.DefaultServerIp;
             port = "7777";
-            string host = string.IsNullOrWhiteSpace(ip) ? "203.0.113.10" : ip.Trim();
+            string host = string.IsNullOrWhiteSpace(ip) ? ClientProfile.DefaultServerIp : ip.Trim();
             if (!ushort.TryParse(port, out ushort validPort) || validPort == 0)
             {
                 validPort = 7777;

@@ -31,7 +31,11 @@ namespace Zendenia.Client.Bootstrap
 
     public static class ClientProfile
     {
-        public const string DefaultServerIp = "203.0.113.10";
+        /// <summary>
+        /// The address after "-server" on the command line, else the official server. A host that
+        /// runs the client in its own process may set it before the client starts.
+        /// </summary>
+        public static string DefaultServerIp { get; set; } = ServerArgument() ?? "203.0.113.10";
 
         public const string DefaultServerPort = "7777";
 
@@ -141,6 +145,13 @@ namespace Zendenia.Client.Bootstrap
                 Data.ServerIp = DefaultServerIp;
             if (string.IsNullOrWhiteSpace(Data.ServerPort))
                 Data.ServerPort = DefaultServerPort;
+        }
+
+        private static string ServerArgument()
+        {
+            string[] args = Environment.GetCommandLineArgs();
+            int index = Array.IndexOf(args, "-server");
+            return index >= 0 && index + 1 < args.Length ? args[index + 1] : null;
         }
 
         public static void Save()

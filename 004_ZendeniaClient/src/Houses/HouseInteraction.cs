@@ -6,7 +6,6 @@ using Zendenia.Core.Math;
 using Zendenia.Core.Services;
 using Zendenia.Core.World.Generation;
 using Zendenia.Net.Adapters;
-using Zendenia.Net.Channels;
 using Zendenia.Net.Messages;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -433,8 +432,8 @@ namespace Zendenia.Client.Houses
                                 local.SendModuleAction(target.HouseId, target.TargetId, IgniteAction);
                             }
                             break;
-                        case HouseStructureKind.SingleBed:
-                        case HouseStructureKind.MultiBed:
+                        case HouseStructureKind.Bed:
+                        case HouseStructureKind.SleepingBag:
                             local.SendModuleAction(target.HouseId, target.TargetId, SleepAction);
                             break;
                         case HouseStructureKind.Workbench:
@@ -492,11 +491,11 @@ namespace Zendenia.Client.Houses
                         // A lit stove opens the recipe book.
                         return "F — Готовить на печке (рецепты)";
                     }
-                    if (target.StructureKind == HouseStructureKind.SingleBed)
+                    if (target.StructureKind == HouseStructureKind.Bed)
                     {
                         return "F — Лечь спать (точка возврата)";
                     }
-                    if (target.StructureKind == HouseStructureKind.MultiBed)
+                    if (target.StructureKind == HouseStructureKind.SleepingBag)
                     {
                         return "F — Лечь спать (ночлег)";
                     }

@@ -267,7 +267,7 @@ namespace Zendenia.Client.Houses
                         builder.AddBox(-1f, y, -0.035f, 1f, y + 0.09f, 0.035f, 0.45f);
                     }
                     break;
-                case HouseStructureKind.WoodWall:
+                case HouseStructureKind.Fence:
                     for (int row = 0; row < 3; row++)
                     {
                         // Rows are 0.27 tall on a 0.28 pitch, leaving 0.01 between rows. The top
@@ -287,11 +287,11 @@ namespace Zendenia.Client.Houses
                     builder.AddBox(-0.85f, 0.94f, -0.08f, -0.75f, 1.1f, 0.08f, 0.7f);
                     builder.AddBox(0.75f, 0.94f, -0.08f, 0.85f, 1.1f, 0.08f, 0.7f);
                     break;
-                case HouseStructureKind.WoodPillar:
+                case HouseStructureKind.RainBarrel:
                     builder.AddCylinder(0f, 0.02f, 0f, 0.34f, 1.02f, 10, 0.35f);
                     builder.AddCylinder(0f, 1.02f, 0f, 0.3f, 0.06f, 10, 0.35f);
                     break;
-                case HouseStructureKind.WoodFrame:
+                case HouseStructureKind.Stall:
                     builder.AddBox(-1f, 0.86f, -0.45f, 1f, 1.02f, 0.45f, 0.45f);
                     builder.AddBox(-1f, 0f, 0.38f, 1f, 0.86f, 0.45f, 0.4f);
                     builder.AddBox(-1f, 0.12f, -0.46f, 1f, 0.2f, -0.38f, 0.4f);
@@ -307,20 +307,20 @@ namespace Zendenia.Client.Houses
                         }
                     }
                     break;
-                case HouseStructureKind.CookingCampfire:
+                case HouseStructureKind.Stove:
                     builder.AddBox(-0.4f, 0.06f, -0.3f, 0.4f, 0.9f, 0.3f, 0.62f);
                     builder.AddBox(-0.32f, 0f, -0.24f, 0.32f, 0.08f, 0.24f, 0.8f);
                     builder.AddCylinder(0.16f, 0.9f, 0f, 0.1f, 0.72f, 8, 0.5f);
                     builder.AddBox(-0.3f, 0.82f, 0.3f, 0.3f, 0.9f, 0.34f, 0.7f);
                     break;
-                case HouseStructureKind.WoodStorageBox:
+                case HouseStructureKind.Bed:
                     builder.AddBox(-1f, 0.18f, -0.43f, 1f, 0.32f, 0.43f, 0.45f);
                     builder.AddBox(-1f, 0f, -0.43f, -0.9f, 0.7f, 0.43f, 0.42f);
                     builder.AddBox(0.88f, 0f, -0.43f, 1f, 0.62f, 0.43f, 0.42f);
                     builder.AddBox(-0.86f, 0.32f, -0.38f, 0.82f, 0.48f, 0.38f, 0.55f);
                     builder.AddBox(-0.75f, 0.48f, -0.25f, -0.4f, 0.6f, 0.25f, 0.8f);
                     break;
-                case HouseStructureKind.ToolCupboard:
+                case HouseStructureKind.SleepingBag:
                     builder.AddBox(-0.98f, 0f, -0.38f, 0.98f, 0.1f, 0.38f, 0.42f);
                     builder.AddBox(-0.92f, 0.1f, -0.34f, 0.6f, 0.16f, 0.34f, 0.55f);
                     builder.AddBox(-0.88f, 0.16f, -0.2f, -0.64f, 0.28f, 0.2f, 0.78f);
@@ -362,31 +362,31 @@ namespace Zendenia.Client.Houses
                     builder.AddBox(-1.02f, 1.16f, -0.09f, -0.82f, 1.26f, 0.09f, 0.8f);
                     builder.AddBox(0.82f, 1.16f, -0.09f, 1.02f, 1.26f, 0.09f, 0.8f);
                     break;
-                case HouseStructureKind.WoodWall:
+                case HouseStructureKind.Fence:
                     builder.AddBox(-1.02f, 0.78f, -0.14f, 1.02f, 0.84f, 0.14f, 0.8f);
                     builder.AddBox(-0.08f, 0f, -0.26f, 0.08f, 0.9f, -0.18f, 0.8f);
                     break;
-                case HouseStructureKind.WoodPillar:
+                case HouseStructureKind.RainBarrel:
                     builder.AddCylinder(0f, 0.08f, 0f, 0.36f, 0.06f, 10, 0.8f);
                     builder.AddCylinder(0f, 0.52f, 0f, 0.36f, 0.06f, 10, 0.8f);
                     builder.AddCylinder(0f, 0.94f, 0f, 0.36f, 0.06f, 10, 0.8f);
                     break;
-                case HouseStructureKind.WoodFrame:
+                case HouseStructureKind.Stall:
                     builder.AddBox(-1.1f, 2.06f, -0.56f, 1.1f, 2.16f, 0.56f, 0.5f);
                     builder.AddBox(-1.1f, 2.16f, -0.6f, 1.1f, 2.24f, -0.54f, 0.5f);
                     builder.AddBox(-1.1f, 2.16f, 0.54f, 1.1f, 2.24f, 0.6f, 0.5f);
                     builder.AddBox(-0.5f, 1.24f, -0.47f, 0.5f, 1.55f, -0.41f, 0.7f);
                     break;
-                case HouseStructureKind.CookingCampfire:
+                case HouseStructureKind.Stove:
                     builder.AddBox(-0.42f, 0.86f, -0.32f, 0.42f, 0.94f, 0.32f, 0.75f);
                     builder.AddCylinder(0.16f, 1.58f, 0f, 0.12f, 0.05f, 8, 0.7f);
                     builder.AddBox(-0.14f, 0.52f, 0.3f, 0.14f, 0.66f, 0.36f, 0.9f);
                     break;
-                case HouseStructureKind.WoodStorageBox:
+                case HouseStructureKind.Bed:
                     builder.AddBox(-1.02f, 0.5f, -0.45f, -0.88f, 0.64f, 0.45f, 0.7f);
                     builder.AddBox(0.88f, 0.5f, -0.45f, 1.02f, 0.58f, 0.45f, 0.7f);
                     break;
-                case HouseStructureKind.ToolCupboard:
+                case HouseStructureKind.SleepingBag:
                     builder.AddBox(-1.02f, 0.02f, -0.42f, 1.02f, 0.1f, -0.34f, 0.75f);
                     break;
                 case HouseStructureKind.Workbench:
@@ -411,13 +411,13 @@ namespace Zendenia.Client.Houses
         public static Vector3 StructureCenter(HouseStructureKind kind, Vector3 position)
         {
             // These offsets are set by hand, not derived from the meshes, so reshaping a structure
-            // body means updating its value here. WoodWall, WoodPillar and any other kind share
+            // body means updating its value here. Fence, RainBarrel and any other kind share
             // 0.6.
-            float half = kind == HouseStructureKind.ToolCupboard ? 0.16f
-                : kind == HouseStructureKind.WoodStorageBox ? 0.42f
-                : kind == HouseStructureKind.CookingCampfire ? 0.62f
+            float half = kind == HouseStructureKind.SleepingBag ? 0.16f
+                : kind == HouseStructureKind.Bed ? 0.42f
+                : kind == HouseStructureKind.Stove ? 0.62f
                 : kind == HouseStructureKind.Barricade ? 0.7f
-                : kind == HouseStructureKind.WoodFrame ? 1.25f
+                : kind == HouseStructureKind.Stall ? 1.25f
                 : kind == HouseStructureKind.Workbench ? 0.78f
                 : 0.6f;
             return position + Vector3.up * half;

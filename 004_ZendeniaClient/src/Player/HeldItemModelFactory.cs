@@ -290,7 +290,7 @@ namespace Zendenia.Client.Player
                 case ItemCategory.Food:
                     Cylinder(root, "Container", new Vector3(0, 0, 0.06f), new Vector3(0.14f, 0.16f, 0.14f), food);
                     break;
-                case ItemCategory.Backpack:
+                case ItemCategory.Carry:
                     Cube(root, "Pack", new Vector3(0, 0, 0.06f), new Vector3(0.19f, 0.12f, 0.10f), cloth);
                     break;
                 case ItemCategory.Tool:

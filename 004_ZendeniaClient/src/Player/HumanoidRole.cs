@@ -8,6 +8,9 @@ namespace Zendenia.Client.Player
         Survivor,
         Warden,
         Scavenger,
-        Supplier
+        Supplier,
+        // Faction NPCs: the base outfit is the default one, their gear is added by the caller.
+        OrderGuard,
+        Bandit
     }
 }

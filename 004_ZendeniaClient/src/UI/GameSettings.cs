@@ -22,7 +22,7 @@ namespace Zendenia.Client.UI
         public static float CameraShake { get; private set; } = 0.3f;
         public static float VrPlayerHeight { get; private set; } = 1.7f;
         public static bool VrSeated { get; private set; }
-        public static string LastIp { get; private set; } = "203.0.113.10";
+        public static string LastIp { get; private set; } = ClientProfile.DefaultServerIp;
         public static string LastPort { get; private set; } = "7777";
 
         public static void Load()
@@ -35,12 +35,12 @@ namespace Zendenia.Client.UI
             VrPlayerHeight = Mathf.Clamp(PlayerPrefs.GetFloat(KeyVrHeight, 1.7f), 1.3f, 2.1f);
             // Only a stored 1 means seated. Any other int reads as not seated.
             VrSeated = PlayerPrefs.GetInt(KeyVrSeated, 0) == 1;
-            LastIp = string.IsNullOrWhiteSpace(ClientProfile.Data.ServerIp) ? PlayerPrefs.GetString(KeyIp, "203.0.113.10") : ClientProfile.Data.ServerIp;
+            LastIp = string.IsNullOrWhiteSpace(ClientProfile.Data.ServerIp) ? PlayerPrefs.GetString(KeyIp, ClientProfile.DefaultServerIp) : ClientProfile.Data.ServerIp;
             LastPort = string.IsNullOrWhiteSpace(ClientProfile.Data.ServerPort) ? PlayerPrefs.GetString(KeyPort, "7777") : ClientProfile.Data.ServerPort;
             ClientProfile.EnsureOfficialServer();
             // Load always ends with the fixed official address and port, and writes them back to
             // prefs.
-            LastIp = "203.0.113.10";
+            LastIp = ClientProfile.DefaultServerIp;
             LastPort = "7777";
             PlayerPrefs.SetString(KeyIp, LastIp);
             PlayerPrefs.SetString(KeyPort, LastPort);
@@ -90,9 +90,9 @@ namespace Zendenia.Client.UI
         {
             // The arguments are replaced, so SetServer always stores and forwards the official
             // address and port.
-            ip = "203.0.113.10";
+            ip = ClientProfile.DefaultServerIp;
             port = "7777";
-            LastIp = string.IsNullOrWhiteSpace(ip) ? "203.0.113.10" : ip.Trim();
+            LastIp = string.IsNullOrWhiteSpace(ip) ? ClientProfile.DefaultServerIp : ip.Trim();
             LastPort = string.IsNullOrWhiteSpace(port) ? "7777" : port.Trim();
             PlayerPrefs.SetString(KeyIp, LastIp);
             PlayerPrefs.SetString(KeyPort, LastPort);

@@ -252,16 +252,16 @@ namespace Zendenia.Client.UI
             // connecting behind the panel.
             if (settings != null && settings.IsOpen)
                 return;
-            var ip = string.IsNullOrWhiteSpace(GameSettings.LastIp) ? "203.0.113.10" : GameSettings.LastIp.Trim();
+            var ip = string.IsNullOrWhiteSpace(GameSettings.LastIp) ? ClientProfile.DefaultServerIp : GameSettings.LastIp.Trim();
             var port = string.IsNullOrWhiteSpace(GameSettings.LastPort) ? "7777" : GameSettings.LastPort.Trim();
             ClientProfile.EnsureOfficialServer();
-            ip = "203.0.113.10";
+            ip = ClientProfile.DefaultServerIp;
             port = "7777";
             Debug.Log("[Menu] Подключиться: " + ip + ":" + port);
 
             if (!ushort.TryParse(port, out var portValue) || portValue == 0)
             {
-                ip = "203.0.113.10";
+                ip = ClientProfile.DefaultServerIp;
                 port = "7777";
             }
             else

@@ -404,23 +404,23 @@ namespace Zendenia.Client.UI
         {
             // This only sends a request. The buttons, labels and title change only when the
             // server's next snapshot reaches Apply.
-            Local?.SendPartyAction(PartyActionKind.ToggleFriendlyFire, 0);
+            Local?.SendPartyAction(PartyAction.ToggleFriendlyFire, 0);
         }
 
         private void ToggleHouse()
         {
-            Local?.SendPartyAction(PartyActionKind.ToggleHouseShare, 0);
+            Local?.SendPartyAction(PartyAction.ToggleHouseShare, 0);
         }
 
         private void AcceptInvite()
         {
-            Local?.SendPartyAction(PartyActionKind.Accept, 0);
+            Local?.SendPartyAction(PartyAction.Accept, 0);
             HideInvite(true);
         }
 
         private void DeclineInvite()
         {
-            Local?.SendPartyAction(PartyActionKind.Decline, 0);
+            Local?.SendPartyAction(PartyAction.Decline, 0);
             HideInvite(true);
         }
 

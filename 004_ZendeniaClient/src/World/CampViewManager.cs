@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Zendenia.Client.UI;
+using Zendenia.Core.Services;
 using Zendenia.Core.World.Generation;
 using Zendenia.Net.Messages;
 using UnityEngine;
@@ -255,10 +256,10 @@ namespace Zendenia.Client.World
                 float half = Mathf.Max(1.6f, door.Width + 0.4f);
                 // North/South doors sit in a wall running along X, so the frame spans X at the
                 // door's z. East/West doors span Z at the door's x.
-                bool onZ = (door.Facing == (byte)DoorwayFacing.North) || (door.Facing == (byte)DoorwayFacing.South);
+                bool onZ = (door.Facing == (byte)Facing.North) || (door.Facing == (byte)Facing.South);
                 // North and East doors face +1, South and West face -1. Any other facing value
                 // takes the X-wall branch with outward -1, the same as West.
-                float outward = (door.Facing == (byte)DoorwayFacing.North || door.Facing == (byte)DoorwayFacing.East) ? 1f : -1f;
+                float outward = (door.Facing == (byte)Facing.North || door.Facing == (byte)Facing.East) ? 1f : -1f;
 
                 // Doorframe: two posts + a lintel + a cloth awning above the door
                 if (onZ)
@@ -322,16 +323,16 @@ namespace Zendenia.Client.World
                 case PropKind.Sandbag:
                     BuildSandbag(x, z, sideways, meshes);
                     break;
-                case PropKind.Crate:
+                case PropKind.Barrel:
                     BuildBarrel(x, z, prop.Variant, meshes);
                     break;
                 case PropKind.Tent:
                     BuildTent(x, z, sideways, prop.Size, prop.Height, meshes);
                     break;
-                case PropKind.Watchtower:
+                case PropKind.WatchPost:
                     BuildWatchPost(x, z, prop.Height, meshes);
                     break;
-                case PropKind.Sign:
+                case PropKind.Signpost:
                     meshes.Wood.AddBox(x - 0.45f, 0f, z - 0.32f, x + 0.45f, 0.55f, z + 0.32f, 0.7f);
                     meshes.Metal.AddBox(x - 0.12f, 0.18f, z - 0.34f, x + 0.12f, 0.36f, z + 0.34f, 0.9f);
                     meshes.Canvas.AddBox(x - 0.5f, 0.5f, z - 0.36f, x + 0.5f, 0.62f, z + 0.36f, 0.3f);
@@ -358,10 +359,10 @@ namespace Zendenia.Client.World
                 case PropKind.BarrierGate:
                     BuildBarrierGate(x, z, sideways, meshes);
                     break;
-                case PropKind.FenceCage:
+                case PropKind.Cage:
                     BuildCage(x, z, sideways, prop.Height, meshes);
                     break;
-                case PropKind.TireDump:
+                case PropKind.TireStack:
                     BuildTireStack(x, z, meshes);
                     break;
                 case PropKind.IronSheet:
@@ -373,7 +374,7 @@ namespace Zendenia.Client.World
                 case PropKind.CarHusk:
                     BuildCarHusk(x, z, sideways, meshes);
                     break;
-                case PropKind.CargoShip:
+                case PropKind.MooredVessel:
                     BuildVessel(x, z, sideways, prop.Size, meshes);
                     break;
             }

@@ -444,11 +444,11 @@ namespace Zendenia.Client.World
                 {
                     AddBarrel(prop, propRust);
                 }
-                else if (prop.Kind == PropKind.FenceWood || prop.Kind == PropKind.Railing)
+                else if (prop.Kind == PropKind.FenceSegment || prop.Kind == PropKind.Railing)
                 {
                     AddFence(prop, propMetal);
                 }
-                else if (prop.Kind == PropKind.RuinedWall || prop.Kind == PropKind.BrickRubble || prop.Kind == PropKind.Barrier)
+                else if (prop.Kind == PropKind.RuinedWall || prop.Kind == PropKind.BrickPile || prop.Kind == PropKind.Barrier)
                 {
                     AddRubble(prop, propBoxes, propWood, propMetal, propConcrete, propRust, propBrick);
                 }
@@ -636,9 +636,9 @@ namespace Zendenia.Client.World
         {
             var quarter = building.Quarter;
             // Pitched roofs are used in Trunk, Outskirts and Center quarters, except for the
-            // FlatPlinthBlock archetype.
+            // Block archetype.
             var pitched = quarter == QuarterType.Trunk || quarter == QuarterType.Outskirts || quarter == QuarterType.Center;
-            return pitched && building.Archetype != BuildingArchetype.FlatPlinthBlock;
+            return pitched && building.Archetype != BuildingArchetype.Block;
         }
 
         private static void AddRoof(BuildingRecord building, IntRect rect, float height, ref Pcg32 rng, MeshBuilder roofs, MeshBuilder roofMetal, MeshBuilder trim)
@@ -1391,7 +1391,7 @@ namespace Zendenia.Client.World
                 case PropKind.Fuse:
                     return metal;
                 case PropKind.ConcreteBlock:
-                case PropKind.Bollard:
+                case PropKind.QuayBollard:
                 case PropKind.Planter:
                 case PropKind.Plinth:
                     return concrete;

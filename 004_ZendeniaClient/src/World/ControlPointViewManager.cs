@@ -133,11 +133,11 @@ namespace Zendenia.Client.World
         void Apply(PointView view, ControlPointMessage message)
         {
             FactionId owner = (FactionId)message.OwnerFactionId;
-            // Any owner other than Freemen or Colony gets neutral grey. The label below follows
+            // Any owner other than Order or Bandits gets neutral grey. The label below follows
             // the same three-way split.
-            Color color = owner == FactionId.Freemen
+            Color color = owner == FactionId.Order
                 ? new Color(0.42f, 0.55f, 0.68f)
-                : owner == FactionId.Colony
+                : owner == FactionId.Bandits
                     ? new Color(0.6f, 0.28f, 0.18f)
                     : new Color(0.55f, 0.55f, 0.52f);
             if (view.FlagMaterial != null) SetColor(view.FlagMaterial, color);
@@ -154,9 +154,9 @@ namespace Zendenia.Client.World
                     ? "#" + message.CpId
                     : "«" + view.Record.name + "»";
                 view.Label.text = "КПП " + title + " · " + ControlPointRules.OwnerName(message.OwnerFactionId) + progress;
-                view.Label.color = owner == FactionId.Freemen
+                view.Label.color = owner == FactionId.Order
                     ? new Color(0.7f, 0.84f, 0.98f)
-                    : owner == FactionId.Colony
+                    : owner == FactionId.Bandits
                         ? new Color(0.98f, 0.72f, 0.52f)
                         : new Color(0.82f, 0.82f, 0.78f);
             }

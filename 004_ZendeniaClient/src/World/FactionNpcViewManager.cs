@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Zendenia.Client.Player;
 using Zendenia.Client.UI;
+using Zendenia.Core.Combat;
 using Zendenia.Net.Messages;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -127,7 +128,7 @@ namespace Zendenia.Client.World
         {
             switch (message.Kind)
             {
-                case NpcEventMessage.KindFired:
+                case NpcEventKind.Shot:
                 {
                     // The tracer is drawn even when the shooter has no view here.
                     SpawnTracer(message);
@@ -137,7 +138,7 @@ namespace Zendenia.Client.World
                     AimAt(shooter, message);
                     break;
                 }
-                case NpcEventMessage.KindPlayerFired:
+                case NpcEventKind.SkirmishShot:
                 {
                     SpawnTracer(message);
                     // The shot NPC shows the hit as a brief fire pose, and the
@@ -151,7 +152,7 @@ namespace Zendenia.Client.World
                         SpawnImpact(message.TargetPosition);
                     break;
                 }
-                case NpcEventMessage.KindHitByPlayer:
+                case NpcEventKind.Hit:
                 {
                     // Without a target point, the impact is drawn at the event position instead.
                     SpawnImpact(message.TargetPosition.sqrMagnitude > 0.01f ? message.TargetPosition : message.Position);
@@ -161,7 +162,7 @@ namespace Zendenia.Client.World
                     npc.FlinchUntil = Time.time + 0.2f;
                     break;
                 }
-                case NpcEventMessage.KindMelee:
+                case NpcEventKind.Melee:
                 {
                     // Fired on an empty swing as well as a hit: the swing
                     // animates either way.
@@ -175,7 +176,7 @@ namespace Zendenia.Client.World
                         SpawnImpact(message.TargetPosition);
                     break;
                 }
-                case NpcEventMessage.KindDied:
+                case NpcEventKind.Death:
                 {
                     View view;
                     if (!views.TryGetValue(message.NpcId, out view)) break;
@@ -194,7 +195,7 @@ namespace Zendenia.Client.World
                     if (view.Label != null) view.Label.gameObject.SetActive(false);
                     break;
                 }
-                case NpcEventMessage.KindHealthCheck:
+                case NpcEventKind.Respawn:
                 {
                     // The NPC is back on his feet, idle, at the event's position.
                     View view;
@@ -538,13 +539,13 @@ namespace Zendenia.Client.World
             label.alignment = TextAlignment.Center;
             Color labelColor = order ? new Color(0.7f, 0.84f, 0.96f) : new Color(1f, 0.66f, 0.4f);
             label.color = labelColor;
-            if (role == NpcNet.RoleLeader)
+            if (role == FactionNpcRole.Leader)
             {
                 label.fontSize = 54;
                 label.text = order ? "Старшина Кремень" : "Ржавый";
             }
-            else if (role == NpcNet.RoleMedic) label.text = "Медик Ордена";
-            else if (role == NpcNet.RoleBrute) label.text = order ? "Топорщик" : "Головорез";
+            else if (role == FactionNpcRole.Medic) label.text = "Медик Ордена";
+            else if (role == FactionNpcRole.Melee) label.text = order ? "Топорщик" : "Головорез";
             else if (order) label.text = "Стражник";
             else
             {
@@ -648,7 +649,7 @@ namespace Zendenia.Client.World
                             aimPitch = view.AimPitch;
                         }
                         view.Rig.SetAim(0f, Mathf.Clamp(aimPitch, -20f, 30f), pose);
-                        if (pose && view.Role != NpcNet.RoleBrute && view.Role != NpcNet.RoleMedic && view.Rig.RightHand != null)
+                        if (pose && view.Role != FactionNpcRole.Melee && view.Role != FactionNpcRole.Medic && view.Rig.RightHand != null)
                         {
                             // A point 0.28 m down the weapon hand serves as the second grip. Brute
                             // and medic have no two-handed gun, so they get none.
@@ -683,13 +684,13 @@ namespace Zendenia.Client.World
             {
                 Vector3 toNpc = view.Root.transform.position + new Vector3(0f, 1.75f, 0f) - camera.transform.position;
                 float distance = toNpc.magnitude;
-                float threshold = view.Role == NpcNet.RoleLeader ? LeaderAimDot : AimDot;
+                float threshold = view.Role == FactionNpcRole.Leader ? LeaderAimDot : AimDot;
                 // A dot product of at least 0.965 is a cone of about 15° half-angle. At least 0.93
                 // is about 21.6°.
                 bool aimed = distance > 0.001f && Vector3.Dot(camera.transform.forward, toNpc / distance) >= threshold;
                 // A leader's plate appears only when he is looked at, at any distance. Anyone
                 // else's appears within 12 m of the camera or when looked at.
-                visible = view.Role == NpcNet.RoleLeader ? aimed : distance <= NameplateRange || aimed;
+                visible = view.Role == FactionNpcRole.Leader ? aimed : distance <= NameplateRange || aimed;
             }
             if (view.Label.gameObject.activeSelf != visible) view.Label.gameObject.SetActive(visible);
             if (!visible) return;
@@ -738,7 +739,7 @@ namespace Zendenia.Client.World
             Vector3 eye = position + new Vector3(0f, 1.55f, 0f);
             foreach (View view in views.Values)
             {
-                if (view.Role != NpcNet.RoleLeader || view.Root == null) continue;
+                if (view.Role != FactionNpcRole.Leader || view.Root == null) continue;
                 Vector3 flat = view.Root.transform.position - position;
                 flat.y = 0f;
                 float distance = flat.magnitude;
@@ -794,7 +795,7 @@ namespace Zendenia.Client.World
         {
             foreach (View view in views.Values)
             {
-                if (view.Role != NpcNet.RoleLeader || view.Root == null) continue;
+                if (view.Role != FactionNpcRole.Leader || view.Root == null) continue;
                 Vector3 flat = view.Root.transform.position - position;
                 flat.y = 0f;
                 // Compares horizontal distance only, so a leader directly above or below counts as
@@ -827,7 +828,7 @@ namespace Zendenia.Client.World
         {
             // A player's shot starts at the given position; an NPC's shot
             // starts at chest height above his feet.
-            Vector3 origin = message.Kind == NpcEventMessage.KindPlayerFired
+            Vector3 origin = message.Kind == NpcEventKind.SkirmishShot
                 ? message.Position
                 : message.Position + new Vector3(0f, 1.45f, 0f);
             Vector3 end;

@@ -81,9 +81,9 @@ namespace Zendenia.Client.World
             FactionId owner = (FactionId)nearest.OwnerFactionId;
             string noun = nearest.IsMassiveGate ? "ворота" : nearest.Door ? "дверь" : "шлагбаум";
             string verb = nearest.Door ? (open ? "закрыть" : "открыть") : (open ? "опустить" : "поднять");
-            // A checkpoint still owned by Health shows the capture hint instead of the key prompt,
+            // A checkpoint still owned by Oversight shows the capture hint instead of the key prompt,
             // but F below is still handled.
-            if (nearest.CheckpointGate && owner == FactionId.Health)
+            if (nearest.CheckpointGate && owner == FactionId.Oversight)
             {
                 prompt.text = "КПП не захвачено · удержите зону 8 м 3 минуты";
             }

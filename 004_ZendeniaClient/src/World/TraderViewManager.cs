@@ -80,7 +80,7 @@ namespace Zendenia.Client.World
             view.Root.transform.position = message.Position;
             view.Root.transform.rotation = Quaternion.Euler(0f, message.Yaw, 0f);
             bool junk = message.TraderKind == JunkTrader;
-            view.Rig = HumanoidRig.Create(view.Root.transform, junk ? HumanoidRole.Neutral : HumanoidRole.TradeTent, "Visual");
+            view.Rig = HumanoidRig.Create(view.Root.transform, junk ? HumanoidRole.Scavenger : HumanoidRole.Supplier, "Visual");
             if (!junk)
             {
                 GameObject counter = GameObject.CreatePrimitive(PrimitiveType.Cube);

@@ -11,7 +11,9 @@ namespace Zendenia.Core.Inventory
         /// <summary>
         /// Numbered from 0 in declaration order; inserting a member renumbers every later category.
         /// </summary>
-        Metal, Cloth, Parts, Material, Food, Water, Medical, Currency, Tool, Clothing, Door, Container, Structure, Weapon, Ammo, Carry
+        Metal, Cloth, Parts, Material, Food, Water, Medical, Currency, Tool, Clothing, Door, Container, Structure, Weapon, Ammo, Carry,
+        // Kinds of the client's held-item fallback models; no catalog item has them.
+        Document, Fuel, Equipment, Furnishing
     }
 
     public enum WeaponKind : byte

@@ -56,8 +56,8 @@ namespace Zendenia.Core.Physics
         }
 
         /// <summary>
-        /// Same as the out form; hit is written only on a hit. A box equal to ignore is skipped
-        /// (e.g. the box the ray starts in).
+        /// Same as the out form; hit is written only on a hit. Boxes lying inside ignore are
+        /// skipped (e.g. a watchtower's own box inside its cage).
         /// </summary>
         public bool Raycast(Vec3 origin, Vec3 dir, float maxDistance, ref RaycastHit hit, Aabb ignore = default)
         {
@@ -153,7 +153,7 @@ namespace Zendenia.Core.Physics
                     {
                         int index = list[i];
                         Aabb b = boxes[index];
-                        if (useIgnore && Same(b, ignore)) continue;
+                        if (useIgnore && Inside(b, ignore)) continue;
                         if (!RayBox(origin, d, b, best, out float t, out Vec3 normal)) continue;
                         if (found && t >= best) continue;
                         found = true;
@@ -221,9 +221,9 @@ namespace Zendenia.Core.Physics
         static float Gap(float a0, float a1, float b0, float b1) =>
             a1 < b0 ? b0 - a1 : (a0 > b1 ? a0 - b1 : 0f);
 
-        static bool Same(Aabb a, Aabb b) =>
-            a.Min.X == b.Min.X && a.Min.Y == b.Min.Y && a.Min.Z == b.Min.Z &&
-            a.Max.X == b.Max.X && a.Max.Y == b.Max.Y && a.Max.Z == b.Max.Z;
+        static bool Inside(Aabb a, Aabb b) =>
+            a.Min.X >= b.Min.X && a.Min.Y >= b.Min.Y && a.Min.Z >= b.Min.Z &&
+            a.Max.X <= b.Max.X && a.Max.Y <= b.Max.Y && a.Max.Z <= b.Max.Z;
 
         int Cell(float v) => (int)MathF.Floor(v / cellSize);
 

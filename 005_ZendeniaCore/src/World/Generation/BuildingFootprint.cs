@@ -10,7 +10,9 @@ namespace Zendenia.Core.World.Generation
         House,
         Block,
         Warehouse,
-        Ruin
+        Ruin,
+        // Drawn by the client's camp renderer; the generator never produces it.
+        Windmill
     }
 
     public enum BuildingShape : byte

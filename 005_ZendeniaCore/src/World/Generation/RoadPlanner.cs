@@ -11,7 +11,15 @@ namespace Zendenia.Core.World.Generation
         LargeBlocks,
         Industrial,
         Wasteland,
-        Civic
+        Civic,
+        // Quarters the client's renderer knows; the generator never produces them.
+        Center,
+        Outskirts,
+        Trunk,
+        Homesteads,
+        Merchant,
+        Workers,
+        UpperTerraces
     }
 
     public struct RoadSegment
