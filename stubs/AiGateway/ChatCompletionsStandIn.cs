@@ -19,6 +19,7 @@ namespace Zendenia.Stubs.AiGateway
     /// </summary>
     public sealed class ChatCompletionsStandIn : IDisposable
     {
+        private static readonly JsonSerializerOptions Plain = new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
         private readonly HttpListener listener = new HttpListener();
 
         public ChatCompletionsStandIn(int port)
@@ -51,6 +52,7 @@ namespace Zendenia.Stubs.AiGateway
                 }
                 catch (Exception)
                 {
+                    // Dispose closed the listener.
                     return;
                 }
 
@@ -66,8 +68,9 @@ namespace Zendenia.Stubs.AiGateway
                 {
                     answer = Answer(body);
                 }
-                catch (Exception e) when (e is JsonException || e is InvalidOperationException || e is NullReferenceException)
+                catch (Exception e)
                 {
+                    // A request that is not chat-completions JSON gets an error body, as the service gives.
                     status = 400;
                     answer = new JsonObject { ["error"] = new JsonObject { ["message"] = e.Message } }.ToJsonString();
                 }
@@ -109,7 +112,7 @@ namespace Zendenia.Stubs.AiGateway
                     ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = content },
                     ["finish_reason"] = "stop",
                 }),
-            }.ToJsonString();
+            }.ToJsonString(Plain);
         }
 
         /// <summary>An eliminate quest within the bounds the prompt states.</summary>
@@ -135,7 +138,7 @@ namespace Zendenia.Stubs.AiGateway
                 ["reward"] = new JsonObject { ["talons"] = Math.Min(maxTalons, 20 * count), ["itemId"] = null, ["itemCount"] = 0, ["rep"] = Math.Max(10, minRep) },
                 ["deadlineGameMinutes"] = Math.Max(minDeadline, 60 * count),
             };
-            return quest.ToJsonString(new JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+            return quest.ToJsonString(Plain);
         }
 
         /// <summary>A short in-role line: the NPC's name, the time of day and the player's words.</summary>

@@ -48,6 +48,8 @@ namespace Zendenia.Tests
         {
             EngineLoop.Reset();
             Environment.CurrentDirectory = Root;
+            // No test reaches the outside AI service: without a key the server keeps to its templates.
+            Environment.SetEnvironmentVariable("ZENDENIA_AI_KEY", null);
             Manager = ServerScene.Build();
             Assert.True(RunUntil(() => Runtime != null && NetworkServer.active), "the server did not start");
         }

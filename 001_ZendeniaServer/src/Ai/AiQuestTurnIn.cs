@@ -45,6 +45,14 @@ namespace Zendenia.Server.Ai
                     reply = string.Format("Цели устранены не все: {0}/{1}.", quest.Progress, quest.TargetCount);
                     return false;
                 }
+                // The reward item is given here too; a partial add is taken back.
+                if (!string.IsNullOrEmpty(quest.RewardItemId) && quest.RewardCount > 0
+                    && (!inventories.TryAdd(player, quest.RewardItemId, quest.RewardCount, out int given, out string _) || given != quest.RewardCount))
+                {
+                    if (given > 0) inventories.TryRemoveItem(player, quest.RewardItemId, given, out string _);
+                    reply = "В инвентаре нет места для награды. Освободите слот и попробуйте снова.";
+                    return false;
+                }
             }
             else
             {

@@ -1315,7 +1315,7 @@ namespace Zendenia.Server.Gameplay
             // Cached replies from the earlier setup are dropped.
             cache.Clear();
             reply = enabled
-                ? (HasKey ? "ИИ включён: облачный шлюз доступен." : "ИИ включён, но ключ пуст — NPC отвечают шаблонами.")
+                ? (CloudActive ? "ИИ включён: облачный шлюз доступен." : "ИИ включён, но ключ пуст — NPC отвечают шаблонами.")
                 : "ИИ выключен: NPC отвечают шаблонами, поручения процедурные.";
             return true;
         }

@@ -1556,8 +1556,9 @@ namespace Zendenia.Server.Gameplay
             if (npc.role != FactionNpcRole.Medic)
             {
                 // Asking a non-medic redirects to the nearest living medic of the same faction
-                // within 25 units. Only an Order medic heals.
-                npc = FindNearestNpc(npc.factionId, FactionNpcRole.Medic, npc.pos, 25.0f);
+                // within 50 units, which covers the docks medic's tent, about 46 units from the
+                // leader the panel talks to. Only an Order medic heals.
+                npc = FindNearestNpc(npc.factionId, FactionNpcRole.Medic, npc.pos, 50.0f);
             }
 
             if (npc == null || npc.role != FactionNpcRole.Medic || npc.factionId != (byte)FactionId.Order)
