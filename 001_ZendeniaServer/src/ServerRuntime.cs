@@ -480,13 +480,18 @@ namespace Zendenia.Server
                 error = "Вы живы.";
                 return false;
             }
-            Vec3 spawn = RespawnPointOf(record);
-            Vec3 probe = new Vec3(spawn.X, spawn.Y + 0.1f, spawn.Z);
-            // If the bed or spawn is blocked, a fresh safe spawn is used instead. The bed binding
-            // itself stays set.
-            if (GameWorld.Collision.IsBlocked(probe, 0.3f, 1.7f))
+            Vec3 point = RespawnPointOf(record);
+            Vec3 spawn = GameWorld.FindSafeSpawn();
+            // A bed's own box covers the bed point, so the point and the spots 0.8 m beside it are
+            // tried in turn. If all are blocked, the safe spawn is used. The bed binding stays set.
+            foreach (Vec3 offset in new[] { Vec3.Zero, new Vec3(0.8f, 0f, 0f), new Vec3(-0.8f, 0f, 0f), new Vec3(0f, 0f, 0.8f), new Vec3(0f, 0f, -0.8f) })
             {
-                spawn = GameWorld.FindSafeSpawn();
+                Vec3 spot = point + offset;
+                if (!GameWorld.Collision.IsBlocked(new Vec3(spot.X, spot.Y + 0.1f, spot.Z), 0.3f, 1.7f))
+                {
+                    spawn = spot;
+                    break;
+                }
             }
             DeathRules.PrepareRespawn(record);
             record.Position = spawn;

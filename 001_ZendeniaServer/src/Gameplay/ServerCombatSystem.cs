@@ -429,7 +429,8 @@ namespace Zendenia.Server.Gameplay
                 {
                     PlayerId = net.PlayerId,
                     Feet = PlayerNet.ToVec3(net.transform.position),
-                    Payload = candidate
+                    // God mode: the shot still stops at the player, but without a record no damage applies.
+                    Payload = net.GodMode ? null : candidate
                 });
             }
         }
@@ -462,12 +463,12 @@ namespace Zendenia.Server.Gameplay
             {
                 // EquippedWeapon is updated on every send, so it always matches the last ammo
                 // state sent.
-                net.EquippedWeapon = string.Empty;
+                net.NetworkEquippedWeapon = string.Empty;
                 net.connectionToClient.Send(new AmmoStateMessage { HasWeapon = false });
                 return;
             }
 
-            net.EquippedWeapon = weapon.Id;
+            net.NetworkEquippedWeapon = weapon.Id;
             InventorySlot instance = record.Inventory.Slots[slot];
             // Stricter than IsReloading: an expired but unprocessed reload is reported here as not
             // reloading. The message sends a durability of 0 or below as 100.

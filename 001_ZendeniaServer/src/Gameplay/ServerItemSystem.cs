@@ -262,9 +262,9 @@ namespace Zendenia.Server.Gameplay
         {
             if (net == null || inventory == null) return;
             // The active index is kept in 0..4 to match the five quick entries.
-            net.ActiveQuick = Mathf.Clamp(net.ActiveQuick, 0, 4);
-            net.HeldItem = WeaponCatalog.HeldItemFor(inventory, net.ActiveQuick);
-            net.EquippedWeapon = WeaponCatalog.EquippedWeaponFor(inventory, net.ActiveQuick);
+            net.NetworkActiveQuick = Mathf.Clamp(net.ActiveQuick, 0, 4);
+            net.NetworkHeldItem = WeaponCatalog.HeldItemFor(inventory, net.ActiveQuick);
+            net.NetworkEquippedWeapon = WeaponCatalog.EquippedWeaponFor(inventory, net.ActiveQuick);
         }
 
         /// <summary>
@@ -374,7 +374,7 @@ namespace Zendenia.Server.Gameplay
             // An out-of-range index is clamped rather than rejected.
             int next = Mathf.Clamp(quickIndex, 0, 4);
             bool changed = net.ActiveQuick != next;
-            net.ActiveQuick = next;
+            net.NetworkActiveQuick = next;
             // A reload is cancelled only when the active slot actually changes.
             if (changed) runtime.Combat?.CancelReload(net.PlayerId);
             inventories.Ensure(record);

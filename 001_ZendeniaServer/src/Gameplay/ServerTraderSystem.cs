@@ -27,7 +27,7 @@ namespace Zendenia.Server.Gameplay
         private const float BroadcastMoveInterval = 0.25f;
         private const float WorldRumorIntervalGameMinutes = 40f;
         private readonly ServerRuntime runtime;
-        private readonly Pcg32 rng;
+        private Pcg32 rng;
         private readonly RateLimiter limiter = new RateLimiter(16.0, 8.0);
         private readonly List<Vec3> playerPositions = new List<Vec3>(24);
         private readonly List<ChunkLayout> chunks = new List<ChunkLayout>(64);
@@ -55,6 +55,8 @@ namespace Zendenia.Server.Gameplay
             Scheduler.Announcement += text => runtime.Chat.Broadcast(0, "Слухи", text);
             Scheduler.Spawned += OnSpawned;
             Scheduler.Despawned += OnDespawned;
+            // Tick broadcasts only mobile traders, so a standing trader's relocation goes out here.
+            Scheduler.Moved += trader => { if (!trader.IsMobile) Broadcast(trader, (byte)TraderEventKind.Update); };
 
             // The previous PlayerReady handler is kept and called first so other systems hooked
             // into it still run. After that, the joining player gets every current trader.

@@ -84,7 +84,7 @@ namespace Zendenia.Core.Services
 
         readonly Func<long> clock;
         readonly EconomyService economy;
-        readonly Pcg32 rng;
+        Pcg32 rng;
         readonly Dictionary<uint, TraderRecord> traders = new Dictionary<uint, TraderRecord>(capacity: 8);
         long nextSpawnAtUnix;
         /// <summary>
