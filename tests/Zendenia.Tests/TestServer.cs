@@ -32,8 +32,12 @@ namespace Zendenia.Tests
         public ServerRuntime Runtime => ServerRuntime.Instance;
         public string DataDir => Path.Combine(Root, "ServerData");
 
-        public TestServer(Action<ServerConfig> configure = null, string root = null)
+        readonly bool client;
+
+        /// <summary>With client set, the scene is ClientHost's: the server's objects and ClientEntry.</summary>
+        public TestServer(Action<ServerConfig> configure = null, string root = null, bool client = false)
         {
+            this.client = client;
             Root = root ?? Directory.CreateTempSubdirectory("zendenia-srv").FullName;
             Config = File.Exists(Path.Combine(Root, "ServerData", "config.json"))
                 ? ServerConfig.LoadOrCreate(Path.Combine(Root, "ServerData", "config.json"))
@@ -50,7 +54,11 @@ namespace Zendenia.Tests
             Environment.CurrentDirectory = Root;
             // No test reaches the outside AI service: without a key the server keeps to its templates.
             Environment.SetEnvironmentVariable("ZENDENIA_AI_KEY", null);
-            Manager = ServerScene.Build();
+            // The client keeps its profile under the user's config folder: here, the test's own.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
+            if (client) ClientScene.Build();
+            else ServerScene.Build();
+            Manager = (ZendeniaNetworkManager)NetworkManager.singleton;
             Assert.True(RunUntil(() => Runtime != null && NetworkServer.active), "the server did not start");
         }
 

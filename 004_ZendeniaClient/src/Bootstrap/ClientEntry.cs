@@ -58,6 +58,8 @@ namespace Zendenia.Client.Bootstrap
         private MusicController music;
         private DamageSfx damageSfx;
         private bool connecting;
+        // The refusal that the disconnect after a rejected login shows instead of its own text.
+        private string authFailure;
         private bool gameUiBuilt;
         private bool introReplayRunning;
         private bool launchIntroRunning;
@@ -272,6 +274,7 @@ namespace Zendenia.Client.Bootstrap
                 portTransport.Port = validPort;
             }
             menu.SetStatus($"Подключение к {host}:{validPort}...", UiFactory.Dim);
+            authFailure = null;
             manager.StartClient();
         }
 
@@ -538,6 +541,7 @@ namespace Zendenia.Client.Bootstrap
         {
             // Cleared so the player can press Connect again.
             connecting = false;
+            authFailure = reason;
             if (menu != null)
             {
                 menu.EnsureInteractive();
@@ -548,7 +552,7 @@ namespace Zendenia.Client.Bootstrap
         private void OnDisconnected()
         {
             connecting = false;
-            ResetToMenu("Соединение закрыто. Попробуйте снова.");
+            ResetToMenu(authFailure ?? "Соединение закрыто. Попробуйте снова.");
         }
 
         public void DisconnectToMenu()
