@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
-using Newtonsoft.Json;
+using Zendenia.Core.Persistence;
 
 namespace Zendenia.Core.Inventory
 {
@@ -24,47 +22,12 @@ namespace Zendenia.Core.Inventory
         /// <summary>A missing file gives an empty list; unreadable lines are logged and skipped.</summary>
         public List<WorldItem> Load()
         {
-            var list = new List<WorldItem>();
-            if (!File.Exists(path)) return list;
-            try
-            {
-                foreach (string line in File.ReadLines(path, Encoding.UTF8))
-                {
-                    if (string.IsNullOrWhiteSpace(line)) continue;
-                    try
-                    {
-                        var item = JsonConvert.DeserializeObject<WorldItem>(line);
-                        if (item != null) list.Add(item);
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Warn("[Loot] Повреждённая строка " + path + ": " + e.Message);
-                    }
-                }
-            }
-            catch (Exception e)
-            {
-                Log.Warn("[Loot] Не удалось прочитать " + path + ": " + e.Message);
-            }
-            return list;
+            return JsonLines.Load<WorldItem>(path, null, "[Loot]", out _);
         }
 
         public void Save(List<WorldItem> items)
         {
-            string temp = path + ".tmp";
-            try
-            {
-                var text = new StringBuilder();
-                if (items != null)
-                    foreach (WorldItem item in items)
-                        if (item != null) text.Append(JsonConvert.SerializeObject(item)).Append('\n');
-                File.WriteAllText(temp, text.ToString(), new UTF8Encoding(false));
-                File.Move(temp, path, true);
-            }
-            catch (Exception e)
-            {
-                Log.Warn("[Loot] Не удалось сохранить " + path + ": " + e.Message);
-            }
+            JsonLines.Save(path, items ?? new List<WorldItem>(), null, "[Loot]");
         }
     }
 }

@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using Newtonsoft.Json;
 using Zendenia.Core.Model;
 
@@ -30,48 +28,12 @@ namespace Zendenia.Core.Persistence
         /// <summary>A missing file gives an empty list; a bad line is logged and skipped.</summary>
         public List<HouseRecord> Load()
         {
-            var list = new List<HouseRecord>();
-            if (!File.Exists(Path)) return list;
-            try
-            {
-                foreach (string line in File.ReadLines(Path, Encoding.UTF8))
-                {
-                    if (string.IsNullOrWhiteSpace(line)) continue;
-                    try
-                    {
-                        var record = JsonConvert.DeserializeObject<HouseRecord>(line, JsonSettings);
-                        if (record != null) list.Add(record);
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Warn("[Houses] Повреждённая строка " + Path + ": " + e.Message);
-                    }
-                }
-            }
-            catch (Exception e)
-            {
-                Log.Warn("[Houses] Не удалось прочитать " + Path + ": " + e.Message);
-            }
-            return list;
+            return JsonLines.Load<HouseRecord>(Path, JsonSettings, "[Houses]", out _);
         }
 
         public void Save(IReadOnlyCollection<HouseRecord> houses)
         {
-            string temp = Path + ".tmp";
-            try
-            {
-                var lines = new List<string>(houses.Count);
-                foreach (HouseRecord house in houses)
-                {
-                    if (house != null) lines.Add(JsonConvert.SerializeObject(house, JsonSettings));
-                }
-                File.WriteAllLines(temp, lines, Encoding.UTF8);
-                File.Move(temp, Path, true);
-            }
-            catch (Exception e)
-            {
-                Log.Warn("[Houses] Не удалось сохранить " + Path + ": " + e.Message);
-            }
+            JsonLines.Save(Path, houses, JsonSettings, "[Houses]");
         }
     }
 }

@@ -103,52 +103,19 @@ namespace Zendenia.Core.Persistence
         {
             // A temp file left by a crash during compacting is incomplete; players.jsonl is intact.
             if (File.Exists(path + ".tmp")) File.Delete(path + ".tmp");
-            if (!File.Exists(path)) return 0;
-            int lineCount = 0;
-            try
+            List<PlayerRecord> records = JsonLines.Load<PlayerRecord>(path, JsonSettings, "[Save]", out int lineCount);
+            foreach (PlayerRecord record in records)
             {
-                foreach (string line in File.ReadLines(path, Encoding.UTF8))
-                {
-                    if (string.IsNullOrWhiteSpace(line)) continue;
-                    lineCount++;
-                    try
-                    {
-                        var record = JsonConvert.DeserializeObject<PlayerRecord>(line, JsonSettings);
-                        if (record != null) players[record.Id] = record;
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Warn("[Save] Повреждённая строка " + PlayersFile + ": " + e.Message);
-                    }
-                }
-            }
-            catch (Exception e)
-            {
-                // The file is kept as it is; compacting over it would lose the unread players.
-                Log.Warn("[Save] Не удалось прочитать " + path + ": " + e.Message);
-                lineCount = players.Count;
+                players[record.Id] = record;
             }
             Log.Info("[Save] Загружено игроков: " + players.Count + " (" + path + ")");
-            return lineCount;
+            // An unreadable file is kept as it is; compacting over it would lose the unread players.
+            return lineCount < 0 ? players.Count : lineCount;
         }
 
         private void Compact()
         {
-            string temp = path + ".tmp";
-            try
-            {
-                var lines = new List<string>(players.Count);
-                foreach (PlayerRecord record in players.Values)
-                {
-                    lines.Add(JsonConvert.SerializeObject(record, JsonSettings));
-                }
-                File.WriteAllLines(temp, lines, Encoding.UTF8);
-                File.Move(temp, path, true);
-            }
-            catch (Exception e)
-            {
-                Log.Warn("[Save] Не удалось переписать " + path + ": " + e.Message);
-            }
+            JsonLines.Save(path, players.Values, JsonSettings, "[Save]");
         }
 
         private static void CopyFolder(string source, string target, bool top)

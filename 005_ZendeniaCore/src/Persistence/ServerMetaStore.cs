@@ -128,32 +128,9 @@ namespace Zendenia.Core.Persistence
 
         public List<T> LoadJsonLines<T>(string fileName)
         {
-            var list = new List<T>();
-            string path = PathFor(fileName);
-            if (!File.Exists(path)) return list;
-            try
-            {
-                // A bad line is logged and skipped while the rest still load. Blank lines and rows
-                // that deserialize to null are dropped.
-                foreach (string line in File.ReadLines(path, Encoding.UTF8))
-                {
-                    if (string.IsNullOrWhiteSpace(line)) continue;
-                    try
-                    {
-                        var row = JsonConvert.DeserializeObject<T>(line, JsonSettings);
-                        if (row != null) list.Add(row);
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Warn("[Meta] Повреждённая строка " + fileName + ": " + e.Message);
-                    }
-                }
-            }
-            catch (Exception e)
-            {
-                Log.Warn("[Meta] Не удалось прочитать " + fileName + ": " + e.Message);
-            }
-            return list;
+            // A bad line is logged and skipped while the rest still load. Blank lines and rows
+            // that deserialize to null are dropped.
+            return JsonLines.Load<T>(PathFor(fileName), JsonSettings, "[Meta]", out _);
         }
 
         public void AppendJsonLine<T>(string fileName, T value)
