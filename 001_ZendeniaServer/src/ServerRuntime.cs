@@ -681,9 +681,10 @@ namespace Zendenia.Server
             return true;
         }
 
+        /// <summary>A staff announcement, on the admin channel.</summary>
         public void BroadcastSystem(string text)
         {
-            Chat.Broadcast(1, "Сервер", text);
+            Chat.Broadcast(ChatChannel.Admin, "Сервер", text);
         }
 
         // Старшая роль может модерировать младшую; консоль — всегда.

@@ -17,11 +17,18 @@ namespace UnityEngine
 
         /// <summary>
         /// The stand-in is a headless build, reported as the engine's server build for the
-        /// operating system; it is never the engine's Windows player.
+        /// operating system; it is never the engine's Windows player unless a test sets it
+        /// (stand-in: the setter; the value is kept through EngineLoop.Reset).
         /// </summary>
-        public static RuntimePlatform platform =>
-            OperatingSystem.IsWindows() ? RuntimePlatform.WindowsServer :
-            OperatingSystem.IsMacOS() ? RuntimePlatform.OSXServer : RuntimePlatform.LinuxServer;
+        public static RuntimePlatform platform
+        {
+            get => platformOverride ??
+                (OperatingSystem.IsWindows() ? RuntimePlatform.WindowsServer :
+                OperatingSystem.IsMacOS() ? RuntimePlatform.OSXServer : RuntimePlatform.LinuxServer);
+            set => platformOverride = value;
+        }
+
+        private static RuntimePlatform? platformOverride;
 
         /// <summary>The player's data folder, here "Data" under the current working folder.</summary>
         public static string dataPath => Path.Combine(Environment.CurrentDirectory, "Data");

@@ -201,6 +201,9 @@ namespace Zendenia.Server.Gameplay
                 NoteText = noteText,
                 Position = ToVector3(cache.position)
             });
+            // The reader shows the note with the cache it points to, as a read with N does.
+            if (noteText.Length > 0)
+                net.connectionToClient.Send(new NoteTextMessage { Text = noteText, CacheId = note.cacheId, X = note.position.X, Z = note.position.Z, HasCache = true });
 
             Reply(net, $"Тайник #{cache.cacheId} раскопан: {added.Count} вид(ов) добычи.");
         }

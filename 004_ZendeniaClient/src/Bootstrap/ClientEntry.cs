@@ -489,7 +489,9 @@ namespace Zendenia.Client.Bootstrap
                 Debug.LogWarning("[Intro] Кнопка недоступна: идёт подключение к серверу.");
                 return;
             }
-            if (NetworkClient.active || NetworkServer.active)
+            // Only this client's own connection counts: a server in the same process (ClientHost)
+            // runs on whether or not the player is in the game.
+            if (NetworkClient.active)
             {
                 menu?.SetStatus("Вступление доступно только из главного меню — сначала отключитесь.",
                     UiFactory.Accent);

@@ -178,8 +178,9 @@ namespace Zendenia.Client.Bootstrap
         }
 
         /// <summary>
-        /// Id, token and name change only when the server sends a usable value; IntroSeen and
-        /// CameraMode are always taken as sent.
+        /// Id, token and name change only when the server sends a usable value, and so does
+        /// CameraMode (the server never learns the V toggle, so its 0 would undo the saved view);
+        /// IntroSeen is always taken as sent.
         /// </summary>
         public static void ApplyServerProfile(int playerId, string token, string name, bool introSeen, int cameraMode)
         {
@@ -191,7 +192,8 @@ namespace Zendenia.Client.Bootstrap
                 Data.Name = name;
 
             Data.IntroSeen = introSeen;
-            Data.CameraMode = cameraMode;
+            if (cameraMode != 0)
+                Data.CameraMode = cameraMode;
             Save();
         }
 

@@ -85,7 +85,7 @@ namespace Zendenia.Client.UI
         {
             return PauseMenuUI.IsOpen || SettingsPanel.AnyOpen || InventoryUI.IsOpen || ContainerWindowUI.IsOpen ||
                 StallWindowUI.IsOpen || TradeWindowUI.IsOpen || CraftingUI.IsOpen || FactionPanelUI.IsOpen ||
-                RadioPanelUI.IsOpen || NoteReaderUI.IsOpen || QuestPanelUI.IsOpen || (ChatUI.Instance != null && ChatUI.Instance.IsOpen);
+                RadioPanelUI.IsOpen || NoteReaderUI.IsOpen || (ChatUI.Instance != null && ChatUI.Instance.IsOpen);
         }
     }
 }

@@ -144,7 +144,7 @@ namespace Zendenia.Client.UI
                     || RadioPanelUI.IsOpen
                     || RadioPanelUI.LastEscapeFrame == Time.frameCount
                     || FactionPanelUI.IsOpen
-                    || FactionPanelUI.LastEscapeFrame == Time.frameCount || CraftingUI.IsOpen;
+                    || FactionPanelUI.LastEscapeFrame == Time.frameCount || CraftingUI.IsOpen || NoteReaderUI.IsOpen;
 
                 if (lightPanelOwnsEscape)
                 {
