@@ -134,6 +134,15 @@ namespace Zendenia.Tests
             return remote;
         }
 
+        /// <summary>A registered player on a further connection, in the world.</summary>
+        public RemotePlayer Enter(string name, string password = "secret-pass")
+        {
+            Register(name, password);
+            RemotePlayer player = Connect(name, password);
+            Assert.NotNull(player.Player);
+            return player;
+        }
+
         public void Register(string name, string password)
         {
             var result = Runtime.Players.RegisterAccount(name, name.ToLowerInvariant() + "@example.org", password);

@@ -32,7 +32,7 @@ namespace Zendenia.Tests.Client
         public void TypedLinesAndCommandsReachTheServerAndComeBackInTheirChannelColours()
         {
             using var server = new TestServer(client: true);
-            Enter(server, "Volkov");
+            ClientStartTests.Enter(server, "Volkov");
             server.Register("Sokol", "secret-pass");
             RemotePlayer sokol = server.Connect("Sokol", "secret-pass");
 

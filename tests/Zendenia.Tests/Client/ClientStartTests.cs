@@ -4,7 +4,9 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
+using Zendenia.Client.Player;
 using Zendenia.Client.UI;
+using Zendenia.Net.Adapters;
 
 namespace Zendenia.Tests.Client
 {
@@ -26,6 +28,16 @@ namespace Zendenia.Tests.Client
             Keyboard.current.Type(password);
             server.Frames(1);
             Button("ПОДКЛЮЧИТЬСЯ").onClick.Invoke();
+        }
+
+        /// <summary>A registered account logged in through the menu, its player in the world.</summary>
+        internal static PlayerNet Enter(TestServer server, string name = "Volkov")
+        {
+            server.Register(name, "secret-pass");
+            LogIn(server, name, "secret-pass");
+            Assert.True(server.RunUntil(() => NetworkClient.localPlayer != null && PlayerController.Local != null, 200), "the player did not spawn");
+            server.Frames(10);
+            return NetworkClient.localPlayer.GetComponent<PlayerNet>();
         }
 
         internal static Button Button(string label) =>

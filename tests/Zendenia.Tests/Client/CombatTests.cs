@@ -19,7 +19,7 @@ namespace Zendenia.Tests.Client
         public void AttackAndReloadWithTheHeldItemShowTheirEffectsAndDeathEndsInARespawn()
         {
             using var server = new TestServer(client: true);
-            PlayerNet me = Enter(server, "Volkov");
+            PlayerNet me = ClientStartTests.Enter(server, "Volkov");
             server.Register("Sokol", "secret-pass");
             RemotePlayer sokol = server.Connect("Sokol", "secret-pass");
             server.Console($"tp {me.PlayerId} 300 0 300");

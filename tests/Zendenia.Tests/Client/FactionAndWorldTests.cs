@@ -23,16 +23,6 @@ namespace Zendenia.Tests.Client
 {
     public class FactionAndWorldTests
     {
-        /// <summary>Logs in through the menu and waits for the player and the game UI.</summary>
-        internal static PlayerNet Enter(TestServer server, string name = "Volkov")
-        {
-            server.Register(name, "secret-pass");
-            ClientStartTests.LogIn(server, name, "secret-pass");
-            Assert.True(server.RunUntil(() => NetworkClient.localPlayer != null && PlayerController.Local != null, 200), "the player did not spawn");
-            server.Frames(5);
-            return NetworkClient.localPlayer.GetComponent<PlayerNet>();
-        }
-
         /// <summary>Teleports the player with the console and turns the view to the point with the mouse.</summary>
         internal static void StandFacing(TestServer server, PlayerNet me, Vector3 at, Func<Vector3> look)
         {
@@ -60,7 +50,7 @@ namespace Zendenia.Tests.Client
         public void TheLeaderPanelJoinsDonatesHealsSellsTheCompassGivesAQuestHearsALineAndLeaves()
         {
             using var server = new TestServer(client: true);
-            PlayerNet me = Enter(server);
+            PlayerNet me = ClientStartTests.Enter(server);
             PlayerRecord record = server.Runtime.Players.Get(me.PlayerId);
             var leader = server.Runtime.Factions.Npcs.First(n => n.factionId == (byte)FactionId.Order && n.role == FactionNpcRole.Leader);
             var post = new Vector3(leader.post.X, 0.2f, leader.post.Z);
@@ -138,7 +128,7 @@ namespace Zendenia.Tests.Client
         public void FOpensAGateInReachAndDigsACacheWhoseLootAndNoteReachChatAndTheReader()
         {
             using var server = new TestServer(client: true);
-            PlayerNet me = Enter(server);
+            PlayerNet me = ClientStartTests.Enter(server);
             var gates = UnityEngine.Object.FindFirstObjectByType<GateViewManager>();
             GateRecord gate = GateCatalog.All(GameWorld.Seed).First(g => g.OwnerFactionId == (byte)FactionId.Order && !g.CheckpointGate);
             Vec3 center = GateCatalog.Center(gate);
@@ -181,7 +171,7 @@ namespace Zendenia.Tests.Client
         public void TheRadioTunesWithAHandsetTalksAndHearsTheNpcRumours()
         {
             using var server = new TestServer(client: true);
-            PlayerNet me = Enter(server);
+            PlayerNet me = ClientStartTests.Enter(server);
             server.Console($"give {me.PlayerId} radio_handset 1");
             server.Frames(3);
             // The inventory window puts the handset in quick slot 2.
@@ -215,7 +205,7 @@ namespace Zendenia.Tests.Client
         public void TheWorldViewsFollowWhatTheServerSends()
         {
             using var server = new TestServer(client: true);
-            PlayerNet me = Enter(server);
+            PlayerNet me = ClientStartTests.Enter(server);
             server.Register("Petrov", "secret-pass");
             var other = server.Connect("Petrov", "secret-pass");
             int otherId = other.Player.PlayerId;

@@ -28,15 +28,6 @@ namespace Zendenia.Tests.Client
         const uint Shack = 3489660932u;
 
         /// <summary>Logs in through the menu and waits for the player and its controller.</summary>
-        internal static PlayerNet Enter(TestServer server, string name = "Volkov")
-        {
-            server.Register(name, "secret-pass");
-            ClientStartTests.LogIn(server, name, "secret-pass");
-            Assert.True(server.RunUntil(() => NetworkClient.localPlayer != null && PlayerController.Local != null, 200), "the player did not spawn");
-            server.Frames(5);
-            return NetworkClient.localPlayer.GetComponent<PlayerNet>();
-        }
-
         internal static PlayerRecord Record(TestServer server, PlayerNet me) => server.Runtime.Players.Get(me.PlayerId);
 
         /// <summary>Console teleport, then frames for the chunks around the spot to load.</summary>
@@ -125,7 +116,7 @@ namespace Zendenia.Tests.Client
         public void CNearAWorkbenchOpensCraftingAndARecipeIsMade()
         {
             using var server = new TestServer(client: true);
-            PlayerNet me = Enter(server);
+            PlayerNet me = ClientStartTests.Enter(server);
             OwnShack(server, me);
             Tp(server, me, 58.5f, 3.5f);
             server.Console($"give {me.PlayerId} workbench 1");
@@ -152,7 +143,7 @@ namespace Zendenia.Tests.Client
         public void FOnATraderOpensTradeBuysSellsAndCloses()
         {
             using var server = new TestServer(client: true);
-            PlayerNet me = Enter(server);
+            PlayerNet me = ClientStartTests.Enter(server);
             TradeStateMessage shown = default;
             ClientNetEvents.TradeStateReceived += m => shown = m;
             Chat(server, "/spawn_trader supplier");
@@ -184,7 +175,7 @@ namespace Zendenia.Tests.Client
         public void FClaimsADoorwayOpensTheDoorPlacesACrateMovesItemsAndUsesTheModules()
         {
             using var server = new TestServer(client: true);
-            PlayerNet me = Enter(server);
+            PlayerNet me = ClientStartTests.Enter(server);
             PlayerRecord record = Record(server, me);
             server.Console($"give {me.PlayerId} door_1 1");
             Tp(server, me, 58.4f, -1f);
@@ -270,13 +261,13 @@ namespace Zendenia.Tests.Client
         public void TheBarrelGivesWaterAndTheStallWindowBuysListsAndCollects()
         {
             using var server = new TestServer(client: true);
-            PlayerNet me = Enter(server);
+            PlayerNet me = ClientStartTests.Enter(server);
             PlayerRecord record = Record(server, me);
             server.Console($"give {me.PlayerId} ticket 300");
             server.Console($"give {me.PlayerId} canned 2");
 
             // Bob's stall at the warehouse shows a tin for 100; the window buys it.
-            RemotePlayer bob = Server.HouseTests.Enter(server, "Bob");
+            RemotePlayer bob = server.Enter("Bob");
             Server.HouseTests.Give(server, bob, "door_1");
             Server.HouseTests.Tp(server, bob, -110.4f, -37f);
             Server.HouseTests.Say(server, bob, "/claim");

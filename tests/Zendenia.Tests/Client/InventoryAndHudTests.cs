@@ -26,7 +26,7 @@ namespace Zendenia.Tests.Client
         public void TheWindowMovesUsesBindsAndDropsTheHudFollowsAndEPicksUp()
         {
             using var server = new TestServer(client: true);
-            PlayerNet me = Enter(server, "Volkov");
+            PlayerNet me = ClientStartTests.Enter(server, "Volkov");
             server.Console($"give {me.PlayerId} canned 2");
             server.Console($"give {me.PlayerId} revolver 1");
             server.Console($"give {me.PlayerId} ammo_pistol 8");

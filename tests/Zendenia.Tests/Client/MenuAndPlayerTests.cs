@@ -33,15 +33,6 @@ namespace Zendenia.Tests.Client
         }
 
         /// <summary>Registers, logs in through the menu and waits for the local player and its controller.</summary>
-        internal static PlayerNet Enter(TestServer server, string name)
-        {
-            server.Register(name, "secret-pass");
-            ClientStartTests.LogIn(server, name, "secret-pass");
-            Assert.True(server.RunUntil(() => NetworkClient.localPlayer != null && PlayerController.Local != null, 200), "the player did not spawn");
-            server.Frames(10);
-            return NetworkClient.localPlayer.GetComponent<PlayerNet>();
-        }
-
         /// <summary>
         /// The client keeps its profile in memory when the next test's folder has none: a test
         /// that changes it puts the defaults back when it ends.
@@ -120,7 +111,7 @@ namespace Zendenia.Tests.Client
         {
             using var profile = new ProfileReset();
             using var server = new TestServer(client: true);
-            PlayerNet me = Enter(server, "Volkov");
+            PlayerNet me = ClientStartTests.Enter(server, "Volkov");
             PlayerController pc = PlayerController.Local;
             Vector3 start = me.transform.position;
 
@@ -174,7 +165,7 @@ namespace Zendenia.Tests.Client
         {
             using var profile = new ProfileReset();
             using var server = new TestServer(client: true);
-            PlayerNet me = Enter(server, "Volkov");
+            PlayerNet me = ClientStartTests.Enter(server, "Volkov");
             Vector3 start = me.transform.position;
 
             Keyboard.current.escapeKey.Tap();

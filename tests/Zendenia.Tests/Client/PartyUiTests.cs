@@ -27,8 +27,8 @@ namespace Zendenia.Tests.Client
         public void TheInviteDialogDeclinesAndAcceptsAndTheLeaderTogglesFireAndHouse()
         {
             using var server = new TestServer(client: true);
-            PlayerNet me = Enter(server);
-            RemotePlayer bob = Server.HouseTests.Enter(server, "Bob"), cara = Server.HouseTests.Enter(server, "Cara");
+            PlayerNet me = ClientStartTests.Enter(server);
+            RemotePlayer bob = server.Enter("Bob"), cara = server.Enter("Cara");
             int bobId = bob.Player.PlayerId;
             var parties = server.Runtime.Parties.Party;
 

@@ -18,14 +18,6 @@ namespace Zendenia.Tests.Server
 {
     public class GameplayTests
     {
-        static RemotePlayer Player(TestServer server, string name)
-        {
-            server.Register(name, "secret-pass");
-            RemotePlayer player = server.Connect(name, "secret-pass");
-            Assert.NotNull(player.Player);
-            return player;
-        }
-
         static PlayerRecord Record(TestServer server, RemotePlayer player) => server.Runtime.Players.Get(player.Player.PlayerId);
 
         static int SlotOf(RemotePlayer player, string itemId) => Array.IndexOf(player.Player.InvItemIds, itemId);
@@ -34,7 +26,7 @@ namespace Zendenia.Tests.Server
         public void InventoryIsSentMovedUsedAndBoundToAQuickSlot()
         {
             using var server = new TestServer();
-            RemotePlayer p = Player(server, "Volkov");
+            RemotePlayer p = server.Enter("Volkov");
             int id = p.Player.PlayerId;
             server.Console($"give {id} canned 1");
             p.Command("CmdInventoryRequest");
@@ -79,8 +71,8 @@ namespace Zendenia.Tests.Server
         public void ItemsAreDroppedPickedUpSnapshottedAndKeptAcrossARestart()
         {
             using var server = new TestServer(cfg => cfg.MaxWorldItems = 3);
-            RemotePlayer a = Player(server, "Volkov");
-            RemotePlayer b = Player(server, "Sokol");
+            RemotePlayer a = server.Enter("Volkov");
+            RemotePlayer b = server.Enter("Sokol");
             server.Console($"tp {a.Player.PlayerId} 0 0 20");
             server.Console($"tp {b.Player.PlayerId} 30 0 20");
             server.Console($"give {a.Player.PlayerId} cloth 4");
@@ -126,7 +118,7 @@ namespace Zendenia.Tests.Server
         public void LootSpawnsAwayFromPlayersAndOldItemsAreCleanedUp()
         {
             using var server = new TestServer(cfg => { cfg.LootSpawnIntervalSeconds = 5f; cfg.WorldItemCleanupMinutes = 1; });
-            RemotePlayer p = Player(server, "Volkov");
+            RemotePlayer p = server.Enter("Volkov");
             // Out of the start region, where the fields have loot points.
             server.Console($"tp {p.Player.PlayerId} 300 0 300");
             Assert.True(server.RunUntil(() => server.Runtime.Items.WorldItemCount > 1, 200));
@@ -151,8 +143,8 @@ namespace Zendenia.Tests.Server
         public void AttacksHurtPlayersCampNpcsAndPatrolsUnderGodModeAndFriendlyFireAndDeathRespawns()
         {
             using var server = new TestServer();
-            RemotePlayer a = Player(server, "Volkov");
-            RemotePlayer b = Player(server, "Sokol");
+            RemotePlayer a = server.Enter("Volkov");
+            RemotePlayer b = server.Enter("Sokol");
             int bid = b.Player.PlayerId;
             server.Console($"tp {a.Player.PlayerId} 300 0 300");
             server.Console($"tp {bid} 300 0 301.2");
@@ -243,7 +235,7 @@ namespace Zendenia.Tests.Server
         public void CraftingNearAWorkbenchOrALitStoveNeedsTheParts()
         {
             using var server = new TestServer();
-            RemotePlayer p = Player(server, "Volkov");
+            RemotePlayer p = server.Enter("Volkov");
             int id = p.Player.PlayerId;
             HouseRecord house = ClaimHouse(server, p);
             Vec3 center = house.Bounds.Center;
@@ -290,7 +282,7 @@ namespace Zendenia.Tests.Server
         public void TradersComeWalkAndGoAndTradeAtTheShownPrices()
         {
             using var server = new TestServer();
-            RemotePlayer p = Player(server, "Volkov");
+            RemotePlayer p = server.Enter("Volkov");
             int id = p.Player.PlayerId;
             TraderScheduler scheduler = server.Runtime.Traders.Scheduler;
 
@@ -354,8 +346,8 @@ namespace Zendenia.Tests.Server
         public void BodyStatsReachThePlayerAndSleepersVoteTheNightAway()
         {
             using var server = new TestServer();
-            RemotePlayer a = Player(server, "Volkov");
-            RemotePlayer b = Player(server, "Sokol");
+            RemotePlayer a = server.Enter("Volkov");
+            RemotePlayer b = server.Enter("Sokol");
             PlayerRecord record = Record(server, a);
 
             // Each second the body advances and is pushed to its owner.

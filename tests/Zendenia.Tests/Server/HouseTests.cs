@@ -26,14 +26,6 @@ namespace Zendenia.Tests.Server
         const uint NearHouse = 3489660931u; // (46, 14)-(55, 22), doorway (49.51, 14)
         const uint Warehouse = 3489660929u; // (-118, -36)-(-100, -22), doorway (-110.44, -36), 31 m from control point 2
 
-        internal static RemotePlayer Enter(TestServer server, string name)
-        {
-            server.Register(name, Pass);
-            RemotePlayer player = server.Connect(name, Pass);
-            Assert.NotNull(player.Player);
-            return player;
-        }
-
         /// <summary>Console teleport, then frames for the chunks around the spot to load.</summary>
         internal static void Tp(TestServer server, RemotePlayer player, float x, float z)
         {
@@ -94,7 +86,7 @@ namespace Zendenia.Tests.Server
         public void ClaimListAndUnclaimHouses()
         {
             using var server = new TestServer();
-            RemotePlayer anna = Enter(server, "Anna");
+            RemotePlayer anna = server.Enter("Anna");
             server.Register("Bob", Pass);
             PlayerNet bob = server.Join("Bob", Pass);
             HouseStateMessage seen = default;
@@ -133,8 +125,8 @@ namespace Zendenia.Tests.Server
         public void DoorsOpenForOwnerAndGuestsAndBreakUnderAStrangersAttack()
         {
             using var server = new TestServer();
-            RemotePlayer anna = Enter(server, "Anna");
-            RemotePlayer bob = Enter(server, "Bob");
+            RemotePlayer anna = server.Enter("Anna");
+            RemotePlayer bob = server.Enter("Bob");
             HouseRecord house = ClaimShack(server, anna);
             Tp(server, bob, 58.4f, -1.5f);
             Action<NetworkWriter> open = w => { w.WriteVarInt(house.Id); w.WriteBool(true); };
@@ -166,7 +158,7 @@ namespace Zendenia.Tests.Server
         public void PlacesAContainerInsideAndAStructureInTheYard()
         {
             using var server = new TestServer();
-            RemotePlayer anna = Enter(server, "Anna");
+            RemotePlayer anna = server.Enter("Anna");
             HouseRecord house = ClaimShack(server, anna);
             Tp(server, anna, 57f, 3f);
             Give(server, anna, "crate");
@@ -188,7 +180,7 @@ namespace Zendenia.Tests.Server
         public void ContainersOpenAndMoveItemsWithTheExpectedVersion()
         {
             using var server = new TestServer();
-            RemotePlayer anna = Enter(server, "Anna");
+            RemotePlayer anna = server.Enter("Anna");
             HouseRecord house = ClaimShack(server, anna);
             Tp(server, anna, 57f, 3f);
             Give(server, anna, "crate");
@@ -228,7 +220,7 @@ namespace Zendenia.Tests.Server
         public void RainBarrelFillsOverTimeAndGivesCleanWater()
         {
             using var server = new TestServer();
-            RemotePlayer anna = Enter(server, "Anna");
+            RemotePlayer anna = server.Enter("Anna");
             HouseRecord house = ClaimShack(server, anna);
             Tp(server, anna, 63f, 3f);
             HouseStructureRecord barrel = Place(server, anna, house, "rain_barrel", 63.5f, 3f);
@@ -251,8 +243,8 @@ namespace Zendenia.Tests.Server
         public void StallSellsToAnotherPlayerAndPaysTheTakingsLessTheTax()
         {
             using var server = new TestServer();
-            RemotePlayer anna = Enter(server, "Anna");
-            RemotePlayer bob = Enter(server, "Bob");
+            RemotePlayer anna = server.Enter("Anna");
+            RemotePlayer bob = server.Enter("Bob");
             Give(server, anna, "door_1");
             Tp(server, anna, -110.4f, -37f);
             Assert.Contains("теперь ваш", Say(server, anna, "/claim"));
@@ -295,8 +287,8 @@ namespace Zendenia.Tests.Server
         public void StoveCooksBedCountsTowardTheSleepVoteInnChargesAndWorkbenchRepairs()
         {
             using var server = new TestServer();
-            RemotePlayer anna = Enter(server, "Anna");
-            RemotePlayer bob = Enter(server, "Bob");
+            RemotePlayer anna = server.Enter("Anna");
+            RemotePlayer bob = server.Enter("Bob");
             HouseRecord house = ClaimShack(server, anna);
             Tp(server, anna, 57.5f, 3f);
             HouseStructureRecord stove = Place(server, anna, house, "stove", 55.2f, 1.2f);
@@ -340,7 +332,7 @@ namespace Zendenia.Tests.Server
         public void HousesAreKeptAcrossARestart()
         {
             using var server = new TestServer();
-            RemotePlayer anna = Enter(server, "Anna");
+            RemotePlayer anna = server.Enter("Anna");
             HouseRecord house = ClaimShack(server, anna);
             Tp(server, anna, 57f, 3f);
             Give(server, anna, "crate");

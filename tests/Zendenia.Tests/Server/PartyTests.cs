@@ -23,7 +23,7 @@ namespace Zendenia.Tests.Server
         public void InvitesAreAcceptedDeclinedOrExpireAndPartyChatReachesMembersOnly()
         {
             using var server = new TestServer();
-            RemotePlayer anna = Enter(server, "Anna"), bob = Enter(server, "Bob"), cara = Enter(server, "Cara");
+            RemotePlayer anna = server.Enter("Anna"), bob = server.Enter("Bob"), cara = server.Enter("Cara");
 
             Assert.Contains("Отряд создан", Party(server, anna, PartyAction.Create));
             Assert.True(anna.Last<PartyStateMessage>().InParty);
@@ -59,7 +59,7 @@ namespace Zendenia.Tests.Server
         public void LeaderDecidesFriendlyFireKickPromoteAndDisband()
         {
             using var server = new TestServer();
-            RemotePlayer anna = Enter(server, "Anna"), bob = Enter(server, "Bob"), cara = Enter(server, "Cara");
+            RemotePlayer anna = server.Enter("Anna"), bob = server.Enter("Bob"), cara = server.Enter("Cara");
             Party(server, anna, PartyAction.Create);
             foreach (RemotePlayer joiner in new[] { bob, cara })
             {
@@ -91,7 +91,7 @@ namespace Zendenia.Tests.Server
         public void AlliesHousesOpenToMembersWhenTheOwnerShares()
         {
             using var server = new TestServer();
-            RemotePlayer anna = Enter(server, "Anna"), bob = Enter(server, "Bob");
+            RemotePlayer anna = server.Enter("Anna"), bob = server.Enter("Bob");
             HouseRecord house = ClaimShack(server, anna);
             Party(server, anna, PartyAction.Create);
             Party(server, anna, PartyAction.Invite, bob);

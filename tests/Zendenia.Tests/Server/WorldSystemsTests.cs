@@ -18,7 +18,7 @@ namespace Zendenia.Tests.Server
         public void StandingInTheRingCapturesThePointItsGatesAndTheTaxBonus()
         {
             using var server = new TestServer();
-            var order = Enter(server, "Volkov");
+            var order = server.Enter("Volkov");
             Chat(order, "/join order");
             ControlPointRecord point = server.Runtime.ControlPoints.Get(1);
             Teleport(server, order, point.center.X, point.center.Z + 3f);
@@ -48,8 +48,8 @@ namespace Zendenia.Tests.Server
         public void GatesOpenForTheirFactionInRangeForStaffAnywhereAndNotTooOften()
         {
             using var server = new TestServer();
-            var member = Enter(server, "Volkov");
-            var stranger = Enter(server, "Orlov");
+            var member = server.Enter("Volkov");
+            var stranger = server.Enter("Orlov");
             Chat(member, "/join order");
             Vec3 gate = GateCatalog.Center(GateCatalog.All(server.Config.WorldSeed).Single(g => g.GateId == 101));
             Teleport(server, member, gate.X, gate.Z + 2.5f);
@@ -88,9 +88,9 @@ namespace Zendenia.Tests.Server
         public void RadioCarriesTalkToItsChannelAndRumoursToTheFactionChannels()
         {
             using var server = new TestServer();
-            var speaker = Enter(server, "Volkov");
-            var listener = Enter(server, "Orlov");
-            var elsewhere = Enter(server, "Petrov");
+            var speaker = server.Enter("Volkov");
+            var listener = server.Enter("Orlov");
+            var elsewhere = server.Enter("Petrov");
             foreach (var player in new[] { speaker, listener, elsewhere })
             {
                 server.Console($"give {player.Player.PlayerId} radio_handset 1");
@@ -122,8 +122,8 @@ namespace Zendenia.Tests.Server
         public void AHardFallRollsATraumaThatIsSaved()
         {
             using var server = new TestServer(cfg => cfg.AutoSaveSeconds = 3600);
-            var faller = Enter(server, "Volkov");
-            var watcher = Enter(server, "Orlov");
+            var faller = server.Enter("Volkov");
+            var watcher = server.Enter("Orlov");
             int id = faller.Player.PlayerId;
             // The roll is seeded by the landing speed; a few heights give one.
             for (int height = 20; height < 40 && !watcher.Has<TraumaEventMessage>(); height++)
@@ -143,8 +143,8 @@ namespace Zendenia.Tests.Server
         public void CachesGiveAllOrNothingLeaveANoteAndRespawn()
         {
             using var server = new TestServer();
-            var finder = Enter(server, "Volkov");
-            var loaded = Enter(server, "Orlov");
+            var finder = server.Enter("Volkov");
+            var loaded = server.Enter("Orlov");
             CacheRecord cache = server.Runtime.Caches.Caches.First(c => CacheService.RollLoot(server.Config.WorldSeed, c).HasNote);
             Teleport(server, finder, cache.position.X + 1f, cache.position.Z);
             Teleport(server, loaded, cache.position.X - 1f, cache.position.Z);
@@ -181,7 +181,7 @@ namespace Zendenia.Tests.Server
         public void CurfewSearchlightsAndPatrolsSpotChaseAndPunish()
         {
             using var server = new TestServer();
-            var walker = Enter(server, "Volkov");
+            var walker = server.Enter("Volkov");
             int id = walker.Player.PlayerId;
             server.Console("time 23");
             server.Console("weather rain");
@@ -224,12 +224,6 @@ namespace Zendenia.Tests.Server
             Assert.False(ControlPointRules.ApplyCapture(point, 2, 1, (byte)FactionId.Bandits));
             Assert.Equal(0, point.captureProgress);
             Assert.Equal(0, point.captureFactionId);
-        }
-
-        static RemotePlayer Enter(TestServer server, string name)
-        {
-            server.Register(name, "secret-pass");
-            return server.Connect(name, "secret-pass");
         }
 
         static int Units(TestServer server, PlayerRecord record) =>
