@@ -40,6 +40,16 @@ namespace Zendenia.Tests.Core
                         Assert.True(p.Position.X >= c.WorldMinX - 32 && p.Position.X <= c.WorldMinX + 64, "prop far outside its chunk");
                 }
             Assert.True(buildings > 0 && props > 0 && boxes > 0, $"b{buildings} p{props} c{boxes}");
+
+            // Buildings' loot points reach their chunks.
+            bool lootIndoors = false;
+            for (int x = -12; x <= 12 && !lootIndoors; x++)
+                for (int z = -12; z <= 12 && !lootIndoors; z++)
+                {
+                    ChunkLayout c = CityGenerator.GenerateChunk(Seed, x, z);
+                    lootIndoors = c.LootPoints.Exists(l => c.Buildings.Exists(b => b.Bounds.Contains(l.Position)));
+                }
+            Assert.True(lootIndoors, "no loot point inside a building");
         }
 
         [Fact]
