@@ -141,14 +141,13 @@ namespace Zendenia.Stubs.AiGateway
             return quest.ToJsonString(Plain);
         }
 
-        /// <summary>A short in-role line: the NPC's name, the time of day and the player's words.</summary>
+        /// <summary>A short in-role line with the time of day and the player's words; the server names the speaker.</summary>
         private static string Line(string system, string user)
         {
-            string who = Find(system, @"Ты — ([^,\n]+),", "Житель");
             string phase = Find(system, @"Сейчас \d\d:\d\d, погода: [^,]+, ([^.(\n]+)", "день").Trim();
             string weather = Find(system, @"погода: ([^,\n]+)", "морось");
             string said = Find(user, "«([^»]*)»", string.Empty);
-            return Cut(who + ": «" + said + "» — " + weather + ", " + phase + ", а ты о таком. Ступай, пока тихо.", 240);
+            return Cut("Слышу: «" + said + "». А тут " + weather + ", " + phase + ". Ступай, пока тихо.", 240);
         }
 
         private static string Find(string text, string pattern, string fallback)

@@ -553,14 +553,14 @@ namespace Zendenia.Server.Gameplay
         }
 
         /// <summary>
-        /// Yaw 0 aims along +Z and yaw 90 along +X; positive pitch aims up. Pitch is clamped to
-        /// ±85° so the ray never points straight up or down.
+        /// Yaw 0 aims along +Z and yaw 90 along +X; positive pitch aims down, as the client's view
+        /// pitch does. Pitch is clamped to ±85° so the ray never points straight up or down.
         /// </summary>
         private static Vec3 AimDirection(float yaw, float pitch)
         {
             float y = yaw * Mathf.Deg2Rad;
             float p = Mathf.Clamp(pitch, -85f, 85f) * Mathf.Deg2Rad;
-            return new Vec3(Mathf.Sin(y) * Mathf.Cos(p), Mathf.Sin(p), Mathf.Cos(y) * Mathf.Cos(p)).Normalized;
+            return new Vec3(Mathf.Sin(y) * Mathf.Cos(p), -Mathf.Sin(p), Mathf.Cos(y) * Mathf.Cos(p)).Normalized;
         }
 
         /// <summary>Состояние отсчёта перезарядки по действиям атакующего.</summary>

@@ -60,7 +60,7 @@ namespace Zendenia.Tests.Client
 
             // Killed: the death screen shows until its button brings the player back.
             server.Runtime.Players.Get(me.PlayerId).Body.Hp = 5f;
-            sokol.Command("CmdAttack", w => { w.WriteVarInt(0); w.WriteFloat(180f); w.WriteFloat(-5f); });
+            sokol.Command("CmdAttack", w => { w.WriteVarInt(0); w.WriteFloat(180f); w.WriteFloat(5f); });
             server.Frames(4);
             Assert.True(me.IsDead);
             CanvasGroup death = DeathScreenUI.Instance.GetComponent<CanvasGroup>();

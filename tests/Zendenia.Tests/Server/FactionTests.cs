@@ -155,7 +155,7 @@ namespace Zendenia.Tests.Server
                 Vector3 eye = me.Player.transform.position + new Vector3(0f, 1.62f, 0f);
                 float dx = npc.pos.X - eye.x, dz = npc.pos.Z - eye.z;
                 float yaw = Mathf.Atan2(dx, dz) * Mathf.Rad2Deg;
-                float pitch = Mathf.Atan2(1.2f - eye.y, Mathf.Sqrt(dx * dx + dz * dz)) * Mathf.Rad2Deg;
+                float pitch = Mathf.Atan2(eye.y - 1.2f, Mathf.Sqrt(dx * dx + dz * dz)) * Mathf.Rad2Deg;
                 me.Command("CmdAttack", w => { w.WriteVarInt(0); w.WriteFloat(yaw); w.WriteFloat(pitch); });
                 server.Frames(7);
             }

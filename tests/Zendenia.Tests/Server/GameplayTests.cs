@@ -150,10 +150,13 @@ namespace Zendenia.Tests.Server
             server.Console($"tp {bid} 300 0 301.2");
             server.Frames(2);
 
-            // The starter knife sits in quick slot 0.
+            // The starter knife sits in quick slot 0: the view tilted down at the chest hits, over the head misses.
             Attack(server, a, 0, Feet(b.Player));
             Assert.Equal(100f - ItemCatalog.Get(ItemCatalog.Knife).Damage, Record(server, b).Body.Hp, 1);
             Assert.True(a.Last<CombatEventMessage>().Hit);
+            Attack(server, a, 0, Feet(b.Player), 2.6f);
+            Assert.False(a.Last<CombatEventMessage>().Hit);
+            Assert.Equal(100f - ItemCatalog.Get(ItemCatalog.Knife).Damage, Record(server, b).Body.Hp, 1);
 
             // A revolver fires only after a timed reload from the reserve.
             server.Console($"give {a.Player.PlayerId} revolver 1");
@@ -175,7 +178,8 @@ namespace Zendenia.Tests.Server
             Attack(server, a, 1, Feet(b.Player));
             Assert.Equal(before - 22f, Record(server, b).Body.Hp, 1);
 
-            // God mode and a party with friendly fire off both keep the hp.
+            // God mode and a party with friendly fire off both keep the hp (a bleed from the hits above is stopped first).
+            TraumaSystem.CureAll(Record(server, b).Body);
             before = Record(server, b).Body.Hp;
             server.Console($"god {bid}");
             Attack(server, a, 1, Feet(b.Player));
@@ -514,17 +518,20 @@ namespace Zendenia.Tests.Server
 
         static Vec3 Feet(Zendenia.Net.Adapters.PlayerNet net) => Zendenia.Net.Adapters.PlayerNet.ToVec3(net.transform.position);
 
-        /// <summary>Aims from the attacker's eyes at the target's chest and attacks with a quick slot.</summary>
-        static void Attack(TestServer server, RemotePlayer attacker, int quick, Vec3 target) => Attack(server, attacker, quick, () => target);
+        /// <summary>
+        /// Aims from the attacker's eyes at a point above the target's feet (its chest unless told) and
+        /// attacks with a quick slot. A positive pitch looks down, as the client's view does.
+        /// </summary>
+        static void Attack(TestServer server, RemotePlayer attacker, int quick, Vec3 target, float height = 1.1f) => Attack(server, attacker, quick, () => target, height);
 
-        static void Attack(TestServer server, RemotePlayer attacker, int quick, Func<Vec3> targetNow)
+        static void Attack(TestServer server, RemotePlayer attacker, int quick, Func<Vec3> targetNow, float height = 1.1f)
         {
             server.Frames(20);
             Vec3 target = targetNow();
             Vec3 eye = Feet(attacker.Player) + new Vec3(0f, 1.62f, 0f);
-            Vec3 to = target + new Vec3(0f, 1.1f, 0f) - eye;
+            Vec3 to = target + new Vec3(0f, height, 0f) - eye;
             float yaw = Mathf.Atan2(to.X, to.Z) * Mathf.Rad2Deg;
-            float pitch = Mathf.Atan2(to.Y, Mathf.Sqrt(to.X * to.X + to.Z * to.Z)) * Mathf.Rad2Deg;
+            float pitch = -Mathf.Atan2(to.Y, Mathf.Sqrt(to.X * to.X + to.Z * to.Z)) * Mathf.Rad2Deg;
             attacker.Command("CmdAttack", w => { w.WriteVarInt(quick); w.WriteFloat(yaw); w.WriteFloat(pitch); });
             server.Frames(2);
         }
