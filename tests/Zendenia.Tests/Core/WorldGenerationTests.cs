@@ -41,15 +41,21 @@ namespace Zendenia.Tests.Core
                 }
             Assert.True(buildings > 0 && props > 0 && boxes > 0, $"b{buildings} p{props} c{boxes}");
 
-            // Buildings' loot points reach their chunks.
-            bool lootIndoors = false;
-            for (int x = -12; x <= 12 && !lootIndoors; x++)
-                for (int z = -12; z <= 12 && !lootIndoors; z++)
+            // Every building's loot points are in the loot of the chunk that owns it, once: the start
+            // village's and the districts' as well as the settlements'.
+            int points = 0;
+            for (int x = -3; x <= 3; x++)
+                for (int z = -3; z <= 3; z++)
                 {
                     ChunkLayout c = CityGenerator.GenerateChunk(Seed, x, z);
-                    lootIndoors = c.LootPoints.Exists(l => c.Buildings.Exists(b => b.Bounds.Contains(l.Position)));
+                    foreach (BuildingRecord b in c.OwnedBuildings)
+                        foreach (LootPoint l in b.LootPoints)
+                        {
+                            Assert.Single(c.LootPoints.FindAll(p => p.Equals(l)));
+                            points++;
+                        }
                 }
-            Assert.True(lootIndoors, "no loot point inside a building");
+            Assert.True(points > 0, "no building with loot points");
         }
 
         [Fact]

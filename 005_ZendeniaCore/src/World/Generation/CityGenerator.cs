@@ -154,6 +154,8 @@ namespace Zendenia.Core.World.Generation
             CheckpointGen.Collect(seed, chunk, chunkRect, minX, minZ, maxX, maxZ, treeClearanceProps);
             StartFenceGen.Collect(seed, chunk, chunkRect, minX, minZ, maxX, maxZ, treeClearanceProps);
             StartVillageGen.Collect(seed, chunk, chunkRect, minX, minZ, maxX, maxZ, treeClearanceBuildings, treeClearanceProps);
+            // Every building's loot points, whichever layer made it, go to the one chunk that owns it.
+            for (Int32 i = 0; i < chunk.OwnedBuildings.Count; i++) chunk.LootPoints.AddRange(chunk.OwnedBuildings[i].LootPoints);
             // Road decor is added before DedupeLamps so road lamps take part in the 12 m spacing.
             NatureGen.AddRoadDecor(seed, chunkX, chunkZ, ChunkSize, chunk.RoadCells, chunk);
             DedupeLamps(seed, chunkX, chunkZ, chunk);

@@ -282,8 +282,6 @@ namespace Zendenia.Core.World.Generation
                 // and trees.
                 record.Yard = pb.Footprint.Expanded(rng.Range(2, 4));
                 settlement.Buildings.Add(record);
-                // The building's loot points reach the chunks through the settlement's loot.
-                settlement.Loot.AddRange(record.LootPoints);
             }
         }
 
