@@ -625,6 +625,11 @@ namespace Zendenia.Server.Commands
                 {
                     case "list":
                     case "список":
+                        if (!Houses.Ownership.HasAccess(house, record.Id))
+                        {
+                            return Fail("Хранилище не найдено.", out reply);
+                        }
+
                         return List(container, out reply);
                     case "put":
                     case "положить":
@@ -782,7 +787,7 @@ namespace Zendenia.Server.Commands
                 "/stall view <hid> <sid> | " +
                 "/stall list <hid> <sid> <slot> <invSlot> <count> <price> [ticket|ammo] | " +
                 "/stall unlist <hid> <sid> <slot> | " +
-                "/stall buy <hid> <sid> <slot> | /stall collect <hid>";
+                "/stall buy <hid> <sid> <slot> [version] | /stall collect <hid>";
             public override string Description =>
                 "Уличная лавка: офлайн-продажа вещей за талоны или патроны.";
 
@@ -899,14 +904,20 @@ namespace Zendenia.Server.Commands
                             return Fail(Usage, out reply);
                         }
 
-                        // As with storage, the version passed is the stall's current one, read
-                        // server-side during this call.
+                        // The version shown by /stall view may be given; without it, the stall's
+                        // current one, read server-side during this call, is passed.
+                        uint expectedVersion = stall.Version;
+                        if (args.Length > 4 && !uint.TryParse(args[4], NumberStyles.None, CultureInfo.InvariantCulture, out expectedVersion))
+                        {
+                            return Fail(Usage, out reply);
+                        }
+
                         if (!Houses.Ownership.TryBuyFromStall(
                                 record,
                                 house.Id,
                                 stall.Id,
                                 slot,
-                                stall.Version,
+                                expectedVersion,
                                 out string failure))
                         {
                             return Fail(failure, out reply);

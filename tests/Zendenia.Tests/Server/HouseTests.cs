@@ -208,6 +208,9 @@ namespace Zendenia.Tests.Server
             Assert.Contains("взято 2", Say(server, anna, $"/store take {house.Id} {crate.Id} 0 2"));
             Assert.Equal(6, Count(server, anna, "nails"));
             Assert.Contains("×4", Say(server, anna, $"/store list {house.Id} {crate.Id}"));
+            // Someone with no access to the house does not see what it keeps.
+            RemotePlayer bob = server.Enter("Bob");
+            Assert.DoesNotContain("×4", Say(server, bob, $"/store list {house.Id} {crate.Id}"));
         }
 
         static ContainerStateMessage OpenContainer(TestServer server, RemotePlayer player, int houseId, int containerId)
@@ -274,6 +277,9 @@ namespace Zendenia.Tests.Server
             Assert.Contains("Покупка совершена", Cmd(server, bob, "CmdStallBuy", buy(0, view.Version)));
             Assert.Equal(1, Count(server, bob, "canned"));
             Assert.Equal(bobTickets - 100, Count(server, bob, "ticket"));
+
+            // A buy made on an older view of the stall is refused, by the window and by the command alike.
+            Assert.Contains("изменилась", Say(server, bob, $"/stall buy {house.Id} {stall.Id} 2 {view.Version}"));
 
             // Control point 2 held by the Order, whose ally Anna is: the 5 % tax is cut to 3.
             server.Console($"set_rep {anna.Player.PlayerId} order 1000");
