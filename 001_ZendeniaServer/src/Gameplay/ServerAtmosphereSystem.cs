@@ -303,7 +303,7 @@ namespace Zendenia.Server.Gameplay
             {
                 Id = id, Role = PatrolRole.Melee, Inside = false,
                 Route = route, Next = 1, Position = route[0], Mode = PatrolMode.Patrol, Garrison = true,
-                Hp = PatrolMaxHp,
+                Hp = PatrolMaxHp, HomeRoute = route,
             });
         }
 
@@ -745,7 +745,7 @@ namespace Zendenia.Server.Gameplay
                     // A restored patrol restarts at its first route point. The broadcast is sent
                     // at once so clients see it reappear before the regular 0.2 s snapshot.
                     patrol.Position = patrol.Route.Length > 0 ? patrol.Route[0] : patrol.Position;
-                    patrol.Next = 1;
+                    patrol.Next = patrol.Route.Length > 1 ? 1 : 0;
                     BroadcastState();
                 }
                 PlayerNet target = ResolveChaseTarget(patrol);
@@ -1852,6 +1852,8 @@ namespace Zendenia.Server.Gameplay
                     break;
                 PatrolAgent victim = patrols[bestIndex];
                 victim.DownUntilDay = gameDay + 1;
+                if (victim.Garrison)
+                    victim.RespawnAt = scanTime + 180f;
                 victim.TargetPlayerId = 0;
                 victim.Mode = PatrolMode.Patrol;
             }
@@ -2069,7 +2071,9 @@ namespace Zendenia.Server.Gameplay
                 // Regular routes are rebuilt from the patrol id, not from the index used when the
                 // patrol was added. A returning patrol may get a different route from before.
                 // Squad members removed during the raid are skipped.
-                patrol.Route = BuildPatrolRoute(patrol.Inside, patrol.Id);
+                patrol.Route = patrol.Garrison && patrol.HomeRoute != null
+                    ? patrol.HomeRoute
+                    : BuildPatrolRoute(patrol.Inside, patrol.Id);
                 patrol.Next = 0;
                 patrol.Mode = PatrolMode.Patrol;
                 patrol.TargetPlayerId = 0;
@@ -2135,6 +2139,7 @@ namespace Zendenia.Server.Gameplay
             public float FarSeconds;
             public short Hp;
             public bool Garrison;
+            public Vec3[] HomeRoute;
             public float RespawnAt;
             public Vec3[] Route = Array.Empty<Vec3>();
         }

@@ -211,6 +211,23 @@ namespace Zendenia.Tests.Server
         }
 
         [Fact]
+        public void GarrisonPatrolsDownedInASkirmishReturnToTheSquare()
+        {
+            using var server = new TestServer();
+            var watcher = server.Enter("Volkov");
+            var square = new Vec3(94f, 0f, 79f);
+            int[] garrison = watcher.Last<AtmosphereStateMessage>().Patrols
+                .Where(p => Vec3.Distance(new Vec3(p.Position.x, 0f, p.Position.z), square) < 12f).Select(p => p.Id).ToArray();
+            Assert.Equal(2, garrison.Length);
+
+            server.Runtime.Atmosphere.ApplySkirmishPatrolLosses(square, 12f, 2);
+            server.Frames(2);
+            Assert.DoesNotContain(watcher.Last<AtmosphereStateMessage>().Patrols, p => garrison.Contains(p.Id));
+            // They come back on their own 180 s timer, on the square.
+            Assert.True(server.RunUntil(() => garrison.All(id => watcher.Last<AtmosphereStateMessage>().Patrols.Any(p => p.Id == id)), 400, 0.5f));
+        }
+
+        [Fact]
         public void CaptureSpeedIsCappedAtThreeAndADefenderResetsIt()
         {
             var point = new ControlPointRecord { cpId = 1 };
