@@ -237,7 +237,7 @@ namespace Zendenia.Server.Gameplay
             Vec3 point = ground + forward * 2.8f;
             point.Y = 0.05f;
             if (GameWorld.Collision.IsBlocked(point, 0.40f, 1.8f) ||
-                runtime.Houses.Ownership.IsPointClaimed(point))
+                (runtime.Houses != null && runtime.Houses.Ownership.IsPointClaimed(point)))
             {
                 // This fallback, 1.8 m along +X, is used when the spot ahead is blocked or
                 // claimed.
