@@ -385,7 +385,7 @@ namespace Zendenia.Net.Adapters
             {
                 return;
             }
-            if (float.IsNaN(sentYaw) || float.IsNaN(sentPitch))
+            if (float.IsNaN(sentYaw) || float.IsNaN(sentPitch) || float.IsInfinity(sentYaw))
             {
                 return;
             }
@@ -1139,7 +1139,7 @@ namespace Zendenia.Net.Adapters
             {
                 return;
             }
-            if (float.IsNaN(sentYaw) || float.IsNaN(sentPitch))
+            if (float.IsNaN(sentYaw) || float.IsNaN(sentPitch) || float.IsInfinity(sentYaw))
             {
                 return;
             }
