@@ -402,7 +402,7 @@ namespace Zendenia.Client.Bootstrap
 
         private static string DownloadUrl(string relative, string version)
         {
-            string escaped = UnityWebRequest.EscapeURL(relative).Replace("%2F", "/");
+            string escaped = Uri.EscapeDataString(relative).Replace("%2F", "/");
             return BaseUrl + escaped + "?v=" + UnityWebRequest.EscapeURL(version ?? string.Empty);
         }
 

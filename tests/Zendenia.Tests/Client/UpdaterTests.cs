@@ -78,9 +78,11 @@ namespace Zendenia.Tests.Client
             Directory.CreateDirectory(Path.Combine(site, "Zendenia_Data", "Managed"));
             File.WriteAllBytes(Path.Combine(site, "Zendenia_Data", "app.info"), info);
             File.WriteAllBytes(Path.Combine(site, "Zendenia_Data", "Managed", "Game.dll"), game);
+            File.WriteAllBytes(Path.Combine(site, "Zendenia_Data", "Managed", "Game Data.dll"), game);
             string manifest = "{\"version\":\"1.2.3\",\"files\":["
                 + $"{{\"path\":\"Zendenia_Data/app.info\",\"size\":{info.Length},\"sha256\":\"{Sha(info)}\"}},"
-                + $"{{\"path\":\"Zendenia_Data\\\\Managed\\\\Game.dll\",\"size\":{game.Length},\"sha256\":\"{Sha(game).ToUpperInvariant()}\"}}]}}";
+                + $"{{\"path\":\"Zendenia_Data\\\\Managed\\\\Game.dll\",\"size\":{game.Length},\"sha256\":\"{Sha(game).ToUpperInvariant()}\"}},"
+                + $"{{\"path\":\"Zendenia_Data/Managed/Game Data.dll\",\"size\":{game.Length},\"sha256\":\"{Sha(game)}\"}}]}}";
             File.WriteAllText(Path.Combine(site, "manifest.json"), manifest);
             using var web = new FolderServer(site);
             // The base address is the updater's own setting; the temporary folder the test's.
@@ -96,9 +98,10 @@ namespace Zendenia.Tests.Client
                 using var server = new TestServer(root: root, client: true);
                 Assert.True(server.RunUntil(() => Waited() && Shows("сборка 1.2.3"), 4000), "no manifest");
                 Assert.True(server.RunUntil(() => Waited() && Shows("Не удалось применить обновление"), 4000));
-                // Only the changed file was fetched; it passed its hash check and waits in the stage.
+                // Only the changed files were fetched, a name with a space too; they passed their hash check and wait in the stage.
                 Assert.DoesNotContain("Zendenia_Data/app.info", web.Requests);
                 Assert.Contains("Zendenia_Data/Managed/Game.dll", web.Requests);
+                Assert.Contains("Zendenia_Data/Managed/Game Data.dll", web.Requests);
                 Assert.Equal(game, File.ReadAllBytes(Path.Combine(stage, "payload", "Zendenia_Data", "Managed", "Game.dll")));
                 Assert.Equal(manifest, File.ReadAllText(Path.Combine(stage, "payload", ".zendenia-build.json")));
                 Assert.Equal(new[] { "Zendenia_Data/level0" }, File.ReadAllLines(Path.Combine(stage, "delete-list.txt")));
