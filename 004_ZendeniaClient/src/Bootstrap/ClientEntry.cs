@@ -342,6 +342,7 @@ namespace Zendenia.Client.Bootstrap
             if (!NetworkClient.ready)
             {
                 Debug.LogError("[Client] NetworkClient не перешёл в ready — спавн отменён.");
+                DisconnectToMenu();
                 yield break;
             }
             NetworkClient.AddPlayer();
