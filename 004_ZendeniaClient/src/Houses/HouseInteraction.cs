@@ -199,7 +199,7 @@ namespace Zendenia.Client.Houses
                 toastGroup.alpha = 0f;
             }
 
-            if (local is null)
+            if (local == null)
             {
                 // Looked up lazily because the local player may spawn after this component exists.
                 local = NetworkClient.localPlayer != null ? NetworkClient.localPlayer.GetComponent<PlayerNet>() : null;
@@ -623,7 +623,12 @@ namespace Zendenia.Client.Houses
             // cancelled or no longer held.
             if (!string.IsNullOrEmpty(forcedItem))
             {
-                return HasItem(forcedItem) ? forcedItem : string.Empty;
+                if (HasItem(forcedItem))
+                {
+                    return forcedItem;
+                }
+
+                forcedItem = string.Empty;
             }
 
             InventoryUI inventory = InventoryUI.Instance;
