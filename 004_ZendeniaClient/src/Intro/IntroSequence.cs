@@ -119,6 +119,7 @@ namespace Zendenia.Client.Intro
             // Живой дождь и пепел-снег — процедурная иллюзия движения.
             RectTransform rainRt = UiFactory.CreateRect(canvas.transform, "Rain");
             UiFactory.Stretch(rainRt, 0f);
+            rainRt.gameObject.SetActive(false);
             rain = rainRt.gameObject.AddComponent<AshRainGraphic>();
             rain.Rain = true;
             rain.Count = 180;
@@ -127,9 +128,11 @@ namespace Zendenia.Client.Intro
             rain.SizeMax = 1.8f;
             rain.SpeedMin = 0.1f;
             rain.SpeedMax = 0.22f;
+            rainRt.gameObject.SetActive(true);
 
             RectTransform ashRt = UiFactory.CreateRect(canvas.transform, "Ash");
             UiFactory.Stretch(ashRt, 0f);
+            ashRt.gameObject.SetActive(false);
             ash = ashRt.gameObject.AddComponent<AshRainGraphic>();
             ash.Rain = false;
             ash.Count = 120;
@@ -138,6 +141,7 @@ namespace Zendenia.Client.Intro
             ash.SizeMax = 3.4f;
             ash.SpeedMin = 0.02f;
             ash.SpeedMax = 0.07f;
+            ashRt.gameObject.SetActive(true);
 
             // Затемнение, чтобы текст читался поверх живого фона.
             Image vignette = UiFactory.CreatePanel(canvas.transform, "Vignette", new Color(0f, 0f, 0f, 0.35f));
