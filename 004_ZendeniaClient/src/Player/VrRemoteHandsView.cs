@@ -41,9 +41,9 @@ namespace Zendenia.Client.Player
                 return;
             }
 
-            // `is null` tests the plain reference: the lookup repeats until a rig is found, then
-            // is cached.
-            if (rig is null)
+            // `== null` also treats a destroyed rig as missing: the lookup repeats until a live rig
+            // is found, then is cached.
+            if (rig == null)
             {
                 rig = PlayerVisualFactory.GetRig(transform);
             }
