@@ -205,6 +205,7 @@ namespace Zendenia.Client.Player
             if (fpModel == null) return;
             fpMuzzle = fpModel.transform.Find("Muzzle")?.gameObject;
             ApplyMuzzleFlash(fpMuzzle, false);
+            if (builtWeapon == "flashlight") fpFlashlight = CreateFlashlightLight(fpModel);
         }
 
         /// <summary>
