@@ -136,7 +136,7 @@ namespace Zendenia.Client.UI
             version = message.Version; slots = message.Slots ?? Array.Empty<NetItemStack>();
             open = true; SetVisible(true);
             Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
-            local ??= Mirror.NetworkClient.localPlayer != null ? Mirror.NetworkClient.localPlayer.GetComponent<PlayerNet>() : null;
+            if (local == null) local = Mirror.NetworkClient.localPlayer != null ? Mirror.NetworkClient.localPlayer.GetComponent<PlayerNet>() : null;
             // Asks for a fresh inventory. The answer raises InventoryUpdated, which refreshes only
             // while the window is open.
             local?.SendInventoryRequest();
@@ -164,7 +164,7 @@ namespace Zendenia.Client.UI
 
         private void Refresh()
         {
-            local ??= Mirror.NetworkClient.localPlayer != null ? Mirror.NetworkClient.localPlayer.GetComponent<PlayerNet>() : null;
+            if (local == null) local = Mirror.NetworkClient.localPlayer != null ? Mirror.NetworkClient.localPlayer.GetComponent<PlayerNet>() : null;
             // Without a local player, nothing is redrawn.
             if (local == null) return;
             int capacity = local.InvCapacity;
