@@ -318,6 +318,10 @@ namespace Zendenia.Client.UI
             // QuestId 0 means the server has no offer.
             hasOffer = message.Quest.QuestId != 0;
             questAcceptButton.interactable = hasOffer && activeQuestId == 0;
+            if (!hasOffer)
+            {
+                return;
+            }
             // The offer is recast as a QuestStateMessage so RenderQuest can draw it. Progress
             // stays at its default 0, so an item goal shows as "×N" and a raid goal as "0/N".
             var state = new QuestStateMessage
