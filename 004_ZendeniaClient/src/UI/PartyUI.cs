@@ -316,7 +316,7 @@ namespace Zendenia.Client.UI
             // Zeroing the timer also stops the Update countdown and makes HasPendingInvite false.
             inviteTimer = 0f;
 
-            // The cursor is relocked only when none of the four windows checked by AnyWindowOpen
+            // The cursor is relocked only when none of the windows checked by AnyWindowOpen
             // is open. Otherwise the cursor is left free for that window.
             if (restoreCursor && !AnyWindowOpen())
             {
@@ -330,7 +330,10 @@ namespace Zendenia.Client.UI
             return InventoryUI.IsOpen
                 || ContainerWindowUI.IsOpen
                 || StallWindowUI.IsOpen
-                || TradeWindowUI.IsOpen;
+                || TradeWindowUI.IsOpen
+                || RadioPanelUI.IsOpen
+                || FactionPanelUI.IsOpen
+                || CraftingUI.IsOpen;
         }
 
         private void RebuildRoster()
