@@ -43,9 +43,9 @@ namespace Zendenia.Client.World
                 prompt.text = string.Empty;
                 return;
             }
-            // Looks up the local player only while nothing is cached, retrying each frame until a
+            // Looks up the local player only while nothing live is cached, retrying each frame until a
             // player exists.
-            if (ReferenceEquals(local, null))
+            if (local == null)
                 local = Mirror.NetworkClient.localPlayer != null ? Mirror.NetworkClient.localPlayer.GetComponent<PlayerNet>() : null;
             if (local == null)
             {
