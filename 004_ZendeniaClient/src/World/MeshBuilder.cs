@@ -286,7 +286,7 @@ namespace Zendenia.Client.World
                 float midX = (x0 + x1) * 0.5f;
                 Vector3 r0 = new Vector3(midX, topY, eaveZ0);
                 Vector3 r1 = new Vector3(midX, topY, eaveZ1);
-                AddQuad(r0, r1, e01, e00, 0.4f);
+                AddQuad(r1, r0, e00, e01, 0.4f);
                 AddQuad(r0, r1, e10, e11, 0.4f);
                 AddTriangle(r0, e10, e00, Normal(r0, e10, e00), 0.4f);
                 AddTriangle(r1, e01, e11, Normal(r1, e01, e11), 0.4f);
