@@ -65,8 +65,8 @@ namespace Zendenia.Client.World
                     if (p00.y < 0.05f && p10.y < 0.05f && p11.y < 0.05f && p01.y < 0.05f) { continue; }
                     // Each triangle takes its normal from its own corners, giving per-triangle
                     // flat shading.
-                    builder.AddTriangle(p00, p10, p11, Normal(p00, p10, p11), 0.4f);
-                    builder.AddTriangle(p00, p11, p01, Normal(p00, p11, p01), 0.4f);
+                    builder.AddTriangle(p00, p11, p10, Normal(p00, p11, p10), 0.4f);
+                    builder.AddTriangle(p00, p01, p11, Normal(p00, p01, p11), 0.4f);
                 }
             }
 
