@@ -98,7 +98,7 @@ namespace Zendenia.Client.World
                 canopy.transform.SetParent(view.Root.transform, false);
                 canopy.transform.localPosition = new Vector3(0f, 2.4f, 0.85f);
                 canopy.transform.localScale = new Vector3(2.8f, 0.1f, 1.9f);
-                canopy.transform.rotation = Quaternion.Euler(-4f, 0f, 0f);
+                canopy.transform.localRotation = Quaternion.Euler(-4f, 0f, 0f);
                 StripCollider(canopy);
                 Paint(canopy, TentMaterial());
 
