@@ -56,6 +56,7 @@ namespace Zendenia.Core.Combat
 
             float best = maxDistance;
             hit.Distance = maxDistance;
+            hit.Point = origin + dir * maxDistance;
 
             // The wall distance becomes the bound, so any target behind the wall fails the d >=
             // best test.
@@ -155,6 +156,7 @@ namespace Zendenia.Core.Combat
             float bh = 2f * (ox * d.X + oz * d.Z);
             float c = ox * ox + oz * oz - radius * radius;
 
+            bool found = false;
             if (a > 1e-7f)
             {
                 float disc = bh * bh - 4f * a * c;
@@ -163,10 +165,10 @@ namespace Zendenia.Core.Combat
                     float sq = (float)System.Math.Sqrt(disc);
                     float t0 = (-bh - sq) / (2f * a);
                     float t1 = (-bh + sq) / (2f * a);
-                    // t0 is the nearer root and is tried first. A root whose height falls outside
-                    // the segment falls through to the sphere tests.
+                    // t0 is the nearer root and is tried first. Otherwise t1 and the sphere tests
+                    // are all tried and the nearest accepted distance is kept.
                     if (TryAccept(t0, origin, d, bottom, top, maxDistance, ref distance)) return true;
-                    if (TryAccept(t1, origin, d, bottom, top, maxDistance, ref distance)) return true;
+                    found = TryAccept(t1, origin, d, bottom, top, maxDistance, ref distance);
                 }
             }
             else if (c <= 0f)
@@ -181,9 +183,9 @@ namespace Zendenia.Core.Combat
             }
 
             // Полусферы сверху и снизу.
-            if (RaySphere(origin, d, new Vec3(feet.X, top, feet.Z), radius, maxDistance, out float s0)) { distance = s0; return true; }
-            if (RaySphere(origin, d, new Vec3(feet.X, bottom, feet.Z), radius, maxDistance, out float s1)) { distance = s1; return true; }
-            return false;
+            if (RaySphere(origin, d, new Vec3(feet.X, top, feet.Z), radius, maxDistance, out float s0) && (!found || s0 < distance)) { distance = s0; found = true; }
+            if (RaySphere(origin, d, new Vec3(feet.X, bottom, feet.Z), radius, maxDistance, out float s1) && (!found || s1 < distance)) { distance = s1; found = true; }
+            return found;
         }
 
         /// <summary>

@@ -156,6 +156,8 @@ namespace Zendenia.Tests.Server
             Assert.True(a.Last<CombatEventMessage>().Hit);
             Attack(server, a, 0, Feet(b.Player), 2.6f);
             Assert.False(a.Last<CombatEventMessage>().Hit);
+            // A swing that meets nothing ends at its reach in front of the attacker.
+            Assert.InRange(a.Last<CombatEventMessage>().End.z, 300.5f, 301.5f);
             Assert.Equal(100f - ItemCatalog.Get(ItemCatalog.Knife).Damage, Record(server, b).Body.Hp, 1);
 
             // A revolver fires only after a timed reload from the reserve.
