@@ -387,19 +387,26 @@ namespace Zendenia.Core.World.Generation
         }
 
         /// <summary>
-        /// Three walls are solid. The +X wall leaves a 1.7-wide doorway centred on z. A 0.18 roof
-        /// slab sits at the top of the walls.
+        /// Three walls are solid. The +X wall (the +Z wall when sideways, with the extents swapped)
+        /// leaves a 1.7-wide doorway centred on the prop. A 0.18 roof slab sits at the top of the
+        /// walls.
         /// </summary>
         private static void AddHollowBox(List<Aabb> boxes, float x, float z, float sizeX, float sizeZ, float height, bool sideways, float wall)
         {
             float halfX = sizeX * 0.5f, halfZ = sizeZ * 0.5f;
-            boxes.Add(Box(x - halfX, 0f, z - halfZ, x + halfX, height, z - halfZ + wall));
-            boxes.Add(Box(x - halfX, 0f, z + halfZ - wall, x + halfX, height, z + halfZ));
-            boxes.Add(Box(x - halfX, 0f, z - halfZ, x - halfX + wall, height, z + halfZ));
+            AddLocal(boxes, x, z, -halfX, 0f, -halfZ, halfX, height, -halfZ + wall, sideways);
+            AddLocal(boxes, x, z, -halfX, 0f, halfZ - wall, halfX, height, halfZ, sideways);
+            AddLocal(boxes, x, z, -halfX, 0f, -halfZ, -halfX + wall, height, halfZ, sideways);
             float doorHalf = 0.85f;
-            boxes.Add(Box(x + halfX - wall, 0f, z - halfZ, x + halfX, height, z - doorHalf));
-            boxes.Add(Box(x + halfX - wall, 0f, z + doorHalf, x + halfX, height, z + halfZ));
-            boxes.Add(Box(x - halfX, height, z - halfZ, x + halfX, height + 0.18f, z + halfZ));
+            AddLocal(boxes, x, z, halfX - wall, 0f, -halfZ, halfX, height, -doorHalf, sideways);
+            AddLocal(boxes, x, z, halfX - wall, 0f, doorHalf, halfX, height, halfZ, sideways);
+            AddLocal(boxes, x, z, -halfX, height, -halfZ, halfX, height + 0.18f, halfZ, sideways);
+        }
+
+        private static void AddLocal(List<Aabb> boxes, float x, float z, float a0, float y0, float b0, float a1, float y1, float b1, bool sideways)
+        {
+            if (sideways) boxes.Add(Box(x + b0, y0, z + a0, x + b1, y1, z + a1));
+            else boxes.Add(Box(x + a0, y0, z + b0, x + a1, y1, z + b1));
         }
 
         /// <summary>
