@@ -59,11 +59,13 @@ namespace Zendenia.Client.UI
 
             var ash = UiFactory.CreateRect(root, "Ash");
             UiFactory.Stretch(ash, 0f);
+            ash.gameObject.SetActive(false);
             var ashRain = ash.gameObject.AddComponent<AshRainGraphic>();
             ashRain.Count = 90;
             ashRain.color = new Color(0.78f, 0.74f, 0.68f, 0.22f);
             ashRain.SpeedMin = 0.015f;
             ashRain.SpeedMax = 0.05f;
+            ash.gameObject.SetActive(true);
 
             // Тень под городом: текст левой колонки читается, силуэт остаётся виден.
             var shade = UiFactory.CreatePanel(root, "BottomShade", new Color(0f, 0f, 0f, 0.55f));
