@@ -9,15 +9,15 @@ using Zendenia.Core.World.Generation;
 
 namespace Zendenia.Core.Services
 {
-    // §12: дом — ровно одна укреплённая дверь. Владелец — кто её установил. Закрытая
+    // Дом — ровно одна укреплённая дверь. Владелец — кто её установил. Закрытая
     // дверь защищает интерьер клиентской физикой.
     public sealed class OwnershipService
     {
-        public const int MaxHousesPerPlayer = 3;        // §12.3
-        public const int MaxStructuresPerHouse = 6;     // §12.4
-        public const int MaxGuestsPerHouse = 3;         // §12.5
-        public const float ClaimRange = 2f;          // §12: игрок у дверного проёма
-        public const float StructureRadius = 8f;     // §12.4: отступ от границ дома
+        public const int MaxHousesPerPlayer = 3;
+        public const int MaxStructuresPerHouse = 6;
+        public const int MaxGuestsPerHouse = 3;
+        public const float ClaimRange = 2f;          // Игрок у дверного проёма
+        public const float StructureRadius = 8f;     // Отступ от границ дома
         /// <summary>
         /// Used both as the door collider depth and as the outdoor structure clearance around the
         /// walls.
@@ -146,10 +146,10 @@ namespace Zendenia.Core.Services
             return result;
         }
 
-        // §12.1: владелец дома.
+        // Владелец дома.
         public bool IsOwner(HouseRecord house, int playerId) => house != null && house.OwnerId == playerId;
 
-        // §12: доступ = лагерный дом (для всех), владелец, гость (до 3, §12.5) или член группы через GroupAccessHook.
+        // Доступ = лагерный дом (для всех), владелец, гость (до 3) или член группы через GroupAccessHook.
         public bool HasAccess(HouseRecord house, int playerId)
         {
             // Ids of zero or below are denied before the camp rule, so even camp houses need a
@@ -167,10 +167,10 @@ namespace Zendenia.Core.Services
             return GroupAccessHook != null && GroupAccessHook(house, playerId);
         }
 
-        // §12.2: каждый следующий дом требует дверь ступенью выше.
+        // Каждый следующий дом требует дверь ступенью выше.
         public static int RequiredDoorTier(int alreadyOwned) => System.Math.Min(3, alreadyOwned + 1);
 
-        // §12.2: лимит хранилищ дома — 4 плюс 2 за каждую ступень двери.
+        // Лимит хранилищ дома — 4 плюс 2 за каждую ступень двери.
         public int MaxContainersFor(int doorTier) => 4 + System.Math.Max(1, System.Math.Min(3, doorTier)) * 2;
 
         public bool TryClaim(PlayerRecord player, BuildingRecord building, int doorwayIndex,
@@ -209,7 +209,7 @@ namespace Zendenia.Core.Services
             InventoryData inventory = inventories.Ensure(player);
             if (inventory == null) { error = "Профиль не найден."; return false; }
 
-            // §12.1: нужна укреплённая дверь — указанная или первая подходящая из инвентаря.
+            // Нужна укреплённая дверь — указанная или первая подходящая из инвентаря.
             if (string.IsNullOrEmpty(doorItemId))
             {
                 doorItemId = FindBestDoor(inventory, requiredTier);
@@ -223,7 +223,7 @@ namespace Zendenia.Core.Services
             }
             int tier = HouseItems.DoorTierOf(doorItemId);
             if (tier <= 0) { error = "Этот предмет не является дверью."; return false; }
-            // §12.3: дверь должна быть не ниже требуемой ступени.
+            // Дверь должна быть не ниже требуемой ступени.
             if (tier < requiredTier)
             { error = $"Для {Ordinal(ownedBefore + 1)} дома нужна укреплённая дверь {Roman(requiredTier)} (дверь {Roman(tier)} не подходит)."; return false; }
 
@@ -277,7 +277,7 @@ namespace Zendenia.Core.Services
             return true;
         }
 
-        // §12.4: лагерный дом открыт для всех, дверь ему выдаёт сам мир.
+        // Лагерный дом открыт для всех, дверь ему выдаёт сам мир.
         // tier 1-3 — ступень двери; doorOpen — начальное состояние двери.
         public HouseRecord AddPublicHouse(BuildingRecord building, string ownerName, int doorTier = 1, bool doorOpen = true)
         {
@@ -323,8 +323,8 @@ namespace Zendenia.Core.Services
             return byBuilding.TryGetValue(buildingId, out HouseRecord h) ? h : null;
         }
 
-        // §12: снести дом — не возвращается даже дверь.
-        // §12.4: лагерный дом (OwnerId=0, создан автообустройством) может снести только admin.
+        // Снести дом — не возвращается даже дверь.
+        // Лагерный дом (OwnerId=0, создан автообустройством) может снести только admin.
         public bool TryUnclaim(PlayerRecord actor, bool admin, int houseId,
             out HouseRecord removed, out string error)
         {
@@ -357,10 +357,10 @@ namespace Zendenia.Core.Services
             error = string.Empty;
             if (!houses.TryGetValue(houseId, out HouseRecord house))
             { error = $"Дом #{houseId} не найден."; return false; }
-            // §12.5: открыть может владелец или гость — не любой игрок.
+            // Открыть может владелец или гость — не любой игрок.
             if (player == null || !HasAccess(house, player.Id))
             { error = "Дверь заперта. Открыть её может только владелец или гость."; return false; }
-            // §12: сломанную дверь нельзя переключать, пока её не починят.
+            // Сломанную дверь нельзя переключать, пока её не починят.
             if (house.DoorBroken)
             { error = "Замок сломан. Дверь нельзя закрыть — почините её на верстаке."; return false; }
             house.DoorOpen = open;
@@ -370,7 +370,7 @@ namespace Zendenia.Core.Services
             return true;
         }
 
-        // §12.5: одобрение/снятие гостей — только владелец, до 3 гостей на дом.
+        // Одобрение/снятие гостей — только владелец, до 3 гостей на дом.
         public bool TryAddGuest(PlayerRecord owner, int houseId, int guestId, out string error)
         {
             error = string.Empty;
@@ -405,7 +405,7 @@ namespace Zendenia.Core.Services
             return true;
         }
 
-        // §12: передача дома новому владельцу — только владелец, только свой дом, лимит нового владельца.
+        // Передача дома новому владельцу — только владелец, только свой дом, лимит нового владельца.
         public bool TryTransfer(PlayerRecord owner, int houseId, int newOwnerId, out string error)
         {
             error = string.Empty;
@@ -429,7 +429,7 @@ namespace Zendenia.Core.Services
             return true;
         }
 
-        // §12: универсальное размещение компонента — хранилища и структуры (§17).
+        // Универсальное размещение компонента — хранилища и структуры.
         public bool TryPlaceItem(PlayerRecord player, int houseId, string itemId,
             Vec3 position, float yaw, Func<Vec3, bool> isRoad, AabbGrid grid,
             out HouseContainerRecord container, out HouseStructureRecord structure, out string error)
@@ -486,7 +486,7 @@ namespace Zendenia.Core.Services
             return true;
         }
 
-        // §17: уличная структура у дома либо модуль внутри дома.
+        // Уличная структура у дома либо модуль внутри дома.
         public bool TryPlaceStructure(PlayerRecord player, HouseRecord house, string itemId,
             Vec3 position, float yaw, Func<Vec3, bool> isRoad, AabbGrid grid,
             out HouseStructureRecord structure, out string error)
@@ -513,13 +513,13 @@ namespace Zendenia.Core.Services
             else if (!house.Bounds.ExpandedXZ(StructureRadius).Contains(position))
             { error = $"Структуру можно поставить не дальше {StructureRadius:0} м от границ дома."; return false; }
             Aabb box = HouseItems.Footprint(position, size, yaw);
-            // §12.4: уличная структура не должна примыкать к стенам дома.
+            // Уличная структура не должна примыкать к стенам дома.
             if (!interior && box.Overlaps(house.Bounds.ExpandedXZ(DoorThickness)))
             { error = "Структура не должна примыкать к стене дома — отступите на полметра."; return false; }
             // The doorway margin is 0.8 m for interior modules and 1 m for outdoor structures.
             if (BlocksDoorway(house, box, interior ? 0.8f : 1f))
             { error = "Нельзя перекрывать дверной проём."; return false; }
-            // §12.4: уличная структура не может пересекать ни один дом.
+            // Уличная структура не может пересекать ни один дом.
             if (!interior)
             {
                 // This loop includes the house itself, so an outdoor box overlapping any house
@@ -552,7 +552,7 @@ namespace Zendenia.Core.Services
             return true;
         }
 
-        // §12: коллайдер закрытой двери; при DoorFacing 0 и 2 панель лежит вдоль X.
+        // Коллайдер закрытой двери; при DoorFacing 0 и 2 панель лежит вдоль X.
         public static Aabb DoorAabb(HouseRecord house)
         {
             // Widths and heights not above 0.1 fall back to 1 and 2, the same defaults TryClaim
@@ -589,7 +589,7 @@ namespace Zendenia.Core.Services
             return HouseItems.Footprint(structure.Position, size, structure.Yaw);
         }
 
-        // §12: коллайдеры дома — закрытая дверь, структуры и хранилища.
+        // Коллайдеры дома — закрытая дверь, структуры и хранилища.
         public void CollectColliders(HouseRecord house, List<Aabb> target)
         {
             if (house == null || target == null)
@@ -616,7 +616,7 @@ namespace Zendenia.Core.Services
             }
         }
 
-        // §17: бочка наполняется по серверному времени — порция воды за 120 с, до 10 порций.
+        // Бочка наполняется по серверному времени — порция воды за 120 с, до 10 порций.
         public void TickBarrels(long nowUnix)
         {
             bool dirty = false;
@@ -892,7 +892,7 @@ namespace Zendenia.Core.Services
         /// </summary>
         public static int SaleTax(int price) => price * 5 / 100;
 
-        // §12.2: первая дверь из инвентаря не ниже нужной ступени (начиная с самой низкой подходящей).
+        // Первая дверь из инвентаря не ниже нужной ступени (начиная с самой низкой подходящей).
         public string FindBestDoor(InventoryData inventory, int requiredTier)
         {
             if (inventory == null)
@@ -928,7 +928,7 @@ namespace Zendenia.Core.Services
             return best;
         }
 
-        // §12.4: объект нельзя ставить в зону любого дверного проёма дома.
+        // Объект нельзя ставить в зону любого дверного проёма дома.
         private static bool BlocksDoorway(HouseRecord house, Aabb box, float margin)
         {
             // Records with an empty doorway list fall back to the single door position.
@@ -977,7 +977,7 @@ namespace Zendenia.Core.Services
             return false;
         }
 
-        // §12: структура не ставится на дорогу — проверяются центр и углы.
+        // Структура не ставится на дорогу — проверяются центр и углы.
         private static bool TouchesRoad(Aabb box, Func<Vec3, bool> isRoad)
         {
             Vec3 c = box.Center;
