@@ -2016,64 +2016,64 @@ namespace Zendenia.Net.Adapters
             }
             // The mask is read back and tested in the same order the server wrote it. The highest
             // bit in use, 16384, fits easily in a long.
-            long num = (long)reader.ReadVarULong();
-            if ((num & 1L) != 0L)
+            long dirtyBits = (long)reader.ReadVarULong();
+            if ((dirtyBits & 1L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref PlayerId, null, reader.ReadVarInt());
             }
-            if ((num & 2L) != 0L)
+            if ((dirtyBits & 2L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref DisplayName, null, reader.ReadString());
             }
-            if ((num & 4L) != 0L)
+            if ((dirtyBits & 4L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref Role, null, reader.ReadByte());
             }
-            if ((num & 8L) != 0L)
+            if ((dirtyBits & 8L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref RevealIds, null, reader.ReadBool());
             }
-            if ((num & 16L) != 0L)
+            if ((dirtyBits & 16L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref Flying, null, reader.ReadBool());
             }
-            if ((num & 32L) != 0L)
+            if ((dirtyBits & 32L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref GodMode, null, reader.ReadBool());
             }
-            if ((num & 64L) != 0L)
+            if ((dirtyBits & 64L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref EquippedWeapon, null, reader.ReadString());
             }
-            if ((num & 128L) != 0L)
+            if ((dirtyBits & 128L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref HeldItem, null, reader.ReadString());
             }
-            if ((num & 256L) != 0L)
+            if ((dirtyBits & 256L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref ActiveQuick, null, reader.ReadVarInt());
             }
-            if ((num & 512L) != 0L)
+            if ((dirtyBits & 512L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref IsDead, null, reader.ReadBool());
             }
-            if ((num & 1024L) != 0L)
+            if ((dirtyBits & 1024L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref VrHandsValid, null, reader.ReadBool());
             }
-            if ((num & 2048L) != 0L)
+            if ((dirtyBits & 2048L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref VrRightHandPos, null, reader.ReadVector3());
             }
-            if ((num & 4096L) != 0L)
+            if ((dirtyBits & 4096L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref VrRightHandRot, null, reader.ReadQuaternion());
             }
-            if ((num & 8192L) != 0L)
+            if ((dirtyBits & 8192L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref VrLeftHandPos, null, reader.ReadVector3());
             }
-            if ((num & 16384L) != 0L)
+            if ((dirtyBits & 16384L) != 0L)
             {
                 base.GeneratedSyncVarDeserialize(ref VrLeftHandRot, null, reader.ReadQuaternion());
             }
