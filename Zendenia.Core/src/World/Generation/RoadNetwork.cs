@@ -66,9 +66,9 @@ namespace Zendenia.Core.World.Generation
 		/// </summary>
 		public static Vec3 NodePosition(long seed, int i, int j)
 		{
-			float num = (TerrainNoise.Value(seed + 11, i * 7 + 1, j * 13 + 3) - 0.5f) * 54f;
-			float z = (TerrainNoise.Value(seed + 29, i * 11 + 5, j * 17 + 7) - 0.5f) * 54f;
-			return new Vec3((float)(i * 128) + num, 0f, (float)(j * 128) + z);
+			float jitterX = (TerrainNoise.Value(seed + 11, i * 7 + 1, j * 13 + 3) - 0.5f) * 54f;
+			float jitterZ = (TerrainNoise.Value(seed + 29, i * 11 + 5, j * 17 + 7) - 0.5f) * 54f;
+			return new Vec3(i * NodeSpacing + jitterX, 0f, j * NodeSpacing + jitterZ);
 		}
 
 		public static bool EdgeExists(long seed, int i, int j, bool horizontal)
@@ -83,12 +83,12 @@ namespace Zendenia.Core.World.Generation
 			// Horizontal edges on even rows and vertical edges on every third column are trunks.
 			// Others become trunks when the hash falls below 7 of 100. That roll ignores
 			// direction, so both edges leaving a node share it.
-			bool flag = ((!horizontal) ? (TerrainNoise.Mod(i, 3) == 0) : (TerrainNoise.Mod(j, 2) == 0));
-			if (!flag && TerrainNoise.Hash(seed + 9091, i * 37 + 5, j * 41 + 9) % 100 < 7)
+			bool isTrunk = ((!horizontal) ? (TerrainNoise.Mod(i, 3) == 0) : (TerrainNoise.Mod(j, 2) == 0));
+			if (!isTrunk && TerrainNoise.Hash(seed + 9091, i * 37 + 5, j * 41 + 9) % 100 < 7)
 			{
-				flag = true;
+				isTrunk = true;
 			}
-			return flag ? RoadKind.Trunk : RoadKind.Dirt;
+			return isTrunk ? RoadKind.Trunk : RoadKind.Dirt;
 		}
 
 		private static long EdgeKey(long seed, int i, int j, bool horizontal)
@@ -108,68 +108,68 @@ namespace Zendenia.Core.World.Generation
 		public static RoadEdge GetEdge(long seed, int i, int j, bool horizontal)
 		{
 			long key = EdgeKey(seed, i, j, horizontal);
-			if (EdgeCache.TryGetValue(key, out var value))
+			if (EdgeCache.TryGetValue(key, out var cached))
 			{
-				return value;
+				return cached;
 			}
-			Vec3 vec = NodePosition(seed, i, j);
-			Vec3 b = (horizontal ? NodePosition(seed, i + 1, j) : NodePosition(seed, i, j + 1));
+			Vec3 start = NodePosition(seed, i, j);
+			Vec3 end = (horizontal ? NodePosition(seed, i + 1, j) : NodePosition(seed, i, j + 1));
 			RoadKind roadKind = KindOf(seed, i, j, horizontal);
-			float num = b.X - vec.X;
-			float num2 = b.Z - vec.Z;
-			float num3 = (float)System.Math.Sqrt(num * num + num2 * num2);
+			float dx = end.X - start.X;
+			float dz = end.Z - start.Z;
+			float length = (float)System.Math.Sqrt(dx * dx + dz * dz);
 			// Coincident nodes would divide by zero below; this floor keeps the normal finite.
-			if (num3 < 1E-3f)
+			if (length < 1E-3f)
 			{
-				num3 = 1E-3f;
+				length = 1E-3f;
 			}
-			// (num4, num5) is the unit normal: the chord direction turned a quarter turn.
-			float num4 = (0f - num2) / num3;
-			float num5 = num / num3;
+			// (normalX, normalZ) is the unit normal: the chord direction turned a quarter turn.
+			float normalX = (0f - dz) / length;
+			float normalZ = dx / length;
 			// Sideways amplitude is 5.5 for trunks and 9.5 for dirt, scaled by 0.45 + Value, so
 			// dirt roads wind more.
-			float num6 = ((roadKind == RoadKind.Trunk) ? 5.5f : 9.5f) * (0.45f + TerrainNoise.Value(seed + 3, i * 5 + 2, j * 3 + 8));
-			float num7 = 0.55f + TerrainNoise.Value(seed + 17, i * 13 + 3, j * 17 + 5) * 1.15f;
-			float num8 = TerrainNoise.Value(seed + 23, i * 29 + 1, j * 31 + 2);
-			Vec3[] array = new Vec3[9];
-			for (int k = 0; k < 9; k++)
+			float amplitude = ((roadKind == RoadKind.Trunk) ? 5.5f : 9.5f) * (0.45f + TerrainNoise.Value(seed + 3, i * 5 + 2, j * 3 + 8));
+			float frequency = 0.55f + TerrainNoise.Value(seed + 17, i * 13 + 3, j * 17 + 5) * 1.15f;
+			float phase = TerrainNoise.Value(seed + 23, i * 29 + 1, j * 31 + 2);
+			Vec3[] points = new Vec3[PointsPerEdge];
+			for (int k = 0; k < PointsPerEdge; k++)
 			{
-				float num9 = (float)k / 8f;
+				float t = k / 8f;
 				// At k = 0 and 8 this envelope is SinTurns(0) and SinTurns(0.5). Both must be zero
 				// for the ends to land on the nodes shared with neighbouring edges.
-				float turns = TerrainNoise.SinTurns(num9 * 0.5f);
-				float turns2 = TerrainNoise.SinTurns(num9 * num7 + num8);
-				float num10 = (TerrainNoise.Noise(seed + 4441, num9 * 3.5f, (float)i * 0.37f + (float)j * 0.91f) - 0.5f) * 0.7f;
-				float num11 = num6 * (turns2 + num10) * turns;
-				array[k] = new Vec3(vec.X + num * num9 + num4 * num11, 0f, vec.Z + num2 * num9 + num5 * num11);
+				float envelope = TerrainNoise.SinTurns(t * 0.5f);
+				float wave = TerrainNoise.SinTurns(t * frequency + phase);
+				float noise = (TerrainNoise.Noise(seed + 4441, t * 3.5f, i * 0.37f + j * 0.91f) - 0.5f) * 0.7f;
+				float offset = amplitude * (wave + noise) * envelope;
+				points[k] = new Vec3(start.X + dx * t + normalX * offset, 0f, start.Z + dz * t + normalZ * offset);
 			}
 			RoadEdge roadEdge = new RoadEdge
 			{
 				Kind = roadKind,
-				HalfWidth = ((roadKind == RoadKind.Trunk) ? 3.6f : 2.3f),
-				Points = array
+				HalfWidth = ((roadKind == RoadKind.Trunk) ? TrunkHalfWidth : DirtHalfWidth),
+				Points = points
 			};
 			roadEdge.MinX = float.MaxValue;
 			roadEdge.MinZ = float.MaxValue;
 			roadEdge.MaxX = float.MinValue;
 			roadEdge.MaxZ = float.MinValue;
-			for (int l = 0; l < array.Length; l++)
+			for (int l = 0; l < points.Length; l++)
 			{
-				if (array[l].X < roadEdge.MinX)
+				if (points[l].X < roadEdge.MinX)
 				{
-					roadEdge.MinX = array[l].X;
+					roadEdge.MinX = points[l].X;
 				}
-				if (array[l].X > roadEdge.MaxX)
+				if (points[l].X > roadEdge.MaxX)
 				{
-					roadEdge.MaxX = array[l].X;
+					roadEdge.MaxX = points[l].X;
 				}
-				if (array[l].Z < roadEdge.MinZ)
+				if (points[l].Z < roadEdge.MinZ)
 				{
-					roadEdge.MinZ = array[l].Z;
+					roadEdge.MinZ = points[l].Z;
 				}
-				if (array[l].Z > roadEdge.MaxZ)
+				if (points[l].Z > roadEdge.MaxZ)
 				{
-					roadEdge.MaxZ = array[l].Z;
+					roadEdge.MaxZ = points[l].Z;
 				}
 			}
 			// Padding by the half width plus 2 makes the box cover the whole road surface, not
@@ -180,10 +180,9 @@ namespace Zendenia.Core.World.Generation
 			roadEdge.MaxZ += roadEdge.HalfWidth + 2f;
 			// Evicts only the oldest insertion, and cache hits do not refresh order. An evicted
 			// edge is rebuilt identically from the seed on its next request.
-			if (EdgeCache.Count >= 384 && EdgeOrder.Count > 0)
+			if (EdgeCache.Count >= EdgeCacheLimit && EdgeOrder.Count > 0)
 			{
-				long key2 = EdgeOrder.Dequeue();
-				EdgeCache.Remove(key2);
+				EdgeCache.Remove(EdgeOrder.Dequeue());
 			}
 			EdgeCache[key] = roadEdge;
 			EdgeOrder.Enqueue(key);
@@ -194,13 +193,13 @@ namespace Zendenia.Core.World.Generation
 		{
 			// Adds one extra cell per side because jitter and winding let edges from nodes outside
 			// the window reach into it. The bounding box then drops edges that don't.
-			int num = TerrainNoise.Floor(minX / 128f) - 1;
-			int num2 = TerrainNoise.Floor(maxX / 128f) + 1;
-			int num3 = TerrainNoise.Floor(minZ / 128f) - 1;
-			int num4 = TerrainNoise.Floor(maxZ / 128f) + 1;
-			for (int i = num; i <= num2; i++)
+			int minI = TerrainNoise.Floor(minX / NodeSpacing) - 1;
+			int maxI = TerrainNoise.Floor(maxX / NodeSpacing) + 1;
+			int minJ = TerrainNoise.Floor(minZ / NodeSpacing) - 1;
+			int maxJ = TerrainNoise.Floor(maxZ / NodeSpacing) + 1;
+			for (int i = minI; i <= maxI; i++)
 			{
-				for (int j = num3; j <= num4; j++)
+				for (int j = minJ; j <= maxJ; j++)
 				{
 					AppendEdge(seed, i, j, horizontal: true, minX, minZ, maxX, maxZ, output);
 					AppendEdge(seed, i, j, horizontal: false, minX, minZ, maxX, maxZ, output);
@@ -255,21 +254,21 @@ namespace Zendenia.Core.World.Generation
 		/// </summary>
 		public static float DistanceToRoad(long seed, float x, float z, out RoadKind kind)
 		{
-			List<RoadSegment> list = Scratch();
-			CollectSegments(seed, x - 90f, z - 90f, x + 90f, z + 90f, list);
-			float num = float.MaxValue;
+			List<RoadSegment> segments = Scratch();
+			CollectSegments(seed, x - 90f, z - 90f, x + 90f, z + 90f, segments);
+			float bestDistance = float.MaxValue;
 			kind = RoadKind.None;
-			for (int i = 0; i < list.Count; i++)
+			for (int i = 0; i < segments.Count; i++)
 			{
-				RoadSegment roadSegment = list[i];
-				float num2 = PointSegmentDistance(x, z, roadSegment.X0, roadSegment.Z0, roadSegment.X1, roadSegment.Z1) - roadSegment.HalfWidth;
-				if (num2 < num)
+				RoadSegment roadSegment = segments[i];
+				float distance = PointSegmentDistance(x, z, roadSegment.X0, roadSegment.Z0, roadSegment.X1, roadSegment.Z1) - roadSegment.HalfWidth;
+				if (distance < bestDistance)
 				{
-					num = num2;
+					bestDistance = distance;
 					kind = roadSegment.Kind;
 				}
 			}
-			return num;
+			return bestDistance;
 		}
 
 		public static bool IsRoad(long seed, float x, float z)
@@ -280,21 +279,21 @@ namespace Zendenia.Core.World.Generation
 
 		public static Vec3 DirectionNear(long seed, float x, float z, out RoadKind kind)
 		{
-			List<RoadSegment> list = Scratch();
-			CollectSegments(seed, x - 90f, z - 90f, x + 90f, z + 90f, list);
-			float num = float.MaxValue;
+			List<RoadSegment> segments = Scratch();
+			CollectSegments(seed, x - 90f, z - 90f, x + 90f, z + 90f, segments);
+			float bestDistance = float.MaxValue;
 			kind = RoadKind.None;
 			Vec3 result = new Vec3(1f, 0f, 0f);
-			for (int i = 0; i < list.Count; i++)
+			for (int i = 0; i < segments.Count; i++)
 			{
-				RoadSegment roadSegment = list[i];
+				RoadSegment roadSegment = segments[i];
 				// Uses centerline distance without HalfWidth, so the nearest centerline wins even
 				// where a wider road's surface is closer. The sign follows point order, with +X as
 				// the fallback.
-				float num2 = PointSegmentDistance(x, z, roadSegment.X0, roadSegment.Z0, roadSegment.X1, roadSegment.Z1);
-				if (num2 < num)
+				float distance = PointSegmentDistance(x, z, roadSegment.X0, roadSegment.Z0, roadSegment.X1, roadSegment.Z1);
+				if (distance < bestDistance)
 				{
-					num = num2;
+					bestDistance = distance;
 					kind = roadSegment.Kind;
 					result = new Vec3(roadSegment.X1 - roadSegment.X0, 0f, roadSegment.Z1 - roadSegment.Z0).Normalized;
 					if (result.LengthSquared < 0.0001f)
@@ -308,26 +307,26 @@ namespace Zendenia.Core.World.Generation
 
 		public static Vec3 NearestCenterline(long seed, float x, float z, out RoadKind kind)
 		{
-			List<RoadSegment> list = Scratch();
-			CollectSegments(seed, x - 90f, z - 90f, x + 90f, z + 90f, list);
-			float num = float.MaxValue;
+			List<RoadSegment> segments = Scratch();
+			CollectSegments(seed, x - 90f, z - 90f, x + 90f, z + 90f, segments);
+			float bestDistanceSquared = float.MaxValue;
 			kind = RoadKind.None;
 			// With no segment in range, the input point comes back and kind stays None.
 			Vec3 result = new Vec3(x, 0f, z);
-			for (int i = 0; i < list.Count; i++)
+			for (int i = 0; i < segments.Count; i++)
 			{
-				RoadSegment roadSegment = list[i];
-				float num2 = ClosestT(x, z, roadSegment.X0, roadSegment.Z0, roadSegment.X1, roadSegment.Z1);
-				float num3 = roadSegment.X0 + (roadSegment.X1 - roadSegment.X0) * num2;
-				float num4 = roadSegment.Z0 + (roadSegment.Z1 - roadSegment.Z0) * num2;
-				float num5 = num3 - x;
-				float num6 = num4 - z;
-				float num7 = num5 * num5 + num6 * num6;
-				if (num7 < num)
+				RoadSegment roadSegment = segments[i];
+				float t = ClosestT(x, z, roadSegment.X0, roadSegment.Z0, roadSegment.X1, roadSegment.Z1);
+				float closestX = roadSegment.X0 + (roadSegment.X1 - roadSegment.X0) * t;
+				float closestZ = roadSegment.Z0 + (roadSegment.Z1 - roadSegment.Z0) * t;
+				float dx = closestX - x;
+				float dz = closestZ - z;
+				float distanceSquared = dx * dx + dz * dz;
+				if (distanceSquared < bestDistanceSquared)
 				{
-					num = num7;
+					bestDistanceSquared = distanceSquared;
 					kind = roadSegment.Kind;
-					result = new Vec3(num3, 0f, num4);
+					result = new Vec3(closestX, 0f, closestZ);
 				}
 			}
 			return result;
@@ -335,25 +334,25 @@ namespace Zendenia.Core.World.Generation
 
 		private static float ClosestT(float px, float pz, float x0, float z0, float x1, float z1)
 		{
-			float num = x1 - x0;
-			float num2 = z1 - z0;
-			float num3 = num * num + num2 * num2;
+			float dx = x1 - x0;
+			float dz = z1 - z0;
+			float lengthSquared = dx * dx + dz * dz;
 			// A degenerate segment projects onto its start point.
-			if (num3 < 0.0001f)
+			if (lengthSquared < 0.0001f)
 			{
 				return 0f;
 			}
-			return TerrainNoise.Clamp(((px - x0) * num + (pz - z0) * num2) / num3, 0f, 1f);
+			return TerrainNoise.Clamp(((px - x0) * dx + (pz - z0) * dz) / lengthSquared, 0f, 1f);
 		}
 
 		private static float PointSegmentDistance(float px, float pz, float x0, float z0, float x1, float z1)
 		{
-			float num = ClosestT(px, pz, x0, z0, x1, z1);
-			float num2 = x0 + (x1 - x0) * num;
-			float num3 = z0 + (z1 - z0) * num;
-			float num4 = px - num2;
-			float num5 = pz - num3;
-			return (float)System.Math.Sqrt(num4 * num4 + num5 * num5);
+			float t = ClosestT(px, pz, x0, z0, x1, z1);
+			float closestX = x0 + (x1 - x0) * t;
+			float closestZ = z0 + (z1 - z0) * t;
+			float dx = px - closestX;
+			float dz = pz - closestZ;
+			return (float)System.Math.Sqrt(dx * dx + dz * dz);
 		}
 
 		/// <summary>
@@ -362,35 +361,35 @@ namespace Zendenia.Core.World.Generation
 		/// </summary>
 		public static void RasterizeChunk(long seed, int chunkX, int chunkZ, int chunkSize, byte[] cells)
 		{
-			float num = chunkX * chunkSize;
-			float num2 = chunkZ * chunkSize;
-			List<RoadSegment> list = Scratch();
+			float originX = chunkX * chunkSize;
+			float originZ = chunkZ * chunkSize;
+			List<RoadSegment> collected = Scratch();
 			// The 20-unit margin exceeds the trunk half width of 3.6, so roads centered just
 			// outside the chunk still paint cells inside it.
-			CollectSegments(seed, num - 20f, num2 - 20f, num + (float)chunkSize + 20f, num2 + (float)chunkSize + 20f, list);
-			RoadSegment[] array = new RoadSegment[list.Count];
-			list.CopyTo(array);
-			for (int i = 0; i < chunkSize; i++)
+			CollectSegments(seed, originX - 20f, originZ - 20f, originX + chunkSize + 20f, originZ + chunkSize + 20f, collected);
+			RoadSegment[] segments = new RoadSegment[collected.Count];
+			collected.CopyTo(segments);
+			for (int cellZ = 0; cellZ < chunkSize; cellZ++)
 			{
-				float num3 = num2 + (float)i + 0.5f;
-				for (int j = 0; j < chunkSize; j++)
+				float pz = originZ + cellZ + 0.5f;
+				for (int cellX = 0; cellX < chunkSize; cellX++)
 				{
-					float px = num + (float)j + 0.5f;
-					byte b = 0;
-					float num4 = float.MaxValue;
-					for (int k = 0; k < array.Length; k++)
+					float px = originX + cellX + 0.5f;
+					byte cellValue = 0;
+					float bestDistance = float.MaxValue;
+					for (int k = 0; k < segments.Length; k++)
 					{
-						RoadSegment roadSegment = array[k];
-						float num5 = PointSegmentDistance(px, num3, roadSegment.X0, roadSegment.Z0, roadSegment.X1, roadSegment.Z1) - roadSegment.HalfWidth;
+						RoadSegment roadSegment = segments[k];
+						float distance = PointSegmentDistance(px, pz, roadSegment.X0, roadSegment.Z0, roadSegment.X1, roadSegment.Z1) - roadSegment.HalfWidth;
 						// Where roads overlap, the segment with the smallest signed distance
 						// decides the kind.
-						if (num5 < num4)
+						if (distance < bestDistance)
 						{
-							num4 = num5;
-							b = ((!(num5 <= 0f)) ? ((byte)0) : ((roadSegment.Kind != RoadKind.Trunk) ? ((byte)1) : ((byte)2)));
+							bestDistance = distance;
+							cellValue = ((!(distance <= 0f)) ? ((byte)0) : ((roadSegment.Kind != RoadKind.Trunk) ? ((byte)1) : ((byte)2)));
 						}
 					}
-					cells[i * chunkSize + j] = b;
+					cells[cellZ * chunkSize + cellX] = cellValue;
 				}
 			}
 		}
