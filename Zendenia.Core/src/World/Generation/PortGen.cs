@@ -90,7 +90,7 @@ namespace Zendenia.Core.World.Generation
 			props.Clear();
 			layoutSeed = seed;
 			layoutBuilt = true;
-			Vec3 vec = StartRegion.BanditCampCenter(seed);
+			Vec3 banditCamp = StartRegion.BanditCampCenter(seed);
 			// The counter advances only when a building is placed. Ids therefore stay contiguous
 			// from 1, and every later building's random stream shifts when an earlier footprint is
 			// rejected.
@@ -111,63 +111,63 @@ namespace Zendenia.Core.World.Generation
 			AddHouse(seed, ref feature, new IntRect(56, 38, 8, 7), BuildingArchetype.Shack, ruined: false, 3);
 			// 7 x 5 = 35 container candidates. i + j alternates yaw in a checkerboard and cycles
 			// Variant through 0..3.
-			float[] array = new float[7] { -128f, -120f, -112f, -46f, -38f, -30f, -22f };
-			float[] array2 = new float[5] { -30f, -22f, -14f, -4f, 6f };
-			for (int i = 0; i < array.Length; i++)
+			float[] containerXs = new float[7] { -128f, -120f, -112f, -46f, -38f, -30f, -22f };
+			float[] containerZs = new float[5] { -30f, -22f, -14f, -4f, 6f };
+			for (int i = 0; i < containerXs.Length; i++)
 			{
-				for (int j = 0; j < array2.Length; j++)
+				for (int j = 0; j < containerZs.Length; j++)
 				{
-					AddContainer(seed, array[i], array2[j], i + j);
+					AddContainer(seed, containerXs[i], containerZs[j], i + j);
 				}
 			}
 			// Places 13 bollards at x = -128, -114, ..., 40, each 0.9 toward +z from the shore
 			// line. Like cranes, piers, barges and the vessel, they skip the water, road and camp
 			// checks.
-			for (float num = -128f; num <= 48f; num += 14f)
+			for (float x = -128f; x <= 48f; x += 14f)
 			{
-				float z = StartRegion.ShoreZ(num);
-				AddQuayBollard(num, z + 0.9f);
+				float z = StartRegion.ShoreZ(x);
+				AddQuayBollard(x, z + 0.9f);
 			}
-			float[] array3 = new float[5] { -120f, -80f, -40f, 0f, 40f };
-			for (int k = 0; k < array3.Length; k++)
+			float[] craneXs = new float[5] { -120f, -80f, -40f, 0f, 40f };
+			for (int k = 0; k < craneXs.Length; k++)
 			{
-				float x = array3[k];
+				float x = craneXs[k];
 				// Even-indexed cranes face 0 degrees and odd ones face 90.
 				AddCrane(x, StartRegion.ShoreZ(x) + 3.4f, (k % 2 == 0) ? 0f : 90f);
 			}
 			for (int l = 0; l < StartRegion.PierX.Length; l++)
 			{
-				float num2 = StartRegion.PierX[l];
+				float x = StartRegion.PierX[l];
 				// Piers sit 12.5 and barges 29 toward -z from the shore line, the opposite side
 				// from bollards and cranes.
-				AddPier(num2, StartRegion.ShoreZ(num2) - 12.5f, 26f, 0f);
-				AddBarge(num2, StartRegion.ShoreZ(num2) - 29f, (l % 2 == 0) ? 0f : 90f);
+				AddPier(x, StartRegion.ShoreZ(x) - 12.5f, 26f, 0f);
+				AddBarge(x, StartRegion.ShoreZ(x) - 29f, (l % 2 == 0) ? 0f : 90f);
 			}
-			Vec3 vec2 = StartRegion.MooringPoint(seed);
-			AddVessel(vec2.X, vec2.Z, 90f);
+			Vec3 mooring = StartRegion.MooringPoint(seed);
+			AddVessel(mooring.X, mooring.Z, 90f);
 			// Places seven dockside props at x = -120, -96, ..., 24; the next step, 48, is past
 			// 40.
-			for (float num3 = -120f; num3 <= 40f; num3 += 24f)
+			for (float x = -120f; x <= 40f; x += 24f)
 			{
-				float num4 = StartRegion.ShoreZ(num3) + 7f;
+				float z = StartRegion.ShoreZ(x) + 7f;
 				// Rounding keeps float drift from dropping the index a step. For example, index 4
 				// gives 4 % 3 = 1, a barrel, with Variant 4 & 3 = 0.
-				int num5 = (int)System.Math.Round((num3 + 120f) / 24f);
-				PropKind kind = ((num5 % 3 == 0) ? PropKind.Bench : ((num5 % 3 == 1) ? PropKind.Barrel : PropKind.WoodPile));
-				float num6 = ((kind == PropKind.Bench) ? 1.7f : ((kind == PropKind.WoodPile) ? 1.8f : 0.7f));
+				int index = (int)System.Math.Round((x + 120f) / 24f);
+				PropKind kind = ((index % 3 == 0) ? PropKind.Bench : ((index % 3 == 1) ? PropKind.Barrel : PropKind.WoodPile));
+				float size = ((kind == PropKind.Bench) ? 1.7f : ((kind == PropKind.WoodPile) ? 1.8f : 0.7f));
 				float height = ((kind == PropKind.Bench) ? 0.4f : ((kind == PropKind.WoodPile) ? 0.9f : 1f));
 				props.Add(new PropRecord
 				{
-					Position = new Vec3(num3, 0f, num4),
+					Position = new Vec3(x, 0f, z),
 					Kind = kind,
-					Size = num6,
+					Size = size,
 					Height = height,
 					Yaw = 0f,
 					Tilt = 0f,
-					Variant = (byte)(num5 & 3)
+					Variant = (byte)(index & 3)
 				});
 			}
-			AddDockDebris(seed, vec);
+			AddDockDebris(seed, banditCamp);
 		}
 
 		/// <summary>
@@ -204,10 +204,10 @@ namespace Zendenia.Core.World.Generation
 			}
 			for (int k = 0; k < props.Count; k++)
 			{
-				PropRecord item = props[k];
-				if (!(item.Position.X < minX) && !(item.Position.X >= maxX) && !(item.Position.Z < minZ) && !(item.Position.Z >= maxZ))
+				PropRecord prop = props[k];
+				if (!(prop.Position.X < minX) && !(prop.Position.X >= maxX) && !(prop.Position.Z < minZ) && !(prop.Position.Z >= maxZ))
 				{
-					chunk.Props.Add(item);
+					chunk.Props.Add(prop);
 				}
 			}
 		}
@@ -219,9 +219,9 @@ namespace Zendenia.Core.World.Generation
 				// Warehouses and houses use different salts, so a warehouse and a house with the
 				// same id draw different streams.
 				Pcg32 random = Pcg32.ForFeature(seed, id, 1347375700, 855109uL);
-				BuildingRecord item = BuildingGen.Create(ref random, (uint)(-805306368 | id), BuildingArchetype.Warehouse, footprint, 1, 2, ruined, material, 0, QuarterType.Industrial);
-				item.Yard = footprint.Expanded(2);
-				buildings.Add(item);
+				BuildingRecord building = BuildingGen.Create(ref random, (uint)(-805306368 | id), BuildingArchetype.Warehouse, footprint, 1, 2, ruined, material, 0, QuarterType.Industrial);
+				building.Yard = footprint.Expanded(2);
+				buildings.Add(building);
 				id++;
 			}
 		}
@@ -231,9 +231,9 @@ namespace Zendenia.Core.World.Generation
 			if (FootprintClear(seed, footprint, 4f))
 			{
 				Pcg32 random = Pcg32.ForFeature(seed, id, 1213158739, 855109uL);
-				BuildingRecord item = BuildingGen.Create(ref random, (uint)(-805306368 | id), archetype, footprint, 1, 2, ruined, material, 0, QuarterType.Residential);
-				item.Yard = footprint.Expanded(2);
-				buildings.Add(item);
+				BuildingRecord building = BuildingGen.Create(ref random, (uint)(-805306368 | id), archetype, footprint, 1, 2, ruined, material, 0, QuarterType.Residential);
+				building.Yard = footprint.Expanded(2);
+				buildings.Add(building);
 				id++;
 			}
 		}
@@ -246,9 +246,9 @@ namespace Zendenia.Core.World.Generation
 			{
 				return false;
 			}
-			Vec3 location = new Vec3(footprint.CenterX, 0f, footprint.CenterZ);
+			Vec3 center = new Vec3(footprint.CenterX, 0f, footprint.CenterZ);
 			RoadKind kind;
-			if (RoadNetwork.DistanceToRoad(seed, location.X, location.Z, out kind) < roadClearance)
+			if (RoadNetwork.DistanceToRoad(seed, center.X, center.Z, out kind) < roadClearance)
 			{
 				return false;
 			}
@@ -286,8 +286,8 @@ namespace Zendenia.Core.World.Generation
 		{
 			// The camp zone is a square of side 80 around the center truncated to whole units.
 			// NearCamp uses a circle of radius 40 plus margin instead.
-			int num = 40;
-			return rect.Overlaps(new IntRect((int)campCenter.X - num, (int)campCenter.Z - num, num * 2, num * 2));
+			int halfExtent = 40;
+			return rect.Overlaps(new IntRect((int)campCenter.X - halfExtent, (int)campCenter.Z - halfExtent, halfExtent * 2, halfExtent * 2));
 		}
 
 		private static void AddContainer(long seed, float x, float z, int variant)
@@ -400,14 +400,14 @@ namespace Zendenia.Core.World.Generation
 			{
 				if (i != 0)
 				{
-					float num = camp.X + (float)i * 4.2f;
-					float num2 = camp.Z - 15.5f;
+					float x = camp.X + i * 4.2f;
+					float z = camp.Z - 15.5f;
 					RoadKind kind;
-					if (!StartRegion.IsWater(num, num2) && !(RoadNetwork.DistanceToRoad(seed, num, num2, out kind) < 2.5f))
+					if (!StartRegion.IsWater(x, z) && !(RoadNetwork.DistanceToRoad(seed, x, z, out kind) < 2.5f))
 					{
 						props.Add(new PropRecord
 						{
-							Position = new Vec3(num, 0f, num2),
+							Position = new Vec3(x, 0f, z),
 							Kind = PropKind.ConcreteBlock,
 							Size = 1.4f,
 							Height = 1.6f,
@@ -425,19 +425,19 @@ namespace Zendenia.Core.World.Generation
 			{
 				// Steps of 0.785 rad place eight points roughly an eighth turn apart on a
 				// radius-17 circle. i = 0, 3 and 6 become brick piles.
-				float num = (float)i * 0.785f;
-				float num2 = camp.X + (float)System.Math.Cos(num) * 17f;
-				float num3 = camp.Z + (float)System.Math.Sin(num) * 17f;
+				float angle = i * 0.785f;
+				float x = camp.X + (float)System.Math.Cos(angle) * 17f;
+				float z = camp.Z + (float)System.Math.Sin(angle) * 17f;
 				RoadKind kind;
-				if (!StartRegion.IsWater(num2, num3) && !(RoadNetwork.DistanceToRoad(seed, num2, num3, out kind) < 3f) && !NearCamp(seed, num2, num3, 1.5f))
+				if (!StartRegion.IsWater(x, z) && !(RoadNetwork.DistanceToRoad(seed, x, z, out kind) < 3f) && !NearCamp(seed, x, z, 1.5f))
 				{
 					props.Add(new PropRecord
 					{
-						Position = new Vec3(num2, 0f, num3),
-						Kind = (((i % 3 != 0) ? PropKind.Debris : PropKind.BrickPile)),
+						Position = new Vec3(x, 0f, z),
+						Kind = ((i % 3 != 0) ? PropKind.Debris : PropKind.BrickPile),
 						Size = 1.2f,
 						Height = 0.5f,
-						Yaw = (float)((i % 4 * 90)),
+						Yaw = i % 4 * 90,
 						Variant = (byte)(i % 3)
 					});
 				}
@@ -446,12 +446,12 @@ namespace Zendenia.Core.World.Generation
 
 		private static bool NearCamp(long seed, float x, float z, float margin)
 		{
-			Vec3 b = StartRegion.OrderCampCenter(seed);
-			Vec3 b2 = StartRegion.BanditCampCenter(seed);
-			float num = 40f + margin;
+			Vec3 orderCamp = StartRegion.OrderCampCenter(seed);
+			Vec3 banditCamp = StartRegion.BanditCampCenter(seed);
+			float radius = 40f + margin;
 			// Squared distances are compared to the squared radius, e.g. margin 3 gives 43 * 43 =
 			// 1849.
-			return Vec3.DistanceSquared(new Vec3(x, 0f, z), b) <= num * num || Vec3.DistanceSquared(new Vec3(x, 0f, z), b2) <= num * num;
+			return Vec3.DistanceSquared(new Vec3(x, 0f, z), orderCamp) <= radius * radius || Vec3.DistanceSquared(new Vec3(x, 0f, z), banditCamp) <= radius * radius;
 		}
 
 		private static bool InsideBuilding(float x, float z, float margin)
@@ -460,8 +460,8 @@ namespace Zendenia.Core.World.Generation
 			{
 				// Fractional margins round up to whole units, and the bounds test is inclusive on
 				// every side.
-				IntRect intRect = buildings[i].Footprint.Expanded((int)System.Math.Ceiling(margin));
-				if (x >= (float)intRect.X && x <= (float)intRect.MaxX && z >= (float)intRect.Z && z <= (float)intRect.MaxZ)
+				IntRect bounds = buildings[i].Footprint.Expanded((int)System.Math.Ceiling(margin));
+				if (x >= bounds.X && x <= bounds.MaxX && z >= bounds.Z && z <= bounds.MaxZ)
 				{
 					return true;
 				}
