@@ -529,12 +529,13 @@ namespace Zendenia.Core.Combat
             if (ApplyDamage(attacker, target, def.Damage, result, traumaSeed)) result.DamageDealt = def.Damage;
         }
 
-        // Урон по НИП: бессмертный НИП урона не получает, здоровье не уходит ниже нуля.
+        // Урон по НИП: бессмертный и дружественный НИП урона не получают, здоровье не уходит ниже нуля.
         private static float ApplyNpcDamage(CombatNpcTarget npc, float amount, AttackResult result)
         {
             if (npc == null) return 0f;
             // Checked before the amount, so an immortal NPC is flagged even for zero damage.
             if (npc.Immortal) { result.BlockedByImmortal = true; return 0f; }
+            if (npc.Friendly) { result.BlockedByFriendlyFire = true; return 0f; }
             if (amount <= 0f) return 0f;
             // dealt holds the HP left after the hit. Example: Hp 10 and amount 12.6, rounded to
             // 13, give dealt 0 and a return of 10, so overkill is not counted.

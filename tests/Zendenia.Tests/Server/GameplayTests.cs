@@ -216,7 +216,22 @@ namespace Zendenia.Tests.Server
                 npcs.Clear();
                 system(npcs, Record(server, a));
                 Assert.Equal(npc.Hp - 22, npcs.First(n => n.NpcId == npc.NpcId).Hp);
+                // A fighter of a faction that holds the player as an ally takes none.
+                if (npc.FactionId == (byte)FactionId.Oversight) continue;
+                server.Console($"set_rep {a.Player.PlayerId} {(npc.FactionId == (byte)FactionId.Order ? "order" : "bandits")} 1000");
+                Attack(server, a, 1, () =>
+                {
+                    npcs.Clear();
+                    system(npcs, Record(server, a));
+                    return npcs.First(n => n.NpcId == npc.NpcId).Feet;
+                });
+                Assert.True(a.Last<CombatEventMessage>().Blocked);
+                npcs.Clear();
+                system(npcs, Record(server, a));
+                Assert.Equal(npc.Hp - 22, npcs.First(n => n.NpcId == npc.NpcId).Hp);
             }
+            a.Command("CmdReload", w => w.WriteVarInt(1));
+            server.Frames(40);
 
             // The killing shot drops the victim's things where it fell; respawn is at the safe spawn.
             server.Console($"tp {a.Player.PlayerId} 300 0 300");
