@@ -423,7 +423,6 @@ namespace Zendenia.Client.World
             if (roofs.VertexCount > 0) AddRenderer(view, "Roofs", roofs, ProceduralMaterials.Get(SurfaceKind.RoofTile), true);
             if (roofMetal.VertexCount > 0) AddRenderer(view, "RoofMetal", roofMetal, ProceduralMaterials.Get(SurfaceKind.RustyMetal), true);
             if (windowsDark.VertexCount > 0) AddRenderer(view, "WindowsDark", windowsDark, ProceduralMaterials.Get(SurfaceKind.WindowDark), true);
-            if (windowsGlow.VertexCount > 0) AddRenderer(view, "WindowsGlow", windowsGlow, ProceduralMaterials.Get(SurfaceKind.WindowGlow), true);
 
             // ── props ──
             var propWood = new MeshBuilder();
@@ -484,6 +483,8 @@ namespace Zendenia.Client.World
             if (propRust.VertexCount > 0) AddRenderer(view, "PropsRust", propRust, ProceduralMaterials.Get(SurfaceKind.RustyMetal), true);
             if (propBrick.VertexCount > 0) AddRenderer(view, "PropsBrick", propBrick, ProceduralMaterials.Get(SurfaceKind.Brick), true);
             if (wires.VertexCount > 0) AddRenderer(view, "Wires", wires, ProceduralMaterials.Get(SurfaceKind.RustyMetal), true);
+            // Lamp bulbs share the window glow, so its mesh is built once the props have added them.
+            if (windowsGlow.VertexCount > 0) AddRenderer(view, "WindowsGlow", windowsGlow, ProceduralMaterials.Get(SurfaceKind.WindowGlow), true);
             if (cones.VertexCount > 0) AddRenderer(view, "LampCones", cones, ProceduralMaterials.GetLightCone(), false);
 
             // ── деревья ──

@@ -281,6 +281,23 @@ namespace Zendenia.Tests.Client
             server.Frames(10);
             Assert.NotNull(chunks.Find("Chunk_31_31"));
             Assert.Null(chunks.Find($"Chunk_{cx}_{cz}"));
+
+            // Each lamp post of a built chunk has its bulb among the chunk's glowing meshes.
+            int lamps = 0;
+            for (int x = 29; x <= 33; x++)
+                for (int z = 29; z <= 33; z++)
+                {
+                    Transform chunk = chunks.Find($"Chunk_{x}_{z}");
+                    if (chunk == null) continue;
+                    foreach (PropRecord lamp in CityGenerator.GenerateChunk(GameWorld.Seed, x, z).Props.Where(p => p.Kind == PropKind.LampPost))
+                    {
+                        float bulb = (lamp.Height > 0.5f ? lamp.Height : 4.6f) - 0.62f;
+                        Assert.Contains(chunk.Find("WindowsGlow").GetComponent<MeshFilter>().sharedMesh.vertices, v => Mathf.Abs(v.y - bulb) < 0.01f
+                            && new Vector2(v.x - lamp.Position.X, v.z - lamp.Position.Z).magnitude < 0.9f);
+                        lamps++;
+                    }
+                }
+            Assert.True(lamps > 0, "no lamp post near the player");
         }
     }
 }
