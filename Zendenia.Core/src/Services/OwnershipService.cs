@@ -634,7 +634,7 @@ namespace Zendenia.Core.Services
                         barrel.LastFillUnix = nowUnix;
                         dirty = true;
                     }
-                    else if (barrel.Water < 10)
+                    else
                     {
                         // Only whole 120-second periods count. LastFillUnix moves forward by those
                         // periods rather than jumping to now, so leftover seconds carry into the
@@ -644,16 +644,16 @@ namespace Zendenia.Core.Services
                         if (periods > 0)
                         {
                             // The gain is capped at the room left, but the mark still advances by
-                            // every elapsed period. Time beyond the 10-portion cap is therefore
-                            // dropped, not saved up. Example: 8 portions and 5 periods add 2
-                            // portions and move the mark 600 seconds.
+                            // every elapsed period, a full barrel's too. Time beyond the 10-portion
+                            // cap is therefore dropped, not saved up. Example: 8 portions and 5
+                            // periods add 2 portions and move the mark 600 seconds.
                             int gained = (int)System.Math.Min(periods, 10 - barrel.Water);
                             if (gained > 0)
                             {
                                 barrel.Water += gained;
-                                barrel.LastFillUnix += periods * 120L;
                                 dirty = true;
                             }
+                            barrel.LastFillUnix += periods * 120L;
                         }
                     }
                 }

@@ -240,6 +240,14 @@ namespace Zendenia.Tests.Server
             Assert.Contains("Набрано чистой воды: 1", Say(server, anna, $"/barrel {house.Id} {barrel.Id} 5"));
             Assert.Equal(2, Count(server, anna, "clean_water"));
             Assert.Equal(0, barrel.Water);
+
+            // A barrel that stood full for a long spell saves none of that time for after a take.
+            barrel.Water = 10;
+            barrel.LastFillUnix -= 5 * 120;
+            server.Frames(25);
+            Cmd(server, anna, "CmdBarrelTake", w => { w.WriteVarInt(house.Id); w.WriteVarInt(barrel.Id); });
+            server.Frames(25);
+            Assert.Equal(9, barrel.Water);
         }
 
         [Fact]
