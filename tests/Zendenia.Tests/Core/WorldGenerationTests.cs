@@ -56,6 +56,12 @@ namespace Zendenia.Tests.Core
                         }
                 }
             Assert.True(points > 0, "no building with loot points");
+
+            // Off the roads, forest ground takes neither road code (4, 5).
+            ChunkLayout forest = CityGenerator.GenerateChunk(Seed, -12, -12);
+            Assert.Equal(BiomeKind.Forest, forest.Biome);
+            for (int i = 0; i < forest.GroundCells.Length; i++)
+                Assert.True(forest.RoadCells[i] != 0 || (forest.GroundCells[i] != 4 && forest.GroundCells[i] != 5), $"cell {i}");
         }
 
         [Fact]

@@ -392,7 +392,7 @@ namespace Zendenia.Core.World.Generation
         {
             switch (biome)
             {
-                case BiomeKind.Forest: return 4;
+                case BiomeKind.Forest: return 1;
                 case BiomeKind.Wasteland: return 2;
                 case BiomeKind.Mixed: return 0;
                 default: return 0;
